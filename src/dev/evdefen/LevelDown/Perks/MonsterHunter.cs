@@ -1,0 +1,85 @@
+using System.Linq;
+using HarmonyLib;
+using LevelDown.Core;
+using UnityEngine;
+
+namespace dev.evdefen.LevelDown.Perks;
+
+/// <summary>
+/// Spawns extra scrap when an enemy is killed
+/// </summary>
+[HarmonyPatch]
+public static class MonsterHunter
+{
+    private static SpawnableItemWithRarity GetRandomScrap(float valueToSpawn,
+        System.Collections.Generic.List<SpawnableItemWithRarity> spawnableScrap)
+    {
+        // Prefers scrap whose value range covers the target value.
+        var eligibleScrap = spawnableScrap.FindAll(scrap => scrap.spawnableItem.minValue <= valueToSpawn &&
+                                                            scrap.spawnableItem.maxValue >= valueToSpawn);
+        if (eligibleScrap.Count == 0)
+        {
+            float minOffset = float.MaxValue;
+            SpawnableItemWithRarity closestScrap = null;
+            foreach (var scrap in spawnableScrap)
+            {
+                // Measures how far the value lies outside an item's range. At most one of the two
+                // terms is non-zero. Returns null only when the list is empty.
+                float minMinOffset = Mathf.Max(scrap.spawnableItem.minValue - valueToSpawn, 0);
+                float minMaxOffset = Mathf.Max(valueToSpawn - scrap.spawnableItem.maxValue, 0);
+                float maxMinOffset = Mathf.Max(minMinOffset, minMaxOffset);
+                if (maxMinOffset < minOffset)
+                {
+                    minOffset = maxMinOffset;
+                    closestScrap = scrap;
+                }
+            }
+
+            return closestScrap;
+        }
+
+        int randomIndex = Random.Range(0, eligibleScrap.Count);
+        return eligibleScrap[randomIndex];
+    }
+
+    public static void AddLoot(EnemyAI __instance, DamageCredit damageCredit)
+    {
+        // Only the server spawns loot.
+        if (Unity.Netcode.NetworkManager.Singleton == null || !Unity.Netcode.NetworkManager.Singleton.IsServer)
+        {
+            return;
+        }
+
+        // Only damagers who have the perk count.
+        var damagers = damageCredit.GetAllDamagers(10f).Where(p => p.Skills.GetCapabilityLevel(Capability.MonsterHunter) > 0)
+            .ToArray();
+        if (damagers.Length == 0)
+        {
+            return;
+        }
+
+        // The highest Luck among qualifying damagers sets the value scale.
+        var bestMonsterHunter = damagers.Max(p => p.Skills.GetAttributeLevel(Attribute.Luck));
+
+        Plugin.Logger.LogInfo("MonsterHunter: Enemy killed, adding extra loot.");
+
+        float powerLevel = __instance.enemyType.PowerLevel;
+        float level = 1f + (bestMonsterHunter * 0.2f);
+        float luck = Random.Range(0.8f, 1.2f);
+        // Example: PowerLevel 2, Luck 10 (×3) and a roll of 1.0 give 300. The result is truncated
+        // toward zero.
+        int valueToSpawn = (int)(50 * powerLevel * level * luck);
+
+        var spawnableScrap = RoundManager.Instance.currentLevel.spawnableScrap;
+        SpawnableItemWithRarity scrapToSpawn = GetRandomScrap(valueToSpawn, spawnableScrap);
+
+        if (scrapToSpawn == null)
+        {
+            Plugin.Logger.LogWarning("MonsterHunter: No scrap found to spawn.");
+            return;
+        }
+
+        // The value is valueToSpawn even when the closest item's range doesn't cover it.
+        ItemSpawning.SpawnItem(scrapToSpawn.spawnableItem.spawnPrefab, __instance.transform.position + ItemSpawning.GetRandomOffset(), null, valueToSpawn);
+    }
+}
