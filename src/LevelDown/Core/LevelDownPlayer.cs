@@ -257,7 +257,7 @@ namespace LevelDown.Core
             return skillSet;
         }
 
-        public void LevelUp(SkillSet newSkills, bool increaseLevel)
+        public void LevelUp(SkillSet newSkills, bool increaseLevel = true)
         {
             ApplyState(Level + (increaseLevel ? 1 : 0), newSkills, false);
         }
@@ -550,7 +550,7 @@ namespace LevelDown.Core
         public int Amount { get; }
         public string Source { get; }
 
-        public ProvenanceEntry(ProvenanceKind kind, int level, bool isAttribute, string target, int amount, string source = "")
+        public ProvenanceEntry(ProvenanceKind kind, int level, bool isAttribute, string target, int amount = 1, string source = "")
         {
             Kind = kind;
             Level = level;

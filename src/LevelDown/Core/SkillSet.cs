@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using GameNetcodeStuff;
-using LevelDown.Trees;
 using Unity.Netcode;
 using UnityEngine;
 using dev.evdefen.LevelDown;

@@ -1163,6 +1163,85 @@ namespace LevelDown.Networking
          }
       }
 
+      /// <summary>
+      /// Sends one player's whole state to every client. A client queues it as a pending state,
+      /// which Update applies once the player object exists.
+      /// </summary>
+      [ClientRpc]
+      public void UpdatePlayerClientRpc(
+         ulong playerId,
+         int level,
+         SkillSet skills,
+         bool picaPowerUsedThisRound,
+         SkillSet borrowedSkills,
+         bool cannibalisticTendenciesUsedThisRound,
+         int apexPredatorKillsThisRound,
+         long experience,
+         bool experienceReadyToSpend,
+         bool soulGraftingUsedThisRound,
+         int respecCount,
+         long investedExperience,
+         int itemRewardHighWaterMark,
+         bool progressionLoaded,
+         string provenance,
+         string borrowedFrom)
+      {
+         if (NetworkManager?.IsListening != true)
+         {
+            return;
+         }
+         if (__rpc_exec_stage != __RpcExecStage.Execute && (NetworkManager.IsServer || NetworkManager.IsHost))
+         {
+            ClientRpcParams rpcParams = default;
+            FastBufferWriter bufferWriter = __beginSendClientRpc(3870211472u, rpcParams, RpcDelivery.Reliable);
+            BytePacker.WriteValueBitPacked(bufferWriter, playerId);
+            BytePacker.WriteValueBitPacked(bufferWriter, level);
+            bufferWriter.WriteValueSafe(in skills);
+            bufferWriter.WriteValueSafe(in picaPowerUsedThisRound);
+            bufferWriter.WriteValueSafe(in borrowedSkills);
+            bufferWriter.WriteValueSafe(in cannibalisticTendenciesUsedThisRound);
+            BytePacker.WriteValueBitPacked(bufferWriter, apexPredatorKillsThisRound);
+            BytePacker.WriteValueBitPacked(bufferWriter, experience);
+            bufferWriter.WriteValueSafe(in experienceReadyToSpend);
+            bufferWriter.WriteValueSafe(in soulGraftingUsedThisRound);
+            BytePacker.WriteValueBitPacked(bufferWriter, respecCount);
+            BytePacker.WriteValueBitPacked(bufferWriter, investedExperience);
+            BytePacker.WriteValueBitPacked(bufferWriter, itemRewardHighWaterMark);
+            bufferWriter.WriteValueSafe(in progressionLoaded);
+            bufferWriter.WriteValueSafe(provenance ?? "", false);
+            bufferWriter.WriteValueSafe(borrowedFrom ?? "", false);
+            __endSendClientRpc(ref bufferWriter, 3870211472u, rpcParams, RpcDelivery.Reliable);
+         }
+         if (__rpc_exec_stage != __RpcExecStage.Execute || (!NetworkManager.IsClient && !NetworkManager.IsHost))
+            return;
+         __rpc_exec_stage = __RpcExecStage.None;
+         // The server already holds the authoritative state it sent.
+         if (IsServer)
+         {
+            LevelUpNotification.Refresh();
+            return;
+         }
+         _pendingPlayerStates[playerId] = new PlayerState
+         {
+            NetworkObjectId = playerId,
+            Level = level,
+            Skills = skills,
+            PicaPowerUsedThisRound = picaPowerUsedThisRound,
+            BorrowedSkills = borrowedSkills,
+            CannibalisticTendenciesUsedThisRound = cannibalisticTendenciesUsedThisRound,
+            ApexPredatorKillsThisRound = apexPredatorKillsThisRound,
+            Experience = experience,
+            ExperienceReadyToSpend = experienceReadyToSpend,
+            SoulGraftingUsedThisRound = soulGraftingUsedThisRound,
+            RespecCount = respecCount,
+            InvestedExperience = investedExperience,
+            ItemRewardHighWaterMark = itemRewardHighWaterMark,
+            ProgressionLoaded = progressionLoaded,
+            Provenance = provenance,
+            BorrowedFrom = borrowedFrom
+         };
+      }
+
       // ---------- Player states sync (late join) ----------
 
       [ClientRpc]
@@ -1570,5 +1649,256 @@ namespace LevelDown.Networking
       public int experienceKillXpPerStartingHp = 5;
       public int experienceBaseLevelCost = 55;
       public int experienceLevelCostIncrement = 8;
+
+      // ---------- RPC receiving side ----------
+
+      /// <summary>
+      /// Registers the receive handlers for every RPC above, keyed by the ids their senders use.
+      /// PreInit runs this once GameNetworkManager has woken.
+      /// </summary>
+      [RuntimeInitializeOnLoadMethod]
+      internal static void InitializeRPCS_LevelDownNetworking()
+      {
+         NetworkManager.__rpc_func_table[2385240765u] = __rpc_handler_2385240765;
+         NetworkManager.__rpc_func_table[710973152u] = __rpc_handler_710973152;
+         NetworkManager.__rpc_func_table[996678008u] = __rpc_handler_996678008;
+         NetworkManager.__rpc_func_table[1512972973u] = __rpc_handler_1512972973;
+         NetworkManager.__rpc_func_table[1153540398u] = __rpc_handler_1153540398;
+         NetworkManager.__rpc_func_table[2116182765u] = __rpc_handler_2116182765;
+         NetworkManager.__rpc_func_table[1633797204u] = __rpc_handler_1633797204;
+         NetworkManager.__rpc_func_table[3958012744u] = __rpc_handler_3958012744;
+         NetworkManager.__rpc_func_table[847293353u] = __rpc_handler_847293353;
+         NetworkManager.__rpc_func_table[2110202662u] = __rpc_handler_2110202662;
+         NetworkManager.__rpc_func_table[2390803433u] = __rpc_handler_2390803433;
+         NetworkManager.__rpc_func_table[2278369130u] = __rpc_handler_2278369130;
+         NetworkManager.__rpc_func_table[3434388595u] = __rpc_handler_3434388595;
+         NetworkManager.__rpc_func_table[3566467347u] = __rpc_handler_3566467347;
+         NetworkManager.__rpc_func_table[607845613u] = __rpc_handler_607845613;
+         NetworkManager.__rpc_func_table[2944780225u] = __rpc_handler_2944780225;
+         NetworkManager.__rpc_func_table[1654711301u] = __rpc_handler_1654711301;
+         NetworkManager.__rpc_func_table[2044249033u] = __rpc_handler_2044249033;
+         NetworkManager.__rpc_func_table[824129238u] = __rpc_handler_824129238;
+         NetworkManager.__rpc_func_table[3237730217u] = __rpc_handler_3237730217;
+         NetworkManager.__rpc_func_table[1818450128u] = __rpc_handler_1818450128;
+         NetworkManager.__rpc_func_table[2921454135u] = __rpc_handler_2921454135;
+         NetworkManager.__rpc_func_table[2830572253u] = __rpc_handler_2830572253;
+         NetworkManager.__rpc_func_table[3870211472u] = __rpc_handler_3870211472;
+      }
+
+      /// <summary>
+      /// Runs a received RPC body at the given stage and resets the stage afterwards, also when the
+      /// body throws.
+      /// </summary>
+      private static void __rpc_execute(NetworkBehaviour target, __RpcExecStage stage, Action<LevelDownNetworking> call)
+      {
+         LevelDownNetworking networking = (LevelDownNetworking)target;
+         networking.__rpc_exec_stage = stage;
+         try
+         {
+            call(networking);
+         }
+         finally
+         {
+            networking.__rpc_exec_stage = __RpcExecStage.None;
+         }
+      }
+
+      private static void __rpc_handler_2385240765(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out int softCap);
+         ByteUnpacker.ReadValueBitPacked(reader, out int hardCap);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.SetMaxLevelClientRpc(softCap, hardCap));
+      }
+
+      private static void __rpc_handler_710973152(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out int seed);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.SetSeedClientRpc(seed));
+      }
+
+      private static void __rpc_handler_996678008(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         ByteUnpacker.ReadValueBitPacked(reader, out long experience);
+         reader.ReadValueSafe(out bool readyToSpend);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.UpdateExperienceClientRpc(playerId, experience, readyToSpend));
+      }
+
+      private static void __rpc_handler_1512972973(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out long totalExperience);
+         ByteUnpacker.ReadValueBitPacked(reader, out int killXp);
+         ByteUnpacker.ReadValueBitPacked(reader, out int scrapXp);
+         ByteUnpacker.ReadValueBitPacked(reader, out int survivalXp);
+         __rpc_execute(target, __RpcExecStage.Execute,
+            n => n.ShowExperienceSummaryClientRpc(totalExperience, killXp, scrapXp, survivalXp, rpcParams.Client));
+      }
+
+      private static void __rpc_handler_1153540398(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         ByteUnpacker.ReadValueBitPacked(reader, out int expectedLevel);
+         reader.ReadValueSafe(out bool hasAttributeId);
+         string attributeId = null;
+         if (hasAttributeId)
+            reader.ReadValueSafe(out attributeId, false);
+         ByteUnpacker.ReadValueBitPacked(reader, out int offeringIndex);
+         ByteUnpacker.ReadValueBitPacked(reader, out int expectedRespecCount);
+         __rpc_execute(target, __RpcExecStage.Server,
+            n => n.LevelUpServerRpc(playerId, expectedLevel, attributeId, offeringIndex, expectedRespecCount, rpcParams.Server));
+      }
+
+      private static void __rpc_handler_2116182765(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         ByteUnpacker.ReadValueBitPacked(reader, out int expectedCount);
+         ByteUnpacker.ReadValueBitPacked(reader, out int expectedFee);
+         ByteUnpacker.ReadValueBitPacked(reader, out int expectedLevel);
+         ByteUnpacker.ReadValueBitPacked(reader, out long expectedExperience);
+         ByteUnpacker.ReadValueBitPacked(reader, out long expectedInvestment);
+         __rpc_execute(target, __RpcExecStage.Server, n => n.RespecServerRpc(playerId, expectedCount, expectedFee,
+            expectedLevel, expectedExperience, expectedInvestment, rpcParams.Server));
+      }
+
+      private static void __rpc_handler_1633797204(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         reader.ReadValueSafe(out bool success);
+         reader.ReadValueSafe(out bool hasMessage);
+         string message = null;
+         if (hasMessage)
+            reader.ReadValueSafe(out message, false);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.RespecResultClientRpc(success, message, rpcParams.Client));
+      }
+
+      private static void __rpc_handler_3958012744(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         __rpc_execute(target, __RpcExecStage.Server, n => n.DevourServerRpc(playerId, rpcParams.Server));
+      }
+
+      private static void __rpc_handler_847293353(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong eaterId);
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong corpsePlayerId);
+         __rpc_execute(target, __RpcExecStage.Server, n => n.EatCorpseServerRpc(eaterId, corpsePlayerId, rpcParams.Server));
+      }
+
+      private static void __rpc_handler_2110202662(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong itemId);
+         ByteUnpacker.ReadValueBitPacked(reader, out int slot);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.ConsumeScrapClientRpc(playerId, itemId, slot));
+      }
+
+      private static void __rpc_handler_2390803433(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong corpsePlayerId);
+         reader.ReadValueSafe(out Vector3 position);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.ConsumeCorpseClientRpc(corpsePlayerId, position));
+      }
+
+      private static void __rpc_handler_2278369130(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         reader.ReadValueSafe(out Vector3 position);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.PlayDevourClientRpc(position));
+      }
+
+      private static void __rpc_handler_3434388595(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         reader.ReadValueSafe(out Vector3 position);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.PlayCritGiftClientRpc(position));
+      }
+
+      private static void __rpc_handler_3566467347(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         reader.ReadValueSafe(out NetworkObjectReference reference);
+         ByteUnpacker.ReadValueBitPacked(reader, out int value);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.SyncSpawnedScrapValueClientRpc(reference, value));
+      }
+
+      private static void __rpc_handler_607845613(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         reader.ReadValueSafe(out bool success);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.CannibalisticResultClientRpc(success, rpcParams.Client));
+      }
+
+      private static void __rpc_handler_2944780225(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         reader.ReadValueSafe(out bool success);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.DevourResultClientRpc(success, rpcParams.Client));
+      }
+
+      private static void __rpc_handler_1654711301(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         ByteUnpacker.ReadValueBitPacked(reader, out int slotCount);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.ResizeCarrySlotsClientRpc(playerId, slotCount));
+      }
+
+      private static void __rpc_handler_2044249033(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.ResetRoundAbilitiesClientRpc());
+      }
+
+      private static void __rpc_handler_824129238(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         reader.ReadValueSafe(out bool hasStates);
+         PlayerState[] states = null;
+         if (hasStates)
+            reader.ReadValueSafe(out states);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.SyncPlayerStatesClientRpc(states, rpcParams.Client));
+      }
+
+      private static void __rpc_handler_3237730217(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         reader.ReadValueSafe(out Vector3 position);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.ReviveSoulGraftingClientRpc(playerId, position));
+      }
+
+      private static void __rpc_handler_1818450128(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         ByteUnpacker.ReadValueBitPacked(reader, out int kills);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.SetApexPredatorKillsClientRpc(playerId, kills));
+      }
+
+      private static void __rpc_handler_2921454135(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong enemyId);
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         __rpc_execute(target, __RpcExecStage.Server, n => n.TrackEnemyHitterServerRpc(enemyId, playerId, rpcParams.Server));
+      }
+
+      private static void __rpc_handler_2830572253(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.ClearBorrowedSkillsClientRpc(playerId));
+      }
+
+      private static void __rpc_handler_3870211472(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+      {
+         ByteUnpacker.ReadValueBitPacked(reader, out ulong playerId);
+         ByteUnpacker.ReadValueBitPacked(reader, out int level);
+         reader.ReadValueSafe(out SkillSet skills);
+         reader.ReadValueSafe(out bool picaPowerUsedThisRound);
+         reader.ReadValueSafe(out SkillSet borrowedSkills);
+         reader.ReadValueSafe(out bool cannibalisticTendenciesUsedThisRound);
+         ByteUnpacker.ReadValueBitPacked(reader, out int apexPredatorKillsThisRound);
+         ByteUnpacker.ReadValueBitPacked(reader, out long experience);
+         reader.ReadValueSafe(out bool experienceReadyToSpend);
+         reader.ReadValueSafe(out bool soulGraftingUsedThisRound);
+         ByteUnpacker.ReadValueBitPacked(reader, out int respecCount);
+         ByteUnpacker.ReadValueBitPacked(reader, out long investedExperience);
+         ByteUnpacker.ReadValueBitPacked(reader, out int itemRewardHighWaterMark);
+         reader.ReadValueSafe(out bool progressionLoaded);
+         reader.ReadValueSafe(out string provenance, false);
+         reader.ReadValueSafe(out string borrowedFrom, false);
+         __rpc_execute(target, __RpcExecStage.Execute, n => n.UpdatePlayerClientRpc(playerId, level, skills,
+            picaPowerUsedThisRound, borrowedSkills, cannibalisticTendenciesUsedThisRound, apexPredatorKillsThisRound,
+            experience, experienceReadyToSpend, soulGraftingUsedThisRound, respecCount, investedExperience,
+            itemRewardHighWaterMark, progressionLoaded, provenance, borrowedFrom));
+      }
    }
 }

@@ -1,6 +1,5 @@
 using System;
 using GameNetcodeStuff;
-using LevelDown.Trees;
 
 namespace LevelDown.Core.Offerings
 {

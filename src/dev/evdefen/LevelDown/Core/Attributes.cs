@@ -10,7 +10,7 @@ namespace dev.evdefen.LevelDown.Core;
 /// Capability Transformer Attribute
 /// </summary>
 [AttributeUsage(AttributeTargets.Method)]
-class CapabilityTransformer : Attribute
+class CapabilityTransformer : System.Attribute
 {
     public Capability Capability { 
         get; 
@@ -28,7 +28,7 @@ class CapabilityTransformer : Attribute
 /// SkillSetModifier Attribute
 /// </summary>
 [AttributeUsage(AttributeTargets.Method)]
-class SkillSetModifier : Attribute
+class SkillSetModifier : System.Attribute
 {
     public SkillSetModifier()
     {
@@ -39,7 +39,7 @@ class SkillSetModifier : Attribute
 /// Capability Change Attribute
 /// </summary>
 [AttributeUsage(AttributeTargets.Method)]
-class OnCapabilityChange : Attribute
+class OnCapabilityChange : System.Attribute
 {
     public Capability Capability {
         get;

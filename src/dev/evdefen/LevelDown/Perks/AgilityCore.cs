@@ -64,14 +64,14 @@ public static class Jump
         // Label on the instruction one before the isPlayerSliding load. Extra jumps branch here,
         // past the grounded test.
         matcher
-            .MatchForward(false,
+            .MatchStartForward(
             new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(PlayerControllerB), "isPlayerSliding"))
         ).Advance(-1).CreateLabel(out var level0);
 
 
 
         matcher
-            .MatchBack(false,
+            .MatchStartBackwards(
             new CodeMatch(OpCodes.Callvirt, AccessTools.Method(typeof(CharacterController), "get_isGrounded"))
         ).Advance(-2);
 
@@ -90,12 +90,12 @@ public static class Jump
         matcher.AddLabels(labels);
 
         matcher
-            .MatchForward(false,
+            .MatchStartForward(
             new CodeMatch(OpCodes.Stfld, AccessTools.Field(typeof(PlayerControllerB), "isJumping"))
         ).Advance(1).Insert(new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(Jump), nameof(TrackJump))));
 
         matcher
-            .MatchForward(false,
+            .MatchStartForward(
             new CodeMatch(OpCodes.Stfld, AccessTools.Field(typeof(PlayerControllerB), nameof(PlayerControllerB.sprintMeter)))
         ).RemoveInstructionsWithOffsets(-8, 0).Insert(new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(Jump), nameof(TakeStamina))));
 

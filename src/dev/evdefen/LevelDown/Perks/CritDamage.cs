@@ -24,7 +24,7 @@ public static class CritDamage
         // Swaps the callvirt to IHittable.Hit for a static call to ApplyHit. The hittable already
         // on the stack becomes ApplyHit's first argument, so the overload and argument order must
         // match Hit exactly. Only the first match is replaced.
-        matcher.MatchForward(true, new CodeMatch(OpCodes.Callvirt,
+        matcher.MatchEndForward(new CodeMatch(OpCodes.Callvirt,
             AccessTools.Method(typeof(IHittable), nameof(IHittable.Hit),
                 [typeof(int), typeof(Vector3), typeof(PlayerControllerB), typeof(bool), typeof(int)]))).SetInstructionAndAdvance(new CodeInstruction(OpCodes.Call,
             AccessTools.Method(typeof(CritDamage), nameof(ApplyHit))));
@@ -39,7 +39,7 @@ public static class CritDamage
     {
         var matcher = new CodeMatcher(codes, generator);
 
-        matcher.MatchForward(true, new CodeMatch(OpCodes.Callvirt,
+        matcher.MatchEndForward(new CodeMatch(OpCodes.Callvirt,
             AccessTools.Method(typeof(IHittable), nameof(IHittable.Hit),
                 [typeof(int), typeof(Vector3), typeof(PlayerControllerB), typeof(bool), typeof(int)]))).SetInstructionAndAdvance(new CodeInstruction(OpCodes.Call,
             AccessTools.Method(typeof(CritDamage), nameof(ApplyHit))));

@@ -15,11 +15,10 @@ public static class SprintSpeed
     public static IEnumerable<CodeInstruction> UpdateSprintSpeed(IEnumerable<CodeInstruction> codes,
         ILGenerator generator)
     {
-        // With useEnd true the cursor sits on the 2.25 constant. A call that pushes a float
+        // Matching to the end leaves the cursor on the 2.25 constant. A call that pushes a float
         // replaces it, and only the first match changes.
         var instructions = new CodeMatcher(codes, generator)
-            .MatchForward(
-                true,
+            .MatchEndForward(
                 new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(PlayerControllerB), "sprintMultiplier")),
                 new CodeMatch(OpCodes.Ldc_R4, 2.25f)
             ).SetInstructionAndAdvance(

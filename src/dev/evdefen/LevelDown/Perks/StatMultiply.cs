@@ -2,12 +2,9 @@ using System.Linq;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
-using LevelDown.Leveling;
 using LevelDown.Core;
 using LevelDown.Core.Offerings;
 using LevelDown.Networking;
-using LevelDown.Networking.Serialization;
-using LevelDown.Utility;
 using UnityEngine;
 
 namespace dev.evdefen.LevelDown.Perks;

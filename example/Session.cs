@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using GameNetcodeStuff;
+using LethalCompanyInputUtils.Api;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace LevelDown.Example;
+
+/// <summary>
+/// Plays the host's part: starts a host session, loads the plug-ins, builds the game's scene and
+/// turns each command into the game event the real game would raise.
+/// </summary>
+public partial class Session
+{
+    public const string SaveFileName = "LCSaveFile1";
+    public const ulong FirstSteamId = 76561198000000001UL;
+
+    public readonly SessionOptions Options;
+    public readonly List<PlayerControllerB> Players = new();
+    public StartOfRound Round;
+    public Terminal Terminal;
+    public QuickMenuManager QuickMenu;
+    public HUDManager Hud;
+    public bool Quit;
+
+    private Session(SessionOptions options) => Options = options;
+
+    public PlayerControllerB Local => Players[0];
+
+    public static Session Start(SessionOptions options)
+    {
+        var session = new Session(options);
+        session.Boot();
+        return session;
+    }
+
+    private void Boot()
+    {
+        EngineLoop.Reset();
+        UnityEngine.Random.InitState(Options.Seed ?? Environment.TickCount);
+        Directory.CreateDirectory(Options.SaveDirectory);
+        ES3.SaveDirectory = Options.SaveDirectory;
+
+        new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+        for (ulong client = 1; client < (ulong)Options.Players; client++)
+            NetworkManager.Singleton.ConnectClient(client);
+
+        LoadPlugins();
+
+        var gameNetworkManager = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        gameNetworkManager.currentSaveFileName = SaveFileName;
+        gameNetworkManager.isHostingGame = true;
+        EngineLoop.Frame();
+
+        BuildScene();
+        Frames();
+    }
+
+    private void LoadPlugins()
+    {
+        Chainloader.Initialize(Options.ConfigDirectory);
+        var assemblies = new List<Assembly> { typeof(dev.evdefen.LevelDown.Plugin).Assembly, typeof(LcInputActions).Assembly };
+        if (Options.Casino)
+            assemblies.Add(typeof(LethalCasino.Custom.CustomPlayerController).Assembly);
+        Chainloader.LoadPlugins(assemblies.ToArray());
+    }
+
+    private void BuildScene()
+    {
+        var floor = new GameObject("Floor") { layer = 8 };
+        var floorBox = floor.AddComponent<BoxCollider>();
+        floorBox.center = new Vector3(0f, -0.5f, 0f);
+        floorBox.size = new Vector3(400f, 1f, 400f);
+
+        var roundObject = new GameObject("StartOfRound");
+        roundObject.AddComponent<NetworkObject>();
+        var shipRoom = new GameObject("ShipInnerRoom");
+        shipRoom.transform.SetParent(roundObject.transform, false);
+        var shipBounds = shipRoom.AddComponent<BoxCollider>();
+        shipBounds.isTrigger = true;
+        shipBounds.center = new Vector3(0f, 2f, 0f);
+        shipBounds.size = new Vector3(10f, 4f, 10f);
+        Round = roundObject.AddComponent<StartOfRound>();
+        Round.shipInnerRoomBounds = shipBounds;
+        Round.elevatorTransform = roundObject.transform;
+        Round.propsContainer = roundObject.transform;
+        roundObject.GetComponent<NetworkObject>().Spawn();
+
+        Hud = new GameObject("HUDManager").AddComponent<HUDManager>();
+        BuildHud(Hud);
+
+        var terminalObject = new GameObject("Terminal");
+        terminalObject.AddComponent<NetworkObject>();
+        Terminal = terminalObject.AddComponent<Terminal>();
+        Terminal.groupCredits = ES3.Load("GroupCredits", SaveFileName, 60);
+        terminalObject.GetComponent<NetworkObject>().Spawn();
+
+        QuickMenu = BuildQuickMenu();
+
+        var roundManagerObject = new GameObject("RoundManager");
+        roundManagerObject.AddComponent<NetworkObject>();
+        roundManagerObject.AddComponent<RoundManager>();
+        roundManagerObject.GetComponent<NetworkObject>().Spawn();
+
+        var teleporterObject = new GameObject("Teleporter");
+        teleporterObject.AddComponent<NetworkObject>();
+        var teleporter = teleporterObject.AddComponent<ShipTeleporter>();
+        teleporterObject.transform.position = new Vector3(3f, 0f, 3f);
+        teleporterObject.GetComponent<NetworkObject>().Spawn();
+
+        var playerObjects = new List<GameObject>();
+        for (int i = 0; i < Options.Players; i++)
+            playerObjects.Add(BuildPlayer(i));
+        Round.allPlayerScripts = Players.ToArray();
+        Round.allPlayerObjects = playerObjects.ToArray();
+    }
+
+    private GameObject BuildPlayer(int index)
+    {
+        string name = index == 0 ? "Host" : index == 1 ? "Bot" : $"Bot{index}";
+        var playerObject = new GameObject(name) { layer = 3 };
+        playerObject.SetActive(false);
+        playerObject.transform.position = new Vector3(-3f + 2f * index, 0f, 0f);
+        playerObject.AddComponent<NetworkObject>();
+        playerObject.AddComponent<CharacterController>().center = new Vector3(0f, 1f, 0f);
+        var camera = new GameObject("PlayerCamera");
+        camera.transform.SetParent(playerObject.transform, false);
+        camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        camera.AddComponent<Camera>();
+        if (index == 0)
+            camera.AddComponent<AudioListener>();
+        var player = playerObject.AddComponent<PlayerControllerB>();
+        player.playerUsername = name;
+        player.playerClientId = (ulong)index;
+        player.actualClientId = (ulong)index;
+        player.playerSteamId = FirstSteamId + (ulong)index;
+        player.isPlayerControlled = true;
+        Round.ClientPlayerList[(ulong)index] = index;
+        Players.Add(player);
+        playerObject.SetActive(true);
+        playerObject.GetComponent<NetworkObject>().SpawnWithOwnership((ulong)index);
+        return playerObject;
+    }
+
+    /// <summary>
+    /// Runs one command line, then at least two frames so that deferred work is done.
+    /// </summary>
+    public void Execute(string line)
+    {
+        int hash = line.IndexOf('#');
+        if (hash >= 0) line = line.Substring(0, hash);
+        string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return;
+        try
+        {
+            if (!Run(words[0].ToLowerInvariant(), words.Skip(1).ToArray()))
+                Console.WriteLine($"unknown command: {words[0]}");
+        }
+        catch (Exception error) when (error is FormatException or ArgumentException or InvalidOperationException)
+        {
+            Console.WriteLine($"{words[0]}: {error.Message}");
+        }
+        if (!Quit) Frames();
+    }
+
+    public static void Frames(int count = 2) => EngineLoop.Frames(count);
+
+    public static void Wait(float seconds) => Frames(Math.Max(2, (int)Math.Ceiling(seconds * 60f)));
+
+    private bool Run(string command, string[] args)
+    {
+        switch (command)
+        {
+            case "status": Status(args.Length > 0 ? FindPlayer(args[0]) : Local); return true;
+            case "wait": Wait(ParseFloat(args, 0)); return true;
+            case "join": NetworkManager.Singleton.ConnectClient(ulong.Parse(Arg(args, 0), CultureInfo.InvariantCulture)); return true;
+            case "leave": NetworkManager.Singleton.DisconnectClient(ulong.Parse(Arg(args, 0), CultureInfo.InvariantCulture)); return true;
+            case "quit":
+                GameNetworkManager.Instance.SaveGame();
+                GameNetworkManager.Instance.Disconnect();
+                Quit = true;
+                return true;
+        }
+        return false;
+    }
+
+    public PlayerControllerB FindPlayer(string name) =>
+        Players.FirstOrDefault(p => string.Equals(p.playerUsername, name, StringComparison.OrdinalIgnoreCase))
+        ?? (int.TryParse(name, out int index) && index >= 0 && index < Players.Count ? Players[index] : null)
+        ?? throw new ArgumentException($"no player {name}");
+
+    private static string Arg(string[] args, int index) =>
+        index < args.Length ? args[index] : throw new ArgumentException("missing argument");
+
+    private static float ParseFloat(string[] args, int index) => float.Parse(Arg(args, index), CultureInfo.InvariantCulture);
+
+    private void Status(PlayerControllerB p)
+    {
+        string F(float value) => value.ToString("0.###", CultureInfo.InvariantCulture);
+        var slots = string.Join(", ", p.ItemSlots.Select((item, i) =>
+            $"{i}:{(item == null ? "-" : item.itemProperties != null ? item.itemProperties.itemName : item.name)}"));
+        Vector3 position = p.transform.position;
+        Console.WriteLine($"{p.playerUsername}: health {p.health}{(p.isPlayerDead ? " dead" : "")}, position ({F(position.x)}, {F(position.y)}, {F(position.z)}), " +
+            $"grounded {p.thisController.isGrounded}, sprint meter {F(p.sprintMeter)}, sprint time {F(p.sprintTime)}, " +
+            $"sprint multiplier {F(p.sprintMultiplier)}, movement speed {F(p.movementSpeed)}, jump force {F(p.jumpForce)}, " +
+            $"carry weight {F(p.carryWeight)}, slots {p.ItemSlots.Length} [{slots}], held {(p.currentlyHeldObjectServer == null ? "nothing" : p.currentlyHeldObjectServer.itemProperties?.itemName)} (slot {p.currentItemSlot}), " +
+            $"two-handed {p.twoHanded}, drowning timer {F(Round.drowningTimer)}, in ship {p.isInHangarShipRoom}");
+        Console.WriteLine($"ship: credits {Terminal.groupCredits}, {(Round.inShipPhase ? "in orbit" : "landed")}");
+    }
+}

@@ -1,0 +1,14 @@
+namespace dev.evdefen.LevelDown.Patches
+{
+    public enum AbilityCue
+    {
+        Throw,
+        Landing,
+        Devour,
+        Revive,
+        LevelReady,
+        CritEndure,
+        CritGift,
+        DoubleJump
+    }
+}
