@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using TMPro;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -27,6 +28,20 @@ public partial class Session
         hud.holdingTwoHandedItem = new GameObject("HoldingTwoHanded").AddComponent<Image>();
         hud.holdingTwoHandedItem.transform.SetParent(hud.transform, false);
         hud.holdingTwoHandedItem.enabled = false;
+    }
+
+    private static ShipTeleporter BuildTeleporter(string name, Vector3 position, bool inverse)
+    {
+        var teleporterObject = new GameObject(name);
+        teleporterObject.transform.position = position;
+        teleporterObject.AddComponent<NetworkObject>();
+        var teleporter = teleporterObject.AddComponent<ShipTeleporter>();
+        teleporter.isInverseTeleporter = inverse;
+        teleporter.teleporterPosition = teleporterObject.transform;
+        teleporter.shipTeleporterAudio = teleporterObject.AddComponent<AudioSource>();
+        teleporter.teleporterBeamUpSFX = AudioClip.Create(name + "BeamUp", 4410, 1, 44100, false);
+        teleporterObject.GetComponent<NetworkObject>().Spawn();
+        return teleporter;
     }
 
     private static QuickMenuManager BuildQuickMenu()

@@ -27,6 +27,8 @@ public partial class Session
     public Terminal Terminal;
     public QuickMenuManager QuickMenu;
     public HUDManager Hud;
+    public ShipTeleporter Teleporter;
+    public ShipTeleporter InverseTeleporter;
     public bool Quit;
 
     private Session(SessionOptions options) => Options = options;
@@ -105,14 +107,14 @@ public partial class Session
 
         var roundManagerObject = new GameObject("RoundManager");
         roundManagerObject.AddComponent<NetworkObject>();
-        roundManagerObject.AddComponent<RoundManager>();
+        roundManagerObject.AddComponent<RoundManager>().currentLevel = Catalog.Level();
         roundManagerObject.GetComponent<NetworkObject>().Spawn();
+        Terminal.buyableItemsList = Catalog.Buyable;
+        new GameObject("SoundManager").AddComponent<SoundManager>();
+        Round.mapScreen = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
 
-        var teleporterObject = new GameObject("Teleporter");
-        teleporterObject.AddComponent<NetworkObject>();
-        var teleporter = teleporterObject.AddComponent<ShipTeleporter>();
-        teleporterObject.transform.position = new Vector3(3f, 0f, 3f);
-        teleporterObject.GetComponent<NetworkObject>().Spawn();
+        Teleporter = BuildTeleporter("Teleporter", new Vector3(3f, 0f, 3f), false);
+        InverseTeleporter = BuildTeleporter("InverseTeleporter", new Vector3(-3f, 0f, 3f), true);
 
         var playerObjects = new List<GameObject>();
         for (int i = 0; i < Options.Players; i++)
@@ -175,20 +177,41 @@ public partial class Session
 
     private bool Run(string command, string[] args)
     {
-        switch (command)
+        MethodInfo method = typeof(Session).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+            .FirstOrDefault(m => m.GetCustomAttribute<CommandAttribute>()?.Name == command);
+        if (method == null) return false;
+        try
         {
-            case "status": Status(args.Length > 0 ? FindPlayer(args[0]) : Local); return true;
-            case "wait": Wait(ParseFloat(args, 0)); return true;
-            case "join": NetworkManager.Singleton.ConnectClient(ulong.Parse(Arg(args, 0), CultureInfo.InvariantCulture)); return true;
-            case "leave": NetworkManager.Singleton.DisconnectClient(ulong.Parse(Arg(args, 0), CultureInfo.InvariantCulture)); return true;
-            case "quit":
-                GameNetworkManager.Instance.SaveGame();
-                GameNetworkManager.Instance.Disconnect();
-                Quit = true;
-                return true;
+            method.Invoke(this, new object[] { args });
         }
-        return false;
+        catch (TargetInvocationException error) when (error.InnerException != null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error.InnerException).Throw();
+        }
+        return true;
     }
+
+    [Command("status")]
+    private void StatusCommand(string[] args) => Status(args.Length > 0 ? FindPlayer(args[0]) : Local);
+
+    [Command("wait")]
+    private void WaitCommand(string[] args) => Wait(ParseFloat(args, 0));
+
+    [Command("join")]
+    private void JoinCommand(string[] args) => NetworkManager.Singleton.ConnectClient(ParseClient(args));
+
+    [Command("leave")]
+    private void LeaveCommand(string[] args) => NetworkManager.Singleton.DisconnectClient(ParseClient(args));
+
+    [Command("quit")]
+    private void QuitCommand(string[] args)
+    {
+        GameNetworkManager.Instance.SaveGame();
+        GameNetworkManager.Instance.Disconnect();
+        Quit = true;
+    }
+
+    private static ulong ParseClient(string[] args) => ulong.Parse(Arg(args, 0), CultureInfo.InvariantCulture);
 
     public PlayerControllerB FindPlayer(string name) =>
         Players.FirstOrDefault(p => string.Equals(p.playerUsername, name, StringComparison.OrdinalIgnoreCase))
@@ -213,4 +236,14 @@ public partial class Session
             $"two-handed {p.twoHanded}, drowning timer {F(Round.drowningTimer)}, in ship {p.isInHangarShipRoom}");
         Console.WriteLine($"ship: credits {Terminal.groupCredits}, {(Round.inShipPhase ? "in orbit" : "landed")}");
     }
+}
+
+/// <summary>
+/// Marks a Session method that runs the command of this name; it takes the command's arguments.
+/// </summary>
+[AttributeUsage(AttributeTargets.Method)]
+public sealed class CommandAttribute : Attribute
+{
+    public string Name { get; }
+    public CommandAttribute(string name) => Name = name;
 }

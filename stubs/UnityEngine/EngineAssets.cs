@@ -23,10 +23,9 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         Color[] _pixels;
-        public TextureFormat format { get; }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; format = textureFormat;
+            this.width = width; this.height = height;
             _pixels = Enumerable.Repeat(Color.white, width * height).ToArray();
         }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color; }

@@ -13,9 +13,7 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         float[] _data = Array.Empty<float>();
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
+        int samples, channels, frequency;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -123,8 +121,7 @@ namespace UnityEngine
         public TextureSheetAnimationModule textureSheetAnimation { get; private set; } = new TextureSheetAnimationModule();
 
         int _particleCount;
-        public int particleCount => _particleCount;
-        public bool isPlaying { get; private set; }
+        internal bool isPlaying;
 
         public void Play() => Play(true);
         public void Play(bool withChildren)

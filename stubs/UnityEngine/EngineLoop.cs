@@ -15,9 +15,6 @@ namespace UnityEngine
         public static float time => (float)_time;
         public static float deltaTime => (float)(Step * timeScale);
         public static float unscaledTime => (float)_unscaled;
-        public static float unscaledDeltaTime => (float)Step;
-        public static float fixedDeltaTime => (float)Step;
-        public static float realtimeSinceStartup => (float)_unscaled;
         public static int frameCount => _frame;
         public static float timeScale { get; set; } = 1f;
     }
@@ -26,7 +23,6 @@ namespace UnityEngine
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) => this.seconds = seconds; }
     public class WaitForSecondsRealtime { public float waitTime; public WaitForSecondsRealtime(float time) => waitTime = time; }
-    public sealed class WaitUntil { internal readonly Func<bool> predicate; public WaitUntil(Func<bool> predicate) => this.predicate = predicate; }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -35,7 +31,6 @@ namespace UnityEngine
         internal bool done, endOfFrame;
         internal int resumeFrame;
         internal double resumeTime, resumeRealtime;
-        internal Func<bool> until;
         internal Coroutine waitFor;
     }
 
@@ -354,7 +349,6 @@ namespace UnityEngine
                     case WaitForEndOfFrame: co.endOfFrame = true; return;
                     case WaitForSeconds w: co.resumeTime = Time._time + w.seconds; return;
                     case WaitForSecondsRealtime w: co.resumeRealtime = Time._unscaled + w.waitTime; return;
-                    case WaitUntil u: co.until = u.predicate; return;
                     case Coroutine c: co.waitFor = c; return;
                     case IEnumerator nested: co.stack.Push(nested); continue;
                     default: return;
@@ -385,9 +379,8 @@ namespace UnityEngine
                 {
                     if (co.endOfFrame || Time._frame < co.resumeFrame || Time._time + 1e-5 < co.resumeTime || Time._unscaled + 1e-5 < co.resumeRealtime) continue;
                     if (co.waitFor != null && !co.waitFor.done) continue;
-                    if (co.until != null) { bool ok; try { ok = co.until(); } catch (Exception e) { Debug.LogException(e); co.done = true; continue; } if (!ok) continue; }
                 }
-                co.waitFor = null; co.until = null; co.resumeTime = co.resumeRealtime = 0;
+                co.waitFor = null; co.resumeTime = co.resumeRealtime = 0;
                 StepCoroutine(co);
             }
         }

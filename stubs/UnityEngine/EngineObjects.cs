@@ -94,7 +94,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         internal bool ActiveChain => _activeSelf && (_transform._parent is null || _transform._parent._go.ActiveChain);
-        internal bool InPrefab => isPrefab;
         public bool activeInHierarchy => !destroyed && !isPrefab && ActiveChain;
         public void SetActive(bool value)
         {
@@ -103,7 +102,6 @@ namespace UnityEngine
             _activeSelf = value;
             Engine.ActivityChanged(this, was);
         }
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
@@ -121,8 +119,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in components) if (c is T t) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c)) return c; return null; }
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         internal IEnumerable<GameObject> Subtree(bool includeInactive)
         {
@@ -153,11 +149,7 @@ namespace UnityEngine
         public Transform transform => _go?._transform;
         internal override string GetName() => _go?.name ?? base.GetName();
         internal override void SetName(string value) { if (_go is not null) _go.name = value; else base.SetName(value); }
-        public string tag { get => _go.tag; set => _go.tag = value; }
-        public bool CompareTag(string tag) => _go.tag == tag;
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
-        public T[] GetComponents<T>() => _go.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
@@ -248,8 +240,6 @@ namespace UnityEngine
             if (_parent is not null) position = _parent.InverseTransformPoint(position);
             return Div(Quaternion.Inverse(_lr) * (position - _lp), _ls);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Transform root { get { var t = this; while (t._parent is not null) t = t._parent; return t; } }
         public int childCount => _children.Count;
@@ -282,7 +272,6 @@ namespace UnityEngine
         readonly Dictionary<string, bool> _bools = new();
         readonly HashSet<string> _triggers = new();
         public void SetBool(string name, bool value) => _bools[name] = value;
-        public bool GetBool(string name) => _bools.TryGetValue(name, out var v) && v;
         public void SetTrigger(string name) => _triggers.Add(name);
     }
 

@@ -12,6 +12,7 @@ namespace dev.evdefen.LevelDown.Perks
     /// Local-client input for grabbing and throwing. The static fields describe only the local
     /// player's current charge and grab hold.
     /// </summary>
+    [HarmonyPatch]
     public static class BigArms
     {
         private static bool _isChargingThrow;

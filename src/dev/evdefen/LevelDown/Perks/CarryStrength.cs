@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
 using LevelDown.Core;
@@ -41,13 +43,6 @@ public static class CarryStrength
     /// Recomputes after each inventory-changing method, because the game's own weight update
     /// ignores the reduction.
     /// </summary>
-    [HarmonyPostfix]
-    [HarmonyPatch(typeof(PlayerControllerB), "BeginGrabObject")]
-    [HarmonyPatch(typeof(PlayerControllerB), "DestroyItemInSlot")]
-    [HarmonyPatch(typeof(PlayerControllerB), "GrabObjectClientRpc")]
-    [HarmonyPatch(typeof(PlayerControllerB), "DespawnHeldObjectOnClient")]
-    [HarmonyPatch(typeof(PlayerControllerB), "SetObjectAsNoLongerHeld")]
-    [HarmonyPatch(typeof(PlayerControllerB), "PlaceGrabbableObject")]
     public static void UpdateCarryWeight(ref PlayerControllerB __instance)
     {
         // Local player only. At level 0 the game's own weight is left untouched.
@@ -55,6 +50,21 @@ public static class CarryStrength
         int carryStrength = GetCarryStrength();
         if (carryStrength == 0) return;
         RecalculateCarryWeight(__instance);
+    }
+
+    /// <summary>
+    /// Harmony takes one target per patch method, so this class applies UpdateCarryWeight as a
+    /// postfix to each inventory-changing method.
+    /// </summary>
+    [HarmonyPatch]
+    private static class InventoryChanges
+    {
+        private static IEnumerable<MethodBase> TargetMethods() =>
+            new[] { "BeginGrabObject", "DestroyItemInSlot", "GrabObjectClientRpc", "DespawnHeldObjectOnClient",
+                "SetObjectAsNoLongerHeld", "PlaceGrabbableObject" }
+                .Select(name => AccessTools.Method(typeof(PlayerControllerB), name));
+
+        private static void Postfix(ref PlayerControllerB __instance) => UpdateCarryWeight(ref __instance);
     }
 
     /// <summary>

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
 using LevelDown.Core;
@@ -45,9 +47,21 @@ public static class Fall {
     /// <summary>
     /// Tracked falls are cleared when a game starts and when dead players are revived.
     /// </summary>
-    [HarmonyPrefix, HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.StartGame))]
-    [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ReviveDeadPlayers))]
     private static void ResetFalls() {
         SuperheroLandingNetworkBehaviour.Instance?.ClearFalls();
+    }
+
+    /// <summary>
+    /// Harmony takes one target per patch method, so this class applies ResetFalls as a prefix to
+    /// both round methods.
+    /// </summary>
+    [HarmonyPatch]
+    private static class RoundResets {
+        private static IEnumerable<MethodBase> TargetMethods() => new MethodBase[] {
+            AccessTools.Method(typeof(StartOfRound), nameof(StartOfRound.StartGame)),
+            AccessTools.Method(typeof(StartOfRound), nameof(StartOfRound.ReviveDeadPlayers))
+        };
+
+        private static void Prefix() => ResetFalls();
     }
 }
