@@ -64,8 +64,15 @@ public partial class Session
         Frames();
     }
 
+    private static bool _pluginsLoaded;
+
     private void LoadPlugins()
     {
+        // A second session in the same process loads the plug-ins again, so the first load's
+        // patches come off before the plug-in patches afresh.
+        if (_pluginsLoaded)
+            new HarmonyLib.Harmony("dev.evdefen.leveldown").UnpatchAll("dev.evdefen.leveldown");
+        _pluginsLoaded = true;
         Chainloader.Initialize(Options.ConfigDirectory);
         var assemblies = new List<Assembly> { typeof(dev.evdefen.LevelDown.Plugin).Assembly, typeof(LcInputActions).Assembly };
         if (Options.Casino)
