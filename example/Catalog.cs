@@ -64,6 +64,8 @@ public static class Catalog
             prefab.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.4f);
             var grabbable = (GrabbableObject)prefab.AddComponent(row.Kind);
             grabbable.itemProperties = item;
+            if (grabbable is KnifeItem knife) knife.bloodParticle = Session.BlankParticle("BloodParticle", prefab.transform);
+            if (grabbable is GiftBoxItem gift) gift.PoofParticle = Session.BlankParticle("PoofParticle", prefab.transform);
             item.spawnPrefab = prefab;
             _items[row.Name] = item;
         }

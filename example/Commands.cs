@@ -74,14 +74,20 @@ public partial class Session
     private void UseCommand(string[] args)
     {
         GrabbableObject held = Local.currentlyHeldObjectServer ?? throw new InvalidOperationException("nothing in hand");
+        var enemies = UnityEngine.Object.FindObjectsOfType<EnemyAI>().ToDictionary(enemy => enemy, enemy => enemy.enemyHP);
+        var items = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().ToHashSet();
         held.UseItemOnClient();
+        foreach (var (enemy, hp) in enemies.Where(pair => pair.Key.enemyHP != pair.Value))
+            Console.WriteLine($"enemy: {enemy.enemyType.enemyName} hit for {hp - enemy.enemyHP}, {enemy.enemyHP} HP{(enemy.isEnemyDead ? ", dead" : "")}");
+        foreach (GrabbableObject item in UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(item => !items.Contains(item)))
+            Console.WriteLine($"item: {item.itemProperties.itemName} worth {item.scrapValue}");
     }
 
     [Command("ship")]
     private void ShipCommand(string[] args) => Local.TeleportPlayer(new Vector3(-3f, 0f, 0f));
 
     [Command("outside")]
-    private void OutsideCommand(string[] args) => Local.TeleportPlayer(new Vector3(0f, 0f, 12f));
+    private void OutsideCommand(string[] args) => (args.Length > 0 ? FindPlayer(args[0]) : Local).TeleportPlayer(new Vector3(0f, 0f, 12f));
 
     [Command("damage")]
     private void DamageCommand(string[] args)
@@ -114,6 +120,7 @@ public partial class Session
     [Command("swim")]
     private void SwimCommand(string[] args)
     {
+        if (Local.underwaterCollider != null) UnityEngine.Object.Destroy(Local.underwaterCollider.gameObject);
         var water = new GameObject("Water") { layer = 4 };
         water.transform.position = Local.gameplayCamera.transform.position;
         var box = water.AddComponent<BoxCollider>();
@@ -122,9 +129,8 @@ public partial class Session
         Local.isUnderwater = true;
         Local.underwaterCollider = box;
         Wait(ParseFloat(args, 0));
+        // The player surfaces: the head comes up for air, the body stays in the water.
         Local.isUnderwater = false;
-        Local.underwaterCollider = null;
-        UnityEngine.Object.Destroy(water);
     }
 
     [Command("teleport")]
@@ -145,6 +151,13 @@ public partial class Session
     [Command("look")]
     private void LookCommand(string[] args)
     {
+        EnemyAI enemy = UnityEngine.Object.FindObjectsOfType<EnemyAI>()
+            .FirstOrDefault(e => string.Equals(e.enemyType.enemyName, Arg(args, 0), StringComparison.OrdinalIgnoreCase));
+        if (enemy != null)
+        {
+            LookAt(Local, enemy.GetComponent<Collider>().bounds.center);
+            return;
+        }
         PlayerControllerB target = FindPlayer(Arg(args, 0));
         Vector3 at = target.isPlayerDead && target.deadBody != null
             ? target.deadBody.transform.position
@@ -201,6 +214,10 @@ public partial class Session
                 Console.WriteLine($"  [{button.gameObject.name}] {button.GetComponentInChildren<TextMeshProUGUI>()?.text}");
         }
         Console.WriteLine($"[hud] weight {Hud.weightCounter.text}");
+        var frames = Hud.itemSlotIconFrames.Select((frame, i) =>
+            frame.rectTransform.anchoredPosition.x.ToString("0.#", CultureInfo.InvariantCulture) + (Hud.itemSlotIcons[i].enabled ? "*" : ""));
+        Console.WriteLine($"[hud] slots {Hud.itemSlotIconFrames.Length} at x {string.Join(" ", frames)} (* icon shown), " +
+            $"two-handed {(Hud.holdingTwoHandedItem.enabled ? "on" : "off")}");
     }
 
     [Command("gamble")]
@@ -210,6 +227,8 @@ public partial class Session
         if (controllers.Length == 0) throw new InvalidOperationException("the casino is not here");
         foreach (CustomPlayerController controller in controllers)
         {
+            // A given value is the casino's own (native) luckiness, as its lucky items would set it.
+            if (args.Length > 0) controller.luckiness = ParseFloat(args, 0);
             controller.ProcessLuckiness();
             Console.WriteLine($"luckiness {controller.playerController.playerUsername}: {controller.luckiness.ToString("0.#####", CultureInfo.InvariantCulture)}");
         }

@@ -16,10 +16,14 @@ public partial class Session
         var icons = new List<Image>();
         for (int i = 0; i < 4; i++)
         {
-            var frame = new GameObject($"Slot{i}").AddComponent<Image>();
+            var frame = new GameObject($"Slot{i}", typeof(RectTransform)).AddComponent<Image>();
             frame.transform.SetParent(hud.transform, false);
-            var icon = new GameObject("Icon").AddComponent<Image>();
+            frame.rectTransform.sizeDelta = new Vector2(40f, 40f);
+            frame.rectTransform.anchoredPosition = new Vector2((i - 1.5f) * 45f, -200f);
+            var icon = new GameObject("Icon", typeof(RectTransform)).AddComponent<Image>();
             icon.transform.SetParent(frame.transform, false);
+            icon.rectTransform.sizeDelta = new Vector2(32f, 32f);
+            icon.enabled = false;
             frames.Add(frame);
             icons.Add(icon);
         }
@@ -28,6 +32,9 @@ public partial class Session
         hud.holdingTwoHandedItem = new GameObject("HoldingTwoHanded").AddComponent<Image>();
         hud.holdingTwoHandedItem.transform.SetParent(hud.transform, false);
         hud.holdingTwoHandedItem.enabled = false;
+        hud.audioListenerLowPass = new GameObject("AudioListenerLowPass").AddComponent<Behaviour>();
+        hud.gasHelmetAnimator = new GameObject("GasHelmet").AddComponent<Animator>();
+        hud.gameOverAnimator = new GameObject("GameOverScreen").AddComponent<Animator>();
     }
 
     private static ShipTeleporter BuildTeleporter(string name, Vector3 position, bool inverse)
@@ -55,7 +62,7 @@ public partial class Session
         string[] names = { "Resume", "Settings", "Quit" };
         for (int i = 0; i < names.Length; i++)
         {
-            var buttonObject = new GameObject(names[i] + "Button");
+            var buttonObject = new GameObject(names[i]);
             buttonObject.transform.SetParent(quickMenu.mainButtonsPanel.transform, false);
             var rect = buttonObject.AddComponent<RectTransform>();
             rect.anchoredPosition = new Vector2(0f, -40f * i);
@@ -67,5 +74,40 @@ public partial class Session
         }
         quickMenu.menuContainer.SetActive(false);
         return quickMenu;
+    }
+
+    /// <summary>
+    /// The game's particle objects the plug-in copies its effects from: the steam valve's steam in
+    /// the scene, and blank sources at the hierarchy paths it looks for (the jetpack and the
+    /// Flowerman are prefabs outside the scene).
+    /// </summary>
+    private static void BuildEffectSources()
+    {
+        var valve = new GameObject("SteamValve").AddComponent<SteamValveHazard>();
+        valve.valveSteamParticle = BlankParticle("ValveSteamParticle", valve.transform);
+        var roots = new Dictionary<string, Transform>();
+        foreach (string path in new[] { "Environment/HangarShip/AnimatedShipDoor/SparkParticle (2)", "Environment/HangarShip/ShipModels2b/ChargeStation/ZapParticle",
+            "JetpackItem/AnimContainer/BackPartMesh/FlameEffects/SmokeTrail", "Flowerman/FlowermanModel/AnimContainer/PoofParticle" })
+        {
+            string[] names = path.Split('/');
+            if (!roots.TryGetValue(names[0], out Transform parent))
+                roots[names[0]] = parent = (names[0] is "JetpackItem" or "Flowerman" ? EngineLoop.NewPrefab(names[0]) : new GameObject(names[0])).transform;
+            for (int i = 1; i < names.Length - 1; i++)
+            {
+                Transform child = parent.Find(names[i]) ?? new GameObject(names[i]).transform;
+                child.SetParent(parent, false);
+                parent = child;
+            }
+            BlankParticle(names[^1], parent);
+        }
+    }
+
+    /// <summary>A particle system with nothing of its own to show, rendered with a supported shader.</summary>
+    public static ParticleSystem BlankParticle(string name, Transform parent)
+    {
+        var particleObject = new GameObject(name);
+        particleObject.transform.SetParent(parent, false);
+        particleObject.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit"));
+        return particleObject.AddComponent<ParticleSystem>();
     }
 }

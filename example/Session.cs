@@ -128,6 +128,9 @@ public partial class Session
             playerObjects.Add(BuildPlayer(i));
         Round.allPlayerScripts = Players.ToArray();
         Round.allPlayerObjects = playerObjects.ToArray();
+        Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        Round.allItemsList.itemsList.AddRange(Catalog.Items);
+        BuildEffectSources();
     }
 
     private GameObject BuildPlayer(int index)
@@ -143,13 +146,18 @@ public partial class Session
         camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         camera.AddComponent<Camera>();
         if (index == 0)
-            camera.AddComponent<AudioListener>();
+            Round.audioListener = camera.AddComponent<AudioListener>();
         var player = playerObject.AddComponent<PlayerControllerB>();
         player.playerUsername = name;
         player.playerClientId = (ulong)index;
         player.actualClientId = (ulong)index;
         player.playerSteamId = FirstSteamId + (ulong)index;
         player.isPlayerControlled = true;
+        player.playerBodyAnimator = playerObject.AddComponent<Animator>();
+        player.statusEffectAudio = playerObject.AddComponent<AudioSource>();
+        var radarDot = new GameObject("RadarDot");
+        radarDot.transform.SetParent(playerObject.transform, false);
+        player.mapRadarDotAnimator = radarDot.AddComponent<Animator>();
         Round.ClientPlayerList[(ulong)index] = index;
         Players.Add(player);
         playerObject.SetActive(true);
@@ -202,7 +210,13 @@ public partial class Session
     private void StatusCommand(string[] args) => Status(args.Length > 0 ? FindPlayer(args[0]) : Local);
 
     [Command("wait")]
-    private void WaitCommand(string[] args) => Wait(ParseFloat(args, 0));
+    private void WaitCommand(string[] args)
+    {
+        var enemies = UnityEngine.Object.FindObjectsOfType<EnemyAI>().ToDictionary(enemy => enemy, enemy => enemy.enemyHP);
+        Wait(ParseFloat(args, 0));
+        foreach (var (enemy, hp) in enemies.Where(pair => pair.Key.enemyHP != pair.Value))
+            Console.WriteLine($"enemy: {enemy.enemyType.enemyName} hit for {hp - enemy.enemyHP}, {enemy.enemyHP} HP{(enemy.isEnemyDead ? ", dead" : "")}");
+    }
 
     [Command("join")]
     private void JoinCommand(string[] args) => NetworkManager.Singleton.ConnectClient(ParseClient(args));
@@ -236,12 +250,14 @@ public partial class Session
         var slots = string.Join(", ", p.ItemSlots.Select((item, i) =>
             $"{i}:{(item == null ? "-" : item.itemProperties != null ? item.itemProperties.itemName : item.name)}"));
         Vector3 position = p.transform.position;
-        Console.WriteLine($"{p.playerUsername}: health {p.health}{(p.isPlayerDead ? " dead" : "")}, position ({F(position.x)}, {F(position.y)}, {F(position.z)}), " +
+        Console.WriteLine($"{p.playerUsername}: health {p.health}{(p.isPlayerDead ? " dead" : p.criticallyInjured ? " critically injured" : "")}, position ({F(position.x)}, {F(position.y)}, {F(position.z)}), " +
             $"grounded {p.thisController.isGrounded}, sprint meter {F(p.sprintMeter)}, sprint time {F(p.sprintTime)}, " +
             $"sprint multiplier {F(p.sprintMultiplier)}, movement speed {F(p.movementSpeed)}, jump force {F(p.jumpForce)}, " +
             $"carry weight {F(p.carryWeight)}, slots {p.ItemSlots.Length} [{slots}], held {(p.currentlyHeldObjectServer == null ? "nothing" : p.currentlyHeldObjectServer.itemProperties?.itemName)} (slot {p.currentItemSlot}), " +
             $"two-handed {p.twoHanded}, drowning timer {F(Round.drowningTimer)}, in ship {p.isInHangarShipRoom}");
         Console.WriteLine($"ship: credits {Terminal.groupCredits}, {(Round.inShipPhase ? "in orbit" : "landed")}");
+        foreach (EnemyAI enemy in UnityEngine.Object.FindObjectsOfType<EnemyAI>())
+            Console.WriteLine($"enemy: {enemy.enemyType.enemyName}, {enemy.enemyHP} HP{(enemy.isEnemyDead ? ", dead" : "")}");
     }
 }
 

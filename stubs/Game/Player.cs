@@ -245,9 +245,16 @@ namespace GameNetcodeStuff
             {
                 isJumping = true;
                 sprintMeter = Mathf.Clamp(sprintMeter - 0.08f, 0f, 1f);
-                fallValue = jumpForce;
-                fallValueUncapped = jumpForce;
+                StartCoroutine(PlayerJump());
             }
+        }
+
+        // The feet leave the ground a frame after the press (the wind-up), at the jump force of that moment.
+        System.Collections.IEnumerator PlayerJump()
+        {
+            yield return null;
+            fallValue = jumpForce;
+            fallValueUncapped = jumpForce;
         }
 
         public void Interact_performed(InputAction.CallbackContext context)

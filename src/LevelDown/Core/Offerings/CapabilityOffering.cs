@@ -7,10 +7,10 @@ namespace LevelDown.Core.Offerings
     {
         public string Name { get; private set; } = name;
         /// <summary>
-        /// Offerings with prerequisites fill the Normal slot, and those without fill the Combat
+        /// Offerings with prerequisites fill the Upgrade slot, and those without fill the Normal
         /// slot.
         /// </summary>
-        public OfferingSlot Slot => Requirements.Length > 0 ? OfferingSlot.Normal : OfferingSlot.Combat;
+        public OfferingSlot Slot => Requirements.Length > 0 ? OfferingSlot.Upgrade : OfferingSlot.Normal;
         public Capability Capability { get; private set; } = capability;
         public Attribute PrimaryAttribute { get; private set; } = primaryAttribute;
         public Capability[] Requirements { get; set; } = requirements ?? [];

@@ -97,7 +97,7 @@ public static class Jump
         matcher
             .MatchStartForward(
             new CodeMatch(OpCodes.Stfld, AccessTools.Field(typeof(PlayerControllerB), nameof(PlayerControllerB.sprintMeter)))
-        ).RemoveInstructionsWithOffsets(-8, 0).Insert(new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(Jump), nameof(TakeStamina))));
+        ).RemoveInstructionsWithOffsets(-8, 0).Advance(-8).Insert(new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(Jump), nameof(TakeStamina))));
 
         return matcher.Instructions();
     }
