@@ -128,6 +128,12 @@ public partial class Session
             playerObjects.Add(BuildPlayer(i));
         Round.allPlayerScripts = Players.ToArray();
         Round.allPlayerObjects = playerObjects.ToArray();
+        Round.playerSpawnPositions = playerObjects.Select(playerObject =>
+        {
+            var spawn = new GameObject("SpawnPosition");
+            spawn.transform.position = playerObject.transform.position;
+            return spawn.transform;
+        }).ToArray();
         Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
         Round.allItemsList.itemsList.AddRange(Catalog.Items);
         BuildEffectSources();
