@@ -29,6 +29,7 @@ public partial class Session
     [Command("end-round")]
     private void EndRoundCommand(string[] args)
     {
+        if (Round.inShipPhase) throw new InvalidOperationException("the ship is in orbit; land first");
         Round.ShipLeave();
         Frames(4);
     }

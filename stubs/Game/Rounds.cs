@@ -12,6 +12,7 @@ public static class GameRpcs
     public static void Register()
     {
         GiftBoxItem.InitializeRPCS_GiftBoxItem();
+        Terminal.InitializeRPCS_Terminal();
     }
 }
 
@@ -260,9 +261,38 @@ public class Terminal : NetworkBehaviour
     public int groupCredits;
     public Item[] buyableItemsList = new Item[0];
 
+    const uint SyncGroupCreditsClientRpcId = 4169547137u;
+
     [ClientRpc]
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip)
     {
+        NetworkManager networkManager = NetworkManager;
+        if (networkManager == null || !networkManager.IsListening) return;
+        if (__rpc_exec_stage != __RpcExecStage.Execute && (networkManager.IsServer || networkManager.IsHost))
+        {
+            ClientRpcParams clientRpcParams = default;
+            FastBufferWriter bufferWriter = __beginSendClientRpc(SyncGroupCreditsClientRpcId, clientRpcParams, RpcDelivery.Reliable);
+            BytePacker.WriteValueBitPacked(bufferWriter, newGroupCredits);
+            BytePacker.WriteValueBitPacked(bufferWriter, numItemsInShip);
+            __endSendClientRpc(ref bufferWriter, SyncGroupCreditsClientRpcId, clientRpcParams, RpcDelivery.Reliable);
+        }
+        if (__rpc_exec_stage != __RpcExecStage.Execute || (!networkManager.IsClient && !networkManager.IsHost)) return;
+        __rpc_exec_stage = __RpcExecStage.None;
         groupCredits = newGroupCredits;
+    }
+
+    internal static void InitializeRPCS_Terminal()
+    {
+        NetworkManager.__rpc_func_table[SyncGroupCreditsClientRpcId] = __rpc_handler_SyncGroupCreditsClientRpc;
+    }
+
+    static void __rpc_handler_SyncGroupCreditsClientRpc(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        ByteUnpacker.ReadValueBitPacked(reader, out int newGroupCredits);
+        ByteUnpacker.ReadValueBitPacked(reader, out int numItemsInShip);
+        var terminal = (Terminal)target;
+        terminal.__rpc_exec_stage = __RpcExecStage.Execute;
+        terminal.SyncGroupCreditsClientRpc(newGroupCredits, numItemsInShip);
+        terminal.__rpc_exec_stage = __RpcExecStage.None;
     }
 }

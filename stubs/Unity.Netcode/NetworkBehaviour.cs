@@ -83,7 +83,7 @@ namespace Unity.Netcode
         {
             NetworkManager manager = NetworkManager;
             if (manager == null || !manager.IsListening) return;
-            var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = manager.LocalClientId } } };
+            var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = manager.TakeServerRpcSender() } } };
             manager.Deliver(this, rpcMethodId, bufferWriter, rpcParams);
         }
 

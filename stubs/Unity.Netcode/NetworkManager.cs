@@ -121,6 +121,24 @@ namespace Unity.Netcode
             if (Singleton == this) Singleton = null;
         }
 
+        private ulong? _serverRpcSender;
+
+        // host side: the first ServerRpc that send sends arrives as sent by that client, as its own request would
+        public void SendAsClient(ulong clientId, Action send)
+        {
+            if (!_connectedClientsIds.Contains(clientId)) throw new ArgumentException($"client {clientId} is not connected");
+            _serverRpcSender = clientId;
+            try { send(); }
+            finally { _serverRpcSender = null; }
+        }
+
+        internal ulong TakeServerRpcSender()
+        {
+            ulong sender = _serverRpcSender ?? LocalClientId;
+            _serverRpcSender = null;
+            return sender;
+        }
+
         internal void Deliver(NetworkBehaviour target, uint rpcMethodId, FastBufferWriter writer, __RpcParams rpcParams)
         {
             if (!__rpc_func_table.TryGetValue(rpcMethodId, out RpcReceiveHandler handler) || handler == null)
