@@ -20,10 +20,7 @@ public partial class Session
     [Command("land")]
     private void LandCommand(string[] args)
     {
-        var before = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().ToHashSet();
-        Round.StartGame();
-        foreach (GrabbableObject item in UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(item => !before.Contains(item)))
-            Console.WriteLine($"scrap: {item.itemProperties.itemName} worth {item.scrapValue}");
+        ReportNewItems("scrap", Round.StartGame);
     }
 
     [Command("end-round")]
@@ -75,13 +72,7 @@ public partial class Session
     private void UseCommand(string[] args)
     {
         GrabbableObject held = Local.currentlyHeldObjectServer ?? throw new InvalidOperationException("nothing in hand");
-        var enemies = UnityEngine.Object.FindObjectsOfType<EnemyAI>().ToDictionary(enemy => enemy, enemy => enemy.enemyHP);
-        var items = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().ToHashSet();
-        held.UseItemOnClient();
-        foreach (var (enemy, hp) in enemies.Where(pair => pair.Key.enemyHP != pair.Value))
-            Console.WriteLine($"enemy: {enemy.enemyType.enemyName} hit for {hp - enemy.enemyHP}, {enemy.enemyHP} HP{(enemy.isEnemyDead ? ", dead" : "")}");
-        foreach (GrabbableObject item in UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(item => !items.Contains(item)))
-            Console.WriteLine($"item: {item.itemProperties.itemName} worth {item.scrapValue}");
+        ReportNewItems("item", () => ReportHits(() => held.UseItemOnClient()));
     }
 
     [Command("ship")]
@@ -233,6 +224,28 @@ public partial class Session
             controller.ProcessLuckiness();
             Console.WriteLine($"luckiness {controller.playerController.playerUsername}: {controller.luckiness.ToString("0.#####", CultureInfo.InvariantCulture)}");
         }
+    }
+
+    /// <summary>
+    /// Runs an event, then prints each enemy whose HP it lowered.
+    /// </summary>
+    private static void ReportHits(Action run)
+    {
+        var enemies = UnityEngine.Object.FindObjectsOfType<EnemyAI>().ToDictionary(enemy => enemy, enemy => enemy.enemyHP);
+        run();
+        foreach (var (enemy, hp) in enemies.Where(pair => pair.Key.enemyHP != pair.Value))
+            Console.WriteLine($"enemy: {enemy.enemyType.enemyName} hit for {hp - enemy.enemyHP}, {enemy.enemyHP} HP{(enemy.isEnemyDead ? ", dead" : "")}");
+    }
+
+    /// <summary>
+    /// Runs an event, then prints each item that appeared with its value, after the label.
+    /// </summary>
+    private static void ReportNewItems(string label, Action run)
+    {
+        var before = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().ToHashSet();
+        run();
+        foreach (GrabbableObject item in UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(item => !before.Contains(item)))
+            Console.WriteLine($"{label}: {item.itemProperties.itemName} worth {item.scrapValue}");
     }
 
     private static Vector3 InFront(PlayerControllerB player, float distance)

@@ -218,10 +218,8 @@ public partial class Session
     [Command("wait")]
     private void WaitCommand(string[] args)
     {
-        var enemies = UnityEngine.Object.FindObjectsOfType<EnemyAI>().ToDictionary(enemy => enemy, enemy => enemy.enemyHP);
-        Wait(ParseFloat(args, 0));
-        foreach (var (enemy, hp) in enemies.Where(pair => pair.Key.enemyHP != pair.Value))
-            Console.WriteLine($"enemy: {enemy.enemyType.enemyName} hit for {hp - enemy.enemyHP}, {enemy.enemyHP} HP{(enemy.isEnemyDead ? ", dead" : "")}");
+        float seconds = ParseFloat(args, 0);
+        ReportHits(() => Wait(seconds));
     }
 
     [Command("join")]

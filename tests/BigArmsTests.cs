@@ -1,7 +1,6 @@
 using System.Linq;
 using dev.evdefen.LevelDown.Perks;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -10,8 +9,6 @@ namespace LevelDown.Tests;
 /// <summary>Job 26: Big Arms. Where the Bot grabs, its ServerRpcs are called as they arrive from client 1.</summary>
 public class BigArmsTests
 {
-    private static readonly ServerRpcParams FromBot = new() { Receive = new ServerRpcReceiveParams { SenderClientId = 1 } };
-
     private static Game BothWithBigArms()
     {
         var save = Save.HostWith(("BigArms", 1));
@@ -64,12 +61,12 @@ public class BigArmsTests
         var arms = BigArmsNetworkBehaviour.Instance;
         arms.GrabPlayerServerRpc(bot.NetworkObjectId, host.NetworkObjectId);
         Assert.False(BigArmsNetworkBehaviour.IsGrabbedPlayer(host.NetworkObjectId));
-        arms.GrabPlayerServerRpc(bot.NetworkObjectId, host.NetworkObjectId, FromBot);
+        arms.GrabPlayerServerRpc(bot.NetworkObjectId, host.NetworkObjectId, Game.FromBot);
         game.Run("wait 0.5");
         Assert.True(host.disableMoveInput);
         Assert.Equal(bot.transform.position + bot.transform.forward * 0.9f + Vector3.up * 0.65f, host.transform.position);
 
-        arms.ThrowPlayerServerRpc(bot.NetworkObjectId, 1.25f, FromBot);
+        arms.ThrowPlayerServerRpc(bot.NetworkObjectId, 1.25f, Game.FromBot);
         game.Run("wait 0.3");
         Assert.False(host.disableMoveInput);
         Assert.True(host.transform.position.y > 0.65f && host.transform.position.z > bot.transform.position.z + 3f);
@@ -83,7 +80,7 @@ public class BigArmsTests
     {
         using var game = BothWithBigArms();
         PlayerControllerB host = game.Session.Local, bot = game.Session.FindPlayer("Bot");
-        BigArmsNetworkBehaviour.Instance.GrabPlayerServerRpc(bot.NetworkObjectId, host.NetworkObjectId, FromBot);
+        BigArmsNetworkBehaviour.Instance.GrabPlayerServerRpc(bot.NetworkObjectId, host.NetworkObjectId, Game.FromBot);
         // A gap longer than the window starts the count again.
         game.Run("jump", "jump", "jump", "wait 2.1", "jump", "jump", "jump");
         Assert.True(BigArmsNetworkBehaviour.IsGrabbedPlayer(host.NetworkObjectId));
@@ -103,7 +100,7 @@ public class BigArmsTests
         foreach (string end in new[] { "ship", "teleport Bot", "die Bot" })
         {
             game.Run("outside", "outside Bot", "look Bot");
-            BigArmsNetworkBehaviour.Instance.GrabPlayerServerRpc(bot.NetworkObjectId, host.NetworkObjectId, FromBot);
+            BigArmsNetworkBehaviour.Instance.GrabPlayerServerRpc(bot.NetworkObjectId, host.NetworkObjectId, Game.FromBot);
             Assert.True(BigArmsNetworkBehaviour.IsGrabbedPlayer(host.NetworkObjectId));
             game.Run(end, "wait 0.3");
             Assert.False(BigArmsNetworkBehaviour.IsGrabbedPlayer(host.NetworkObjectId));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using LevelDown.Example;
+using Unity.Netcode;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -49,12 +50,21 @@ public sealed class Game : IDisposable
     public string SavePath => Path.Combine(Root, "saves", Session.SaveFileName);
     public string Output => _output.ToString();
 
+    /// <summary>A ServerRpc's parameters as they arrive from the Bot's client.</summary>
+    public static readonly ServerRpcParams FromBot = new() { Receive = new ServerRpcReceiveParams { SenderClientId = 1 } };
+
     /// <summary>Runs the commands and returns what they printed.</summary>
-    public string Run(params string[] commands)
+    public string Run(params string[] commands) => Capture(() =>
     {
-        int start = _output.GetStringBuilder().Length;
         foreach (string command in commands)
             Session.Execute(command);
+    });
+
+    /// <summary>Runs the action and returns what it printed.</summary>
+    public string Capture(Action action)
+    {
+        int start = _output.GetStringBuilder().Length;
+        action();
         return _output.ToString().Substring(start);
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using dev.evdefen.LevelDown.Perks;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -10,8 +9,6 @@ namespace LevelDown.Tests;
 /// <summary>Jobs 27, 28 and 29: Double / Triple Jump, Superior Landing Technique and Superhero Landing.</summary>
 public class MovementPerkTests
 {
-    static readonly ServerRpcParams FromBot = new() { Receive = new ServerRpcReceiveParams { SenderClientId = 1 } };
-
     [Fact]
     public void DoubleJumpGivesOneJumpInMidAirAndTripleJumpTwoAtAQuarterOfTheCost()
     {
@@ -87,7 +84,7 @@ public class MovementPerkTests
         var host = game.Session.Local;
         var bot = game.Session.FindPlayer("Bot");
         game.Run("land");
-        SuperheroLandingNetworkBehaviour.Instance.ApplyLandingServerRpc(bot.NetworkObjectId, FromBot);
+        SuperheroLandingNetworkBehaviour.Instance.ApplyLandingServerRpc(bot.NetworkObjectId, Game.FromBot);
         string unseen = game.Run("wait 3");
         Assert.Contains("rejected unverified landing", unseen);
         Assert.DoesNotContain("[sound] play LevelDown Landing", unseen);
@@ -98,7 +95,7 @@ public class MovementPerkTests
             bot.transform.position = new Vector3(-1f, Mathf.Max(0f, 40f * t - 19f * t * t), 0f);
             EngineLoop.Frame();
         }
-        SuperheroLandingNetworkBehaviour.Instance.ApplyLandingServerRpc(bot.NetworkObjectId, FromBot);
+        SuperheroLandingNetworkBehaviour.Instance.ApplyLandingServerRpc(bot.NetworkObjectId, Game.FromBot);
         string landed = game.Run("wait 1");
         Assert.Contains("[sound] play LevelDown Landing", landed);
         Assert.True(host.transform.position.x < -4f, $"host at {host.transform.position}");

@@ -115,17 +115,10 @@ public class StartTests
         handler.SetMaxLevelClientRpc(3, 7);
         Assert.Equal((3, 7), (handler.levelSoftCap, handler.levelHardCap));
         Assert.Contains("Round XP: +30 kills, +14 scrap, +50 survival. Total: 94 XP.",
-            Capture(game, () => handler.ShowExperienceSummaryClientRpc(94, 30, 14, 50)));
+            game.Capture(() => handler.ShowExperienceSummaryClientRpc(94, 30, 14, 50)));
         ulong hostId = game.Session.Players[0].NetworkObjectId;
         handler.UpdateExperienceClientRpc(hostId, 5_000_000_000L, true);
         handler.LevelUpServerRpc(hostId, 0, "STR", 0, 0);
         Assert.Equal(1, LevelDownPlayer.GetForPlayer(game.Session.Players[0]).Level);
-    }
-
-    private static string Capture(Game game, Action action)
-    {
-        int start = game.Output.Length;
-        action();
-        return game.Output.Substring(start);
     }
 }
