@@ -29,7 +29,7 @@ public class BigArmsTests
         Assert.True(game.Session.Hud.holdingTwoHandedItem.enabled);
 
         string output = game.Run("key t 1.5");
-        Assert.Contains("[sound] play LevelDown Throw", output);
+        Assert.Contains("[sound] play LevelDown Throw (embedded)", output);
         Assert.Null(host.currentlyHeldObjectServer);
         Assert.False(axle.isHeld);
         Assert.False(game.Session.Hud.itemSlotIcons[0].enabled);
@@ -53,7 +53,7 @@ public class BigArmsTests
         PlayerControllerB host = game.Session.Local, bot = game.Session.FindPlayer("Bot");
         game.Run("key e 0.4");
         Assert.True(BigArmsNetworkBehaviour.IsGrabbedPlayer(bot.NetworkObjectId));
-        Assert.Contains("[sound] play LevelDown Throw", game.Run("key t 0.5"));
+        Assert.Contains("[sound] play LevelDown Throw (embedded)", game.Run("key t 0.5"));
         Assert.False(BigArmsNetworkBehaviour.IsGrabbedPlayer(bot.NetworkObjectId));
         Assert.True(host.sprintMeter < 0.95f);
 

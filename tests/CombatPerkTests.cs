@@ -40,7 +40,7 @@ public class CombatPerkTests
             Assert.Equal(3, values.Length);
             Assert.Single(values.Distinct());
             Assert.Contains("[vfx] emit 24 PoofParticle(Clone)", output);
-            Assert.Contains("[sound] play LevelDown CritGift", output);
+            Assert.Contains("[sound] play LevelDown CritGift (embedded)", output);
             Assert.Empty(UnityEngine.Object.FindObjectsOfType<GiftBoxItem>());
         }
         using (var game = new Game(save: Save.HostWith(("CritChance", 10))))
@@ -61,7 +61,7 @@ public class CombatPerkTests
             Assert.Contains("health 88", output);
             Assert.Contains("[vfx] emit 24 SparkParticle (2)(Clone)", output);
             Assert.Contains("[vfx] emit 24 ValveSteamParticle(Clone)", output);
-            Assert.Contains("[sound] play LevelDown CritEndure", output);
+            Assert.Contains("[sound] play LevelDown CritEndure (embedded)", output);
         }
         using (var game = new Game(save: Save.HostWith(("CritChance", 10))))
         {

@@ -33,7 +33,7 @@ public class LevelsScreenTests
         using var game = new Game(save: Save.Player(Game.HostId, 0, Save.Skills(new (string, int)[0]), experience: 100));
         Assert.Contains("UNLOCKS AT ROUND END", game.Run("menu", "click LevelDownEntryButton", "screen", "close-menu"));
         Assert.DoesNotContain("LevelUpNotification", game.Run("screen"));
-        Assert.Contains("[sound] play LevelDown LevelReady", game.Run("land", "end-round"));
+        Assert.Contains("[sound] play LevelDown LevelReady (embedded)", game.Run("land", "end-round"));
         Assert.Contains("[ui] LevelUpNotification(Clone)", game.Run("screen"));
         Assert.Contains("LVL 0 » 1", game.Run("menu", "click LevelDownEntryButton", "screen"));
     }

@@ -36,7 +36,7 @@ public class MovementPerkTests
             }
             Assert.Equal(jumps, tookOff);
             Assert.Equal(cost, spent);
-            Assert.Equal(cues, output.Split('\n').Count(line => line.Contains("[sound] play LevelDown DoubleJump")));
+            Assert.Equal(cues, output.Split('\n').Count(line => line.Contains("[sound] play LevelDown DoubleJump (embedded)")));
         }
     }
 
@@ -70,7 +70,7 @@ public class MovementPerkTests
         // Triple Jump's small cost keeps the meter full, so the jump at the top is also at 40: a fall of about 42 m.
         string landing = game.Run("land", "spawn-enemy Spider 20", "status", "jump", "wait 1", "jump", "wait 5");
         Assert.Contains("jump force 40", landing);
-        Assert.Contains("[sound] play LevelDown Landing", landing);
+        Assert.Contains("[sound] play LevelDown Landing (embedded)", landing);
         Assert.Contains("[vfx] emit 24 SmokeTrail", landing);
         Assert.Contains("enemy: Spider hit for 6, 14 HP", landing);
         Assert.Equal(100, game.Session.Local.health);
@@ -97,7 +97,7 @@ public class MovementPerkTests
         }
         SuperheroLandingNetworkBehaviour.Instance.ApplyLandingServerRpc(bot.NetworkObjectId, Game.FromBot);
         string landed = game.Run("wait 1");
-        Assert.Contains("[sound] play LevelDown Landing", landed);
+        Assert.Contains("[sound] play LevelDown Landing (embedded)", landed);
         Assert.True(host.transform.position.x < -4f, $"host at {host.transform.position}");
     }
 }

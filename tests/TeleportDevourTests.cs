@@ -31,7 +31,7 @@ public class TeleportDevourTests
         game.Run("land", "outside", "die");
         var body = host.deadBody;
         string revive = game.Run("teleport", "status");
-        Assert.Contains("[sound] play LevelDown Revive", revive);
+        Assert.Contains("[sound] play LevelDown Revive (embedded)", revive);
         Assert.Contains("[vfx] play ZapParticle", revive);
         Assert.Contains("Host: health 100, position (3, 0, 3)", revive);
         Assert.True(body == null && host.deadBody == null);
@@ -51,7 +51,7 @@ public class TeleportDevourTests
         var bar = game.Session.Local.currentlyHeldObjectServer;
         string devour = game.Run("key v", "status");
         Assert.Contains("[chat] <color=grey>Scrap devoured!</color>", devour);
-        Assert.Contains("[sound] play LevelDown Devour", devour);
+        Assert.Contains("[sound] play LevelDown Devour (embedded)", devour);
         Assert.Contains("slots 4 [0:-, 1:-, 2:-, 3:-], held nothing", devour);
         Assert.True(bar == null);
 
