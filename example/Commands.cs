@@ -76,10 +76,10 @@ public partial class Session
     }
 
     [Command("ship")]
-    private void ShipCommand(string[] args) => Local.TeleportPlayer(new Vector3(-3f, 0f, 0f));
+    private void ShipCommand(string[] args) => Walk(Local, new Vector3(-3f, 0f, 0f));
 
     [Command("outside")]
-    private void OutsideCommand(string[] args) => (args.Length > 0 ? FindPlayer(args[0]) : Local).TeleportPlayer(new Vector3(0f, 0f, 12f));
+    private void OutsideCommand(string[] args) => Walk(args.Length > 0 ? FindPlayer(args[0]) : Local, new Vector3(0f, 0f, 12f));
 
     [Command("damage")]
     private void DamageCommand(string[] args)
@@ -157,7 +157,7 @@ public partial class Session
         Vector3 flat = Local.transform.position - at;
         flat.y = 0f;
         Vector3 away = flat.sqrMagnitude > 0.01f ? flat.normalized : new Vector3(0f, 0f, -1f);
-        Local.TeleportPlayer(new Vector3(at.x, 0f, at.z) + away * 1f);
+        Walk(Local, new Vector3(at.x, 0f, at.z) + away * 1f);
         LookAt(Local, at);
     }
 
@@ -254,6 +254,11 @@ public partial class Session
         forward.y = 0f;
         return player.transform.position + forward.normalized * distance;
     }
+
+    /// <summary>
+    /// Moves the player to a point as its own walking does, through its character controller: no teleport.
+    /// </summary>
+    private static void Walk(PlayerControllerB player, Vector3 to) => player.thisController.Move(to - player.transform.position);
 
     /// <summary>
     /// Turns the player toward a point: the body about the vertical axis, the camera up or down.

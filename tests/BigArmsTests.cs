@@ -97,7 +97,13 @@ public class BigArmsTests
     {
         using var game = BothWithBigArms();
         PlayerControllerB host = game.Session.Local, bot = game.Session.FindPlayer("Bot");
-        foreach (string end in new[] { "ship", "teleport Bot", "die Bot" })
+        // The Host carries the Bot and walks into the ship room.
+        game.Run("key e 0.4");
+        Assert.True(BigArmsNetworkBehaviour.IsGrabbedPlayer(bot.NetworkObjectId));
+        game.Run("ship", "wait 0.3");
+        Assert.True(host.isInHangarShipRoom);
+        Assert.False(BigArmsNetworkBehaviour.IsGrabbedPlayer(bot.NetworkObjectId));
+        foreach (string end in new[] { "teleport Bot", "die Bot" })
         {
             game.Run("outside", "outside Bot", "look Bot");
             BigArmsNetworkBehaviour.Instance.GrabPlayerServerRpc(bot.NetworkObjectId, host.NetworkObjectId, Game.FromBot);
