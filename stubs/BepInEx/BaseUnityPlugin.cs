@@ -44,11 +44,7 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-    }
+    public class PluginInfo { }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -61,6 +57,6 @@ namespace BepInEx
         // Created on first use, so both are ready inside the plug-in's Awake.
         protected ManualLogSource Logger => _logger ??= new ManualLogSource(Metadata.Name);
 
-        public ConfigFile Config => _config ??= new ConfigFile(Path.Combine(Chainloader.ConfigDirectory, Metadata.GUID + ".cfg"), false, Metadata);
+        public ConfigFile Config => _config ??= new ConfigFile(Path.Combine(Chainloader.ConfigDirectory, Metadata.GUID + ".cfg"));
     }
 }

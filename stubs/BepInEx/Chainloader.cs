@@ -80,13 +80,12 @@ namespace BepInEx.Bootstrap
                     continue;
                 }
                 Log.LogInfo($"Loading {candidate.Label}");
-                var info = new PluginInfo { Metadata = candidate.Metadata };
-                PluginInfos[candidate.Metadata.GUID] = info;
+                PluginInfos[candidate.Metadata.GUID] = new PluginInfo();
                 try
                 {
                     var gameObject = new GameObject(candidate.Metadata.Name);
                     UnityEngine.Object.DontDestroyOnLoad(gameObject);
-                    info.Instance = (BaseUnityPlugin)gameObject.AddComponent(candidate.Type);
+                    gameObject.AddComponent(candidate.Type);
                 }
                 catch (Exception e)
                 {

@@ -10,13 +10,6 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-        public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
 
@@ -25,7 +18,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
             AcceptableValues = acceptableValues;
@@ -33,14 +26,13 @@ namespace BepInEx.Configuration
 
         public virtual T[] AcceptableValues { get; }
 
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
         public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => Format(x)));
+        public override string ToDescriptionString() => "# Accepted values: " + string.Join(", ", AcceptableValues.Select(x => Format(x)));
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue;
@@ -50,15 +42,8 @@ namespace BepInEx.Configuration
         public virtual T MinValue { get; }
         public virtual T MaxValue { get; }
 
-        public override object Clamp(object value)
-        {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
-            return value;
-        }
-
         public override bool IsValid(object value) => value is T && MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        public override string ToDescriptionString() => $"# Acceptable value range: From {Format(MinValue)} to {Format(MaxValue)}";
+        public override string ToDescriptionString() => $"# Range: {Format(MinValue)} to {Format(MaxValue)}";
     }
 
     public class ConfigDescription
@@ -75,20 +60,17 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        internal ConfigEntryBase(ConfigFile file, string section, string key, ConfigDescription description)
+        internal ConfigEntryBase(string section, string key, ConfigDescription description)
         {
-            File = file;
             Section = section;
             Key = key;
             Description = description;
         }
 
-        internal ConfigFile File { get; }
         internal string Section { get; }
         internal string Key { get; }
         internal ConfigDescription Description { get; }
         internal abstract Type SettingType { get; }
-        internal abstract string SerializedDefault { get; }
         internal abstract string SerializedValue { get; }
 
         internal static string Serialize(object value)
@@ -119,8 +101,8 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, description)
+        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description)
+            : base(section, key, description)
         {
             DefaultValue = defaultValue;
             _value = defaultValue;
@@ -128,21 +110,9 @@ namespace BepInEx.Configuration
 
         internal T DefaultValue { get; }
         internal override Type SettingType => typeof(T);
-        internal override string SerializedDefault => Serialize(DefaultValue);
         internal override string SerializedValue => Serialize(_value);
 
-        public T Value
-        {
-            get => _value;
-            set
-            {
-                AcceptableValueBase acceptable = Description?.AcceptableValues;
-                T clamped = acceptable != null ? (T)acceptable.Clamp(value) : value;
-                if (Equals(clamped, _value)) return;
-                _value = clamped;
-                File.Save();
-            }
-        }
+        public T Value => _value;
 
         /// <summary>A value read from the file that does not parse or is not acceptable gives the default.</summary>
         internal void LoadSerialized(string text)
@@ -157,16 +127,13 @@ namespace BepInEx.Configuration
 
     public class ConfigFile
     {
-        private readonly BepInPlugin _owner;
         private readonly Dictionary<(string Section, string Key), ConfigEntryBase> _entries = new Dictionary<(string, string), ConfigEntryBase>();
         private readonly Dictionary<(string Section, string Key), string> _orphans = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
-            _owner = ownerMetadata;
             if (System.IO.File.Exists(ConfigFilePath)) Read();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
@@ -196,7 +163,7 @@ namespace BepInEx.Configuration
                 if (existing is ConfigEntry<T> same) return same;
                 throw new ArgumentException($"The setting [{section}] {key} is already bound with type {existing.SettingType.Name}");
             }
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
             if (_orphans.TryGetValue((section, key), out string text))
             {
                 entry.LoadSerialized(text);
@@ -210,12 +177,6 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var text = new StringBuilder();
-            if (_owner != null)
-            {
-                text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
-                text.AppendLine($"## Plugin GUID: {_owner.GUID}");
-                text.AppendLine();
-            }
             var sections = _entries.Keys.Select(k => k.Section).Concat(_orphans.Keys.Select(k => k.Section)).Distinct().OrderBy(s => s, StringComparer.Ordinal);
             foreach (string section in sections)
             {
@@ -224,9 +185,7 @@ namespace BepInEx.Configuration
                 foreach (ConfigEntryBase entry in _entries.Values.Where(e => e.Section == section).OrderBy(e => e.Key, StringComparer.Ordinal))
                 {
                     if (!string.IsNullOrEmpty(entry.Description?.Description))
-                        text.AppendLine("## " + entry.Description.Description.Replace("\n", "\n## "));
-                    text.AppendLine($"# Setting type: {entry.SettingType.Name}");
-                    text.AppendLine($"# Default value: {entry.SerializedDefault}");
+                        text.AppendLine("# " + entry.Description.Description.Replace("\n", "\n# "));
                     if (entry.Description?.AcceptableValues != null)
                         text.AppendLine(entry.Description.AcceptableValues.ToDescriptionString());
                     text.AppendLine($"{entry.Key} = {entry.SerializedValue}");

@@ -14,10 +14,8 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data) => Console.Out.WriteLine($"[{level,-7}: {SourceName}] {data}");
 
-        public void LogFatal(object data) => Write("Fatal", data);
         public void LogError(object data) => Write("Error", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogInfo(object data) => Write("Info", data);
         public void LogDebug(object data) => Write("Debug", data);
     }
