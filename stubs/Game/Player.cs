@@ -17,8 +17,8 @@ public class PlayerActions
 
     public class MovementActions
     {
-        public InputAction Interact = new InputAction("Interact", "<Keyboard>/e");
-        public InputAction Jump = new InputAction("Jump", "<Keyboard>/space");
+        public InputAction Interact = new InputAction("<Keyboard>/e");
+        public InputAction Jump = new InputAction("<Keyboard>/space");
     }
 }
 

@@ -40,7 +40,7 @@ namespace LethalCompanyInputUtils.Api
             {
                 InputActionAttribute attribute = property.GetCustomAttribute<InputActionAttribute>();
                 if (attribute == null || property.PropertyType != typeof(InputAction)) continue;
-                var action = new InputAction(attribute.Name ?? property.Name, "<Keyboard>/" + attribute.KbmControl.ToString().ToLowerInvariant());
+                var action = new InputAction("<Keyboard>/" + attribute.KbmControl.ToString().ToLowerInvariant());
                 string button = attribute.GamepadControl.ToString();
                 action.AddBinding("<Gamepad>/" + char.ToLowerInvariant(button[0]) + button.Substring(1));
                 action.Enable();

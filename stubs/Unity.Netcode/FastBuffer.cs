@@ -40,14 +40,6 @@ namespace Unity.Netcode
             WriteValueSafe(value.z);
         }
 
-        public void WriteValueSafe(in Quaternion value)
-        {
-            WriteValueSafe(value.x);
-            WriteValueSafe(value.y);
-            WriteValueSafe(value.z);
-            WriteValueSafe(value.w);
-        }
-
         public void WriteValueSafe(string s, bool oneByteChars = false)
         {
             if (s == null) throw new ArgumentNullException(nameof(s));
@@ -113,15 +105,6 @@ namespace Unity.Netcode
             value = new Vector3(x, y, z);
         }
 
-        public void ReadValueSafe(out Quaternion value)
-        {
-            ReadValueSafe(out float x);
-            ReadValueSafe(out float y);
-            ReadValueSafe(out float z);
-            ReadValueSafe(out float w);
-            value = new Quaternion(x, y, z, w);
-        }
-
         public void ReadValueSafe(out string s, bool oneByteChars = false)
         {
             int length = (int)(uint)ReadRaw(4);
@@ -148,7 +131,6 @@ namespace Unity.Netcode
     public static class BytePacker
     {
         public static void WriteValueBitPacked(FastBufferWriter writer, int value) => WriteValueBitPacked(writer, (long)value);
-        public static void WriteValueBitPacked(FastBufferWriter writer, uint value) => WriteValueBitPacked(writer, (ulong)value);
         public static void WriteValueBitPacked(FastBufferWriter writer, long value) => WriteValueBitPacked(writer, (ulong)((value << 1) ^ (value >> 63)));
 
         public static void WriteValueBitPacked(FastBufferWriter writer, ulong value)
@@ -169,12 +151,6 @@ namespace Unity.Netcode
         {
             ReadValueBitPacked(reader, out long wide);
             value = checked((int)wide);
-        }
-
-        public static void ReadValueBitPacked(FastBufferReader reader, out uint value)
-        {
-            ReadValueBitPacked(reader, out ulong wide);
-            value = checked((uint)wide);
         }
 
         public static void ReadValueBitPacked(FastBufferReader reader, out long value)

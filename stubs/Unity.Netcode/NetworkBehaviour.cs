@@ -25,8 +25,6 @@ namespace Unity.Netcode
         public ulong OwnerClientId => NetworkObject.OwnerClientId;
 
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
 

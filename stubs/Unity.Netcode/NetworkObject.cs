@@ -29,15 +29,14 @@ namespace Unity.Netcode
             return result;
         }
 
-        public void Spawn(bool destroyWithScene = false) => SpawnWithOwnership(0, destroyWithScene);
+        public void Spawn() => SpawnWithOwnership(0);
 
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false)
+        public void SpawnWithOwnership(ulong clientId)
         {
             NetworkManager manager = NetworkManager.Singleton;
             if (manager == null || !manager.IsListening) throw new InvalidOperationException("NetworkManager is not listening, start a server or host before spawning objects");
             if (!manager.IsServer) throw new InvalidOperationException("Only the server can spawn NetworkObjects");
             if (IsSpawned) throw new InvalidOperationException($"{name} is already spawned");
-            DestroyWithScene = destroyWithScene;
             OwnerClientId = clientId;
             NetworkObjectId = manager.SpawnManager.NextNetworkObjectId++;
             IsSpawned = true;
@@ -84,11 +83,7 @@ namespace Unity.Netcode
     {
         private ulong _networkObjectId;
 
-        public ulong NetworkObjectId
-        {
-            get => _networkObjectId;
-            set => _networkObjectId = value;
-        }
+        public ulong NetworkObjectId => _networkObjectId;
 
         public NetworkObjectReference(NetworkObject networkObject)
         {

@@ -17,8 +17,7 @@ namespace Unity.Netcode
 
     public enum RpcDelivery
     {
-        Reliable,
-        Unreliable
+        Reliable
     }
 
     public struct ServerRpcReceiveParams

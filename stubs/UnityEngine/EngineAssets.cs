@@ -7,15 +7,15 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextAnchor { UpperLeft, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum TextureFormat { RGBA32 }
+    public enum TextureWrapMode { Repeat }
+    public enum FilterMode { Bilinear }
 
     public class Texture : Object
     {
         public TextureWrapMode wrapMode;
-        public FilterMode filterMode = FilterMode.Bilinear;
+        public FilterMode filterMode;
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
     }
@@ -32,11 +32,7 @@ namespace UnityEngine
         public void Apply() { }
     }
 
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-    }
+    public class Font : Object { }
 
     public class Shader : Object
     {

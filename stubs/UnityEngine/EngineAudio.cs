@@ -8,7 +8,7 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
@@ -62,11 +62,11 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemShapeType { Sphere, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    public enum ParticleSystemStopAction { None }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
+    public enum ParticleSystemShapeType { Cone, Circle }
 
     public struct MinMaxCurve
     {
@@ -109,16 +109,16 @@ namespace UnityEngine
         public class ColorOverLifetimeModule : Module { public MinMaxGradient color = Color.white; }
         public class TextureSheetAnimationModule : Module { public MinMaxCurve frameOverTime, startFrame; public int cycleCount = 1; }
 
-        public MainModule main { get; private set; } = new MainModule();
-        public EmissionModule emission { get; private set; } = new EmissionModule { enabled = true };
-        public Module collision { get; private set; } = new Module();
-        public Module trigger { get; private set; } = new Module();
-        public Module lights { get; private set; } = new Module();
-        public Module subEmitters { get; private set; } = new Module();
-        public ShapeModule shape { get; private set; } = new ShapeModule { enabled = true };
-        public VelocityOverLifetimeModule velocityOverLifetime { get; private set; } = new VelocityOverLifetimeModule();
-        public ColorOverLifetimeModule colorOverLifetime { get; private set; } = new ColorOverLifetimeModule();
-        public TextureSheetAnimationModule textureSheetAnimation { get; private set; } = new TextureSheetAnimationModule();
+        public MainModule main { get; } = new MainModule();
+        public EmissionModule emission { get; } = new EmissionModule { enabled = true };
+        public Module collision { get; } = new Module();
+        public Module trigger { get; } = new Module();
+        public Module lights { get; } = new Module();
+        public Module subEmitters { get; } = new Module();
+        public ShapeModule shape { get; } = new ShapeModule { enabled = true };
+        public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
+        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
+        public TextureSheetAnimationModule textureSheetAnimation { get; } = new TextureSheetAnimationModule();
 
         int _particleCount;
         internal bool isPlaying;
@@ -128,7 +128,6 @@ namespace UnityEngine
         {
             foreach (var ps in Systems(withChildren)) { ps.isPlaying = true; Console.WriteLine($"[vfx] play {ps.gameObject.name}"); }
         }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var ps in Systems(withChildren)) { ps.isPlaying = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps._particleCount = 0; }

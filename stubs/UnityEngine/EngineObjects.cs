@@ -6,8 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None, HideAndDontSave }
 
     public class Object
     {
@@ -26,7 +25,6 @@ namespace UnityEngine
         public int GetInstanceID() => id;
 
         internal static bool Alive(Object o) => o is not null && !o.destroyed;
-        public static implicit operator bool(Object exists) => Alive(exists);
         public static bool operator ==(Object x, Object y)
         {
             if (x is null || y is null) return !Alive(x) && !Alive(y);
@@ -69,7 +67,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -91,7 +88,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         internal bool ActiveChain => _activeSelf && (_transform._parent is null || _transform._parent._go.ActiveChain);
         public bool activeInHierarchy => !destroyed && !isPrefab && ActiveChain;
@@ -176,8 +172,6 @@ namespace UnityEngine
     {
         internal bool awoken, started;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine is not null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (var co in Engine.Coroutines) if (co.owner == this) co.done = true; }
     }
 
     public class Transform : Component, IEnumerable
@@ -188,7 +182,6 @@ namespace UnityEngine
         internal readonly List<Transform> _children = new();
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (!Alive(parent)) parent = null;
@@ -211,7 +204,7 @@ namespace UnityEngine
         static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
 
         public Vector3 localPosition { get => _lp; set => _lp = value; }
-        public Quaternion localRotation { get => _lr; set => _lr = value.Normalized(); }
+        public Quaternion localRotation { set => _lr = value.Normalized(); }
         public Vector3 localScale { get => _ls; set => _ls = value; }
         public Vector3 position
         {
@@ -226,9 +219,8 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent is null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public Vector3 TransformPoint(Vector3 position)
         {
@@ -242,7 +234,6 @@ namespace UnityEngine
         }
 
         public Transform root { get { var t = this; while (t._parent is not null) t = t._parent; return t; } }
-        public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public bool IsChildOf(Transform parent) { for (var t = this; t is not null; t = t._parent) if (ReferenceEquals(t, parent)) return true; return false; }
         public Transform Find(string n)

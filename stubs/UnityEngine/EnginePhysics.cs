@@ -6,7 +6,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    [Flags] public enum CollisionFlags { None = 0, Below = 1 }
 
     public class Collider : Component
     {
@@ -64,10 +64,8 @@ namespace UnityEngine
     {
         internal Collider _collider;
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => _collider;
-        public Transform transform => _collider != null ? _collider.transform : null;
     }
 
     public static class Physics
@@ -82,13 +80,6 @@ namespace UnityEngine
                 && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger)).ToArray();
         }
 
-        static Vector3 FaceNormal(Bounds b, Vector3 p)
-        {
-            var d = p - b.center; int axis = 0; float best = -1;
-            for (int i = 0; i < 3; i++) { var r = b.extents[i] > 1e-6f ? Math.Abs(d[i]) / b.extents[i] : 0; if (r > best) { best = r; axis = i; } }
-            var n = Vector3.zero; n[axis] = d[axis] >= 0 ? 1 : -1; return n;
-        }
-
         // Sweeps a sphere of the given radius (0: a ray) and returns every hit, nearest first.
         // A ray that starts inside a box does not hit it; a sphere that starts overlapping one hits it at distance 0.
         internal static List<RaycastHit> CastAll(Ray ray, float radius, float maxDistance, int layerMask, QueryTriggerInteraction q, Collider except)
@@ -101,13 +92,11 @@ namespace UnityEngine
                 if (grown.Contains(ray.origin))
                 {
                     if (radius <= 0) continue;
-                    hits.Add(new RaycastHit { _collider = c, point = b.ClosestPoint(ray.origin), normal = -ray.direction, distance = 0 });
+                    hits.Add(new RaycastHit { _collider = c, point = b.ClosestPoint(ray.origin), distance = 0 });
                     continue;
                 }
                 if (!grown.IntersectRay(ray, out var d) || d > maxDistance) continue;
-                var at = ray.GetPoint(d);
-                var p = b.ClosestPoint(at);
-                hits.Add(new RaycastHit { _collider = c, point = p, normal = radius > 0 ? (at - p).normalized : FaceNormal(b, p), distance = d });
+                hits.Add(new RaycastHit { _collider = c, point = b.ClosestPoint(ray.GetPoint(d)), distance = d });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
@@ -122,8 +111,6 @@ namespace UnityEngine
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction, null, out _);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(new Ray(origin, direction), 0f, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

@@ -8,23 +8,21 @@ namespace UnityEngine.InputSystem
 {
     public enum Key
     {
-        None, Space, Enter, Tab, Escape,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit0, Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9
+        Space,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
     }
 
     public class ButtonControl
     {
         internal readonly string path;
-        internal bool pendingDown, pendingUp, pressedFrame, releasedFrame, releaseNextFrame;
+        internal bool pendingDown, pressedFrame, releaseNextFrame;
 
         internal ButtonControl(string path) { this.path = path; }
 
         public bool isPressed { get; internal set; }
         public bool wasPressedThisFrame => pressedFrame;
-        public bool wasReleasedThisFrame => releasedFrame;
 
-        internal void Clear() => isPressed = pendingDown = pendingUp = pressedFrame = releasedFrame = releaseNextFrame = false;
+        internal void Clear() => isPressed = pendingDown = pressedFrame = releaseNextFrame = false;
     }
 
     public class KeyControl : ButtonControl
@@ -97,24 +95,17 @@ namespace UnityEngine.InputSystem
         internal static readonly List<InputAction> Live = new List<InputAction>();
         private readonly List<ButtonControl> _controls = new List<ButtonControl>();
 
-        public readonly struct CallbackContext
-        {
-            public InputAction action { get; }
+        public readonly struct CallbackContext { }
 
-            internal CallbackContext(InputAction action) { this.action = action; }
-        }
-
-        public string name { get; }
         // Unlike Unity's, a new action starts enabled; Disable() silences it.
         private bool _enabled = true;
 
         public event Action<CallbackContext> started, performed, canceled;
 
         // binding: a control path such as "<Keyboard>/v" or "<Gamepad>/buttonWest".
-        public InputAction(string name = null, string binding = null)
+        public InputAction(string binding)
         {
-            this.name = name ?? "";
-            if (binding != null) AddBinding(binding);
+            AddBinding(binding);
             Live.Add(this);
         }
 
@@ -141,7 +132,7 @@ namespace UnityEngine.InputSystem
             if (callbacks == null) return;
             foreach (Action<CallbackContext> callback in callbacks.GetInvocationList())
             {
-                try { callback(new CallbackContext(this)); }
+                try { callback(default); }
                 catch (Exception e) { Debug.LogException(e); }
             }
         }
@@ -158,16 +149,13 @@ namespace UnityEngine.InputSystem
         internal static ButtonControl Control(string path)
         {
             string wanted = Normal(path);
-            if (path.StartsWith("<Keyboard>/", StringComparison.OrdinalIgnoreCase) && wanted.Length == "keyboard".Length + 1
-                && char.IsDigit(wanted[^1]))
-                wanted = "keyboarddigit" + wanted[^1];
             return All.FirstOrDefault(c => Normal(c.path) == wanted || Normal(c.path) == "gamepad" + wanted);
         }
 
         // host side: key goes down now (bound actions: started, performed); wasPressedThisFrame in the next frame.
         public static void PressKey(Key key) => Press(Keyboard.current[key]);
 
-        // host side: key goes up now (bound actions: canceled); wasReleasedThisFrame in the next frame.
+        // host side: key goes up now (bound actions: canceled).
         public static void ReleaseKey(Key key) => Release(Keyboard.current[key]);
 
         // host side: a gamepad button ("buttonEast", "leftShoulder", "dpad/up", "leftStick/left") pressed for one frame.
@@ -194,12 +182,11 @@ namespace UnityEngine.InputSystem
             if (!control.isPressed) return;
             bool[] before = InputAction.Live.Select(a => a.IsPressed()).ToArray();
             control.isPressed = false;
-            control.pendingUp = true;
             foreach (var (action, i) in InputAction.Live.ToArray().Select((a, i) => (a, i)))
                 if (before[i] && action.Binds(control) && !action.IsPressed()) action.RaiseRelease();
         }
 
-        // host side: start of a frame: last frame's presses and releases end, pending ones become this frame's.
+        // host side: start of a frame: last frame's presses end, pending ones become this frame's.
         public static void BeginFrame()
         {
             foreach (ButtonControl control in All.ToArray())
@@ -210,8 +197,7 @@ namespace UnityEngine.InputSystem
                     Release(control);
                 }
                 control.pressedFrame = control.pendingDown;
-                control.releasedFrame = control.pendingUp;
-                control.pendingDown = control.pendingUp = false;
+                control.pendingDown = false;
             }
         }
 

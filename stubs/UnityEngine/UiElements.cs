@@ -6,8 +6,8 @@ using UnityEngine;
 namespace UnityEngine.UIElements
 {
     public enum PickingMode { Position, Ignore }
-    public enum ScrollViewMode { Vertical, Horizontal }
-    public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
+    public enum ScrollViewMode { Vertical }
+    public enum ScrollerVisibility { Auto, Hidden }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
 

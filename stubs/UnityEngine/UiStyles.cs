@@ -4,11 +4,11 @@ using UnityEngine;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Auto }
     public enum Position { Relative, Absolute }
     public enum FlexDirection { Column, Row }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
-    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween }
+    public enum Align { Auto, Center, Stretch }
+    public enum Justify { FlexStart, Center, SpaceBetween }
     public enum Wrap { NoWrap, Wrap }
     public enum Overflow { Visible, Hidden }
     public enum WhiteSpace { Normal, NoWrap }
@@ -42,7 +42,6 @@ namespace UnityEngine.UIElements
     public struct StyleFloat
     {
         public float value;
-        public StyleKeyword keyword;
 
         public static implicit operator StyleFloat(float value) => new StyleFloat { value = value };
     }
@@ -50,7 +49,6 @@ namespace UnityEngine.UIElements
     public struct StyleColor
     {
         public Color value;
-        public StyleKeyword keyword;
 
         public static implicit operator StyleColor(Color value) => new StyleColor { value = value };
     }
@@ -58,7 +56,6 @@ namespace UnityEngine.UIElements
     public struct StyleEnum<T> where T : struct, System.IConvertible
     {
         public T value;
-        public StyleKeyword keyword;
 
         public static implicit operator StyleEnum<T>(T value) => new StyleEnum<T> { value = value };
     }
