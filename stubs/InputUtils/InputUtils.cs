@@ -52,12 +52,12 @@ namespace LethalCompanyInputUtils.Api
 
 namespace LethalCompanyInputUtils
 {
-    [BepInPlugin("com.rune580.LethalCompanyInputUtils", "LethalCompany InputUtils", "0.7.7")]
+    [BepInPlugin("com.rune580.LethalCompanyInputUtils", "LethalCompany InputUtils", "1.0.0")]
     public class LethalCompanyInputUtilsPlugin : BaseUnityPlugin
     {
         private void Awake()
         {
-            Logger.LogInfo("InputUtils 0.7.7 loaded");
+            Logger.LogInfo("InputUtils loaded");
         }
     }
 }
