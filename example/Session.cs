@@ -231,7 +231,6 @@ public partial class Session
     [Command("quit")]
     private void QuitCommand(string[] args)
     {
-        GameNetworkManager.Instance.SaveGame();
         GameNetworkManager.Instance.Disconnect();
         Quit = true;
     }

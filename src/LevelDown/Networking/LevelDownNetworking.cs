@@ -1686,21 +1686,14 @@ namespace LevelDown.Networking
       }
 
       /// <summary>
-      /// Runs a received RPC body at the given stage and resets the stage afterwards, also when the
-      /// body throws.
+      /// Runs a received RPC body at the given stage and resets the stage afterwards.
       /// </summary>
       private static void __rpc_execute(NetworkBehaviour target, __RpcExecStage stage, Action<LevelDownNetworking> call)
       {
          LevelDownNetworking networking = (LevelDownNetworking)target;
          networking.__rpc_exec_stage = stage;
-         try
-         {
-            call(networking);
-         }
-         finally
-         {
-            networking.__rpc_exec_stage = __RpcExecStage.None;
-         }
+         call(networking);
+         networking.__rpc_exec_stage = __RpcExecStage.None;
       }
 
       private static void __rpc_handler_2385240765(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
