@@ -40,7 +40,7 @@ namespace LethalCompanyInputUtils.Api
             {
                 InputActionAttribute attribute = property.GetCustomAttribute<InputActionAttribute>();
                 if (attribute == null || property.PropertyType != typeof(InputAction)) continue;
-                var action = new InputAction(attribute.Name ?? property.Name, "<Keyboard>/" + attribute.KbmControl.ToString().ToLowerInvariant());
+                var action = new InputAction("<Keyboard>/" + attribute.KbmControl.ToString().ToLowerInvariant());
                 string button = attribute.GamepadControl.ToString();
                 action.AddBinding("<Gamepad>/" + char.ToLowerInvariant(button[0]) + button.Substring(1));
                 action.Enable();
@@ -52,12 +52,12 @@ namespace LethalCompanyInputUtils.Api
 
 namespace LethalCompanyInputUtils
 {
-    [BepInPlugin("com.rune580.LethalCompanyInputUtils", "LethalCompany InputUtils", "0.7.7")]
+    [BepInPlugin("com.rune580.LethalCompanyInputUtils", "LethalCompany InputUtils", "1.0.0")]
     public class LethalCompanyInputUtilsPlugin : BaseUnityPlugin
     {
         private void Awake()
         {
-            Logger.LogInfo("InputUtils 0.7.7 loaded");
+            Logger.LogInfo("InputUtils loaded");
         }
     }
 }
