@@ -20,7 +20,7 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueList(params T[] acceptableValues)
         {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
+            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("the list is empty", nameof(acceptableValues));
             AcceptableValues = acceptableValues;
         }
 
@@ -34,7 +34,7 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
+            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("the range ends below its start");
             MinValue = minValue;
             MaxValue = maxValue;
         }

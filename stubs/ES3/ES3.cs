@@ -69,8 +69,8 @@ public static class ES3
 
     public static T Load<T>(string key, string filePath)
     {
-        JsonObject root = ReadFile(filePath) ?? throw new FileNotFoundException($"File \"{PathOf(filePath)}\" could not be found.");
-        if (!root.TryGetPropertyValue(key, out JsonNode entry)) throw new KeyNotFoundException($"Key \"{key}\" was not found in file \"{filePath}\".");
+        JsonObject root = ReadFile(filePath) ?? throw new FileNotFoundException($"no save file {PathOf(filePath)}");
+        if (!root.TryGetPropertyValue(key, out JsonNode entry)) throw new KeyNotFoundException($"{filePath} holds no {key}");
         return Read<T>(entry);
     }
 

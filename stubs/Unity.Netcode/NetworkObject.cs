@@ -34,7 +34,7 @@ namespace Unity.Netcode
         public void SpawnWithOwnership(ulong clientId)
         {
             NetworkManager manager = NetworkManager.Singleton;
-            if (manager == null || !manager.IsListening) throw new InvalidOperationException("NetworkManager is not listening, start a server or host before spawning objects");
+            if (manager == null || !manager.IsListening) throw new InvalidOperationException("no session runs: start the host first");
             if (!manager.IsServer) throw new InvalidOperationException("Only the server can spawn NetworkObjects");
             if (IsSpawned) throw new InvalidOperationException($"{name} is already spawned");
             OwnerClientId = clientId;
@@ -88,7 +88,7 @@ namespace Unity.Netcode
         public NetworkObjectReference(NetworkObject networkObject)
         {
             if (networkObject == null) throw new ArgumentNullException(nameof(networkObject));
-            if (!networkObject.IsSpawned) throw new ArgumentException("NetworkObjectReference can only be created from spawned NetworkObjects.");
+            if (!networkObject.IsSpawned) throw new ArgumentException($"{networkObject.name} is not spawned");
             _networkObjectId = networkObject.NetworkObjectId;
         }
 

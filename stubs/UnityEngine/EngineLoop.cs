@@ -236,7 +236,7 @@ namespace UnityEngine
 
         internal static T Instantiate<T>(T original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation) where T : Object
         {
-            if (!Object.Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (!Object.Alive(original)) throw new ArgumentException("nothing to copy: the original is null or destroyed");
             var srcGo = original as GameObject ?? (original as Component)?._go;
             if (srcGo is null)
             {
@@ -320,7 +320,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             if (!Object.Alive(owner) || !owner._go.activeInHierarchy)
             {
-                Debug.LogError($"Coroutine couldn't be started because the game object '{owner?.name}' is inactive!");
+                Debug.LogError($"{owner?.name} is inactive: its coroutine does not start");
                 return null;
             }
             var co = new Coroutine { owner = owner };

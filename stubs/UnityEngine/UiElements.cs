@@ -293,7 +293,7 @@ namespace UnityEngine.UIElements
         {
             for (VisualElement e = child; e != null; e = e.parent)
                 if (e == _content) return;
-            throw new ArgumentException("Cannot scroll to a VisualElement that's not a child of the ScrollView content-container.");
+            throw new ArgumentException("only an element inside this scroll view can be scrolled to");
         }
     }
 }
