@@ -77,10 +77,8 @@ public class CombatPerkTests
         string[] kill = { "spawn-item Shovel", "grab Shovel", "spawn-enemy Crawler 2 2", "use", "use" };
         using (var game = new Game(save: Save.Player(Game.HostId, 1, Save.Skills(new[] { ("LUC", 5) }, new[] { ("MonsterHunter", 1) }))))
         {
-            // 50 × PowerLevel 2 × (1 + 0.2 × Luck 5) × a roll in 0.8..1.2
-            Match loot = Regex.Match(game.Run(kill), @"dead\nitem: Gold bar worth (\d+)");
-            Assert.True(loot.Success);
-            Assert.InRange(int.Parse(loot.Groups[1].Value), 160, 240);
+            // 50 × PowerLevel 2 × (1 + 0.2 × Luck 5) × the seed's roll in 0.8..1.2 (1.105… here), truncated.
+            Assert.Contains("dead\nitem: Gold bar worth 221", game.Run(kill).Replace("\r", ""));
         }
         using (var game = new Game(save: Save.Player(Game.BotId, 1, Save.Skills(new[] { ("LUC", 5) }, new[] { ("MonsterHunter", 1) }))))
             Assert.DoesNotMatch(@"dead\nitem:", game.Run(kill));

@@ -30,12 +30,23 @@ public class LevelsScreenTests
     [Fact]
     public void InXpModeTheNoticeAndCueComeWhenTheRoundEndMakesALevelAvailable()
     {
-        using var game = new Game(save: Save.Player(Game.HostId, 0, Save.Skills(new (string, int)[0]), experience: 100));
-        Assert.Contains("UNLOCKS AT ROUND END", game.Run("menu", "click LevelDownEntryButton", "screen", "close-menu"));
-        Assert.DoesNotContain("LevelUpNotification", game.Run("screen"));
-        Assert.Contains("[sound] play LevelDown LevelReady", game.Run("land", "end-round"));
-        Assert.Contains("[ui] LevelUpNotification(Clone)", game.Run("screen"));
-        Assert.Contains("LVL 0 » 1", game.Run("menu", "click LevelDownEntryButton", "screen"));
+        // Level 1 costs 55 + 8 = 63 XP.
+        using (var game = new Game(save: Save.Player(Game.HostId, 0, Save.Skills(new (string, int)[0]), experience: 100)))
+        {
+            Assert.Contains("UNLOCKS AT ROUND END", game.Run("menu", "click LevelDownEntryButton", "screen", "close-menu"));
+            Assert.DoesNotContain("LevelUpNotification", game.Run("screen"));
+            Assert.Contains("[sound] play LevelDown LevelReady", game.Run("land", "end-round"));
+            Assert.Contains("[ui] LevelUpNotification(Clone)", game.Run("screen"));
+            Assert.Contains("LVL 0 » 1", game.Run("menu", "click LevelDownEntryButton", "screen"));
+        }
+        // 10 + 50 survival XP is short of it.
+        using (var game = new Game(save: Save.Player(Game.HostId, 0, Save.Skills(new (string, int)[0]), experience: 10)))
+        {
+            string output = game.Run("land", "end-round", "screen");
+            Assert.Contains("Total: 60 XP.", output);
+            Assert.DoesNotContain("LevelReady", output);
+            Assert.DoesNotContain("LevelUpNotification", output);
+        }
     }
 
     [Fact]
@@ -57,17 +68,23 @@ public class LevelsScreenTests
     }
 
     [Fact]
-    public void LevelUpSpendsGrantsSpawnsTheItemBesideTheHostSavesAndOffersAbilitiesAtLevel2()
+    public void LevelUpSpendsGrantsSpawnsTheItemBesideTheHostMarksItSavesAndOffersAbilitiesAtLevel2()
     {
-        using var game = new Game(config: FreeMode);
+        var save = Save.Player(Game.HostId, 0, Save.Skills(new (string, int)[0]), experience: 300);
+        save[$"LevelDown_Players_{Game.HostId}_ExperienceReady"] = Save.Bool(true);
+        using var game = new Game(save: save);
         game.Run("menu", "click LevelDownEntryButton", "click AttributeSTR", "click Offering 2");
         string item = OfferingName(2);
         Assert.Contains($"Spawning item {item}", game.Run("click LevelUp"));
         GrabbableObject spawned = Object.FindObjectsOfType<GrabbableObject>().Single(i => i.itemProperties.itemName == item);
         Assert.True(Vector3.Distance(spawned.transform.position, game.Session.Local.transform.position) < 1f);
         Assert.Equal((1, 1), (Host(game).Level, Host(game).SavedSkills.GetAttributeLevel(Attribute.Strength)));
+        // Level 1 costs 55 + 8 = 63 of the 300 XP, and its item raises the mark to 1.
+        Assert.Equal((237L, 63L, 1), (Host(game).Experience, Host(game).InvestedExperience, Host(game).ItemRewardHighWaterMark));
         string saved = File.ReadAllText(game.SavePath);
         Assert.Contains($"\"LevelDown_Players_{Game.HostId}_Level\": {{\"__type\":\"System.Int32\",\"value\":1}}", saved);
+        Assert.Contains($"\"LevelDown_Players_{Game.HostId}_Experience64\": {Save.Long(237)}", saved);
+        Assert.Contains($"\"LevelDown_Players_{Game.HostId}_ItemRewardHighWaterMark\": {Save.Int(1)}", saved);
         Assert.Contains("{\"key\":{\"id\":\"STR\"},\"value\":1}", saved);
         Assert.Equal(Host(game).Provenance.Encode(), ES3.Load<string>($"LevelDown_Players_{Game.HostId}_Provenance", Example.Session.SaveFileName, ""));
 

@@ -17,6 +17,9 @@ public class PassivePerkTests
         // Vanilla: 1 + 2 × 0.77 = 2.54; with the perk the 1.54 above 1 is divided by 1.4.
         Assert.Equal(2.1f, game.Session.Local.carryWeight, 3);
         Assert.Contains("[hud] weight 162 lb\nso strong! :)", screen.Replace("\r", ""));
+        // One bar left: 1 + 0.77 / 1.4.
+        game.Run("drop");
+        Assert.Equal(1.55f, game.Session.Local.carryWeight, 3);
     }
 
     [Fact]
@@ -102,6 +105,9 @@ public class PassivePerkTests
         string output = game.Run("spawn-item Extension-ladder", "grab Extension ladder", "screen", "spawn-item Shovel", "grab Shovel");
         Assert.Contains("two-handed off", output);
         Assert.Contains("holding Shovel", output);
+        Assert.False(game.Session.Local.twoHanded);
+        // Back to the ladder in slot 0, still in one hand.
+        Assert.Contains("two-handed off", game.Run("slot 0", "screen"));
         Assert.False(game.Session.Local.twoHanded);
     }
 }

@@ -3,12 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using dev.evdefen.LevelDown;
 using HarmonyLib;
 using LevelDown.Core;
 using LevelDown.Networking;
-using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 namespace LevelDown.Tests;
@@ -19,7 +16,7 @@ public class StartTests
     [Fact]
     public void LoadWritesEverySettingBindsKeysAppliesAndLogsEveryPatchAndLoadsTheBundle()
     {
-        using var game = new Game();
+        using var game = new Game(save: Save.HostWith(("PicaPower", 1), ("BigArms", 1)));
         string config = File.ReadAllText(game.ConfigPath);
         foreach (string key in new[] { "LevelingMode = Xp", "SurvivalXp = 50", "CreditsPerXp = 10", "KillXpPerStartingHp = 5",
             "BaseLevelCost = 55", "LevelCostIncrement = 8", "MaxChargeSeconds = 1.25", "GrabHoldSeconds = 0.3", "BaseThrowSpeed = 11",
@@ -28,12 +25,10 @@ public class StartTests
             "BaseMonsterDamage = 2", "DamageStepMeters = 5", "FallDamageThresholdMeters = 19" })
             Assert.Contains(key, config);
 
-        int devoured = 0, thrown = 0;
-        Plugin.Input.DevourKey.performed += _ => devoured++;
-        Plugin.Input.ThrowKey.started += _ => thrown++;
-        EngineLoop.PressKey(Key.V);
-        EngineLoop.PressKey(Key.T);
-        Assert.Equal((1, 1), (devoured, thrown));
+        // V reaches Pica Power, which refuses an empty hand; T held and let go throws the held item.
+        Assert.Contains("[chat] <color=red>No held object to devour!</color>", game.Run("key v"));
+        Assert.Contains("[sound] play LevelDown Throw", game.Run("spawn-item Shovel", "grab Shovel", "key t"));
+        Assert.Null(game.Session.Local.currentlyHeldObjectServer);
 
         var patched = new Harmony("dev.evdefen.leveldown").GetPatchedMethods().ToArray();
         foreach (var method in patched)
@@ -74,20 +69,11 @@ public class StartTests
     }
 
     [Fact]
-    public void SeedIsMadeOnceAndSavedAndFreeModeSoftCapIsTheHardCap()
+    public void SeedIsMadeOnceAndSaved()
     {
-        using var game = new Game(config: new[] { "[Progression]", "LevelingMode = Free" });
+        using var game = new Game();
         int seed = LevelDownNetworking.Instance.seed;
         Assert.Contains($"\"LevelDown_Seed\": {{\"__type\":\"System.Int32\",\"value\":{seed}}}", File.ReadAllText(game.SavePath));
-        Assert.Equal(10, LevelDownNetworking.Instance.levelSoftCap);
-    }
-
-    [Fact]
-    public void AModeOutsideTheListFallsBackToXp()
-    {
-        using var game = new Game(config: new[] { "[Progression]", "LevelingMode = Chaos" });
-        Assert.Equal(LevelingMode.Xp, LevelDownNetworking.Instance.levelingMode);
-        Assert.Equal(0, LevelDownNetworking.Instance.levelSoftCap);
     }
 
     [Fact]

@@ -45,13 +45,18 @@ public class XpTests
     }
 
     [Fact]
-    public void AKillWhoseLastHitIsOlderThanTenSecondsCreditsNobody()
+    public void AKillWhoseLastHitIsOlderThanTenSecondsOrByNoPlayerCreditsNobody()
     {
         using var game = new Game();
         game.Run("land", "spawn-enemy Crawler 6", "spawn-item Shovel", "grab Shovel", "use", "wait 11");
         // The enemy dies of something other than a hit, as the game's own hazards kill it.
         EnemyAI enemy = UnityEngine.Object.FindObjectsOfType<EnemyAI>().Single();
         enemy.KillEnemy();
+        Assert.True(enemy.isEnemyDead);
+        // A second one is hit by the Host, then finished by a hit from no player.
+        game.Run("spawn-enemy Crawler 6", "use");
+        enemy = UnityEngine.Object.FindObjectsOfType<EnemyAI>().Single(e => !e.isEnemyDead);
+        enemy.HitEnemyOnLocalClient(5);
         Assert.True(enemy.isEnemyDead);
         Assert.Contains("Round XP: +0 kills, +0 scrap, +50 survival.", game.Run("end-round"));
     }
@@ -75,21 +80,28 @@ public class XpTests
         using (var game = new Game(config: new[] { "[Progression]", "LevelingMode = Free" }, save: new System.Collections.Generic.Dictionary<string, string> { ["LevelDown_SoftLevelCap"] = Save.Int(3) }))
         {
             Assert.Contains("Level cap set to 10", game.Run("land", "end-round"));
-            for (int level = 0; level < 5; level++)
-                LevelDownNetworking.Instance.LevelUpServerRpc(game.Session.Local.NetworkObjectId, level, "STR", 0, 0);
-            Assert.Equal(5, Player(game, 0).Level);
+            game.Run("menu", "click LevelDownEntryButton");
+            // The eleventh confirm is refused at the hard cap.
+            for (int level = 0; level < 11; level++)
+                game.Run("click AttributeSTR", "click Offering 1", "click LevelUp");
+            Assert.Equal(10, Player(game, 0).Level);
         }
     }
 
     [Fact]
-    public void AClientThatLeavesLosesItsBorrowedSkills()
+    public void AClientThatLeavesLosesItsBorrowedSkillsAndQuitClearsEveryBorrow()
     {
-        using var game = new Game();
-        Player(game, 1).ApplyBorrowedSkills(new SkillSet().Add(Capability.CarrySlots));
+        using var game = new Game(players: 3);
+        foreach (int player in new[] { 0, 1 })
+            Player(game, player).ApplyBorrowedSkills(new SkillSet().Add(Capability.CarrySlots));
         Assert.Contains("slots 5 [", game.Run("status Bot"));
-        game.Run("leave 1");
+        // The clients that stay are told to clear it too.
+        Assert.Contains("[net] rpc 2830572253 to client 2: 1 bytes", game.Run("leave 1"));
         Assert.True(Player(game, 1).BorrowedSkills.IsEmpty);
         Assert.Contains("slots 4 [", game.Run("status Bot"));
+        Assert.Contains("slots 5 [", game.Run("status Host"));
+        game.Run("quit");
+        Assert.True(Player(game, 0).BorrowedSkills.IsEmpty);
     }
 
     [Fact]
@@ -115,11 +127,14 @@ public class XpTests
     [Fact]
     public void AJoiningClientGetsTheSynchronisationAndThePlayerSnapshot()
     {
-        using var game = new Game();
+        using var game = new Game(save: Save.Player(Game.HostId, 2, Save.Skills(new[] { ("STR", 2) }, new[] { ("CarryStrength", 2) })));
         string output = game.Run("join 3");
         Assert.Contains("[net] sync LevelDownNetworking to client 3: 36 bytes", output);
         Assert.Contains("[net] sync PlayerControllerB to client 3", output);
-        Assert.Matches(@"\[net\] rpc 824129238 to client 3: \d+ bytes", output);
+        // A flag and a count (5 bytes), then 71 bytes a player for the fixed-width values, empty
+        // sets and strings and the ledger's version "1"; the Host's saved pairs add 4 + 2 × 3 + 4
+        // = 14 bytes (STR) and 4 + 2 × 13 + 4 = 34 (CarryStrength): 5 + 2 × 71 + 48.
+        Assert.Contains("[net] rpc 824129238 to client 3: 195 bytes", output);
         Assert.DoesNotContain("to client 1", output);
     }
 }
