@@ -65,6 +65,9 @@ public class BigArmsTests
         game.Run("wait 0.5");
         Assert.True(host.disableMoveInput);
         Assert.Equal(bot.transform.position + bot.transform.forward * 0.9f + Vector3.up * 0.65f, host.transform.position);
+        // The carried Host may not grab its carrier back.
+        arms.GrabPlayerServerRpc(host.NetworkObjectId, bot.NetworkObjectId);
+        Assert.False(BigArmsNetworkBehaviour.IsGrabbedPlayer(bot.NetworkObjectId));
 
         arms.ThrowPlayerServerRpc(bot.NetworkObjectId, 1.25f, Game.FromBot);
         game.Run("wait 0.3");
@@ -76,7 +79,7 @@ public class BigArmsTests
     }
 
     [Fact]
-    public void FourJumpsWithinTwoSecondsStruggleFree()
+    public void FourJumpsWithinTwoSecondsStruggleFreeAndTheSessionEndDropsACarry()
     {
         using var game = BothWithBigArms();
         PlayerControllerB host = game.Session.Local, bot = game.Session.FindPlayer("Bot");
@@ -90,6 +93,12 @@ public class BigArmsTests
         Assert.False(host.disableMoveInput || host.disableInteract);
         game.Run("wait 1", "jump");
         Assert.True(host.isJumping);
+
+        game.Run("wait 1");
+        BigArmsNetworkBehaviour.Instance.GrabPlayerServerRpc(bot.NetworkObjectId, host.NetworkObjectId, Game.FromBot);
+        Assert.True(BigArmsNetworkBehaviour.IsGrabbedPlayer(host.NetworkObjectId));
+        game.Run("quit");
+        Assert.False(BigArmsNetworkBehaviour.IsGrabbedPlayer(host.NetworkObjectId));
     }
 
     [Fact]

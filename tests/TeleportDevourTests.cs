@@ -28,6 +28,7 @@ public class TeleportDevourTests
     {
         using var game = new Game(save: Save.HostWith(("AdvancedSoulGrafting", 1)));
         var host = game.Session.Local;
+        var model = host.gameObject.AddComponent<UnityEngine.Renderer>();
         game.Run("land", "outside", "die");
         var body = host.deadBody;
         string revive = game.Run("teleport", "status");
@@ -35,6 +36,7 @@ public class TeleportDevourTests
         Assert.Contains("[vfx] play ZapParticle", revive);
         Assert.Contains("Host: health 100, position (3, 0, 3)", revive);
         Assert.True(body == null && host.deadBody == null);
+        Assert.True(model.enabled);
 
         game.Run("outside", "die", "teleport");
         Assert.True(host.isPlayerDead);

@@ -33,7 +33,7 @@ namespace LevelDown.Networking
             if (_instance == null)
             {
                // Fallback: look up the scene singleton if the static is stale.
-               _instance = GameObject.FindGameObjectWithTag("LevelDownNetworking").GetComponent<LevelDownNetworking>();
+               _instance = FindAnyObjectByType<LevelDownNetworking>();
             }
             return _instance;
          }
@@ -1154,11 +1154,16 @@ namespace LevelDown.Networking
             {
                player.ResetRoundAbilities();
             }
-            // Queued snapshots also lose their Soul Grafting flag, so applying one after the reset
-            // does not bring back a used revive.
+            // Queued snapshots also lose their round state, so applying one after the reset does
+            // not bring back a used ability or a borrow.
             foreach (PlayerState state in _pendingPlayerStates.Values)
             {
+               state.PicaPowerUsedThisRound = false;
+               state.CannibalisticTendenciesUsedThisRound = false;
                state.SoulGraftingUsedThisRound = false;
+               state.BorrowedSkills = new SkillSet();
+               state.BorrowedFrom = "";
+               state.ApexPredatorKillsThisRound = 0;
             }
          }
       }

@@ -57,6 +57,11 @@ namespace dev.evdefen.LevelDown.Perks
                 _instance = null;
             }
 
+            // Carries end with the session, so a later session's players start free.
+            GrabbedPlayers.Clear();
+            StruggleStates.Clear();
+            OriginalControls.Clear();
+
             base.OnNetworkDespawn();
         }
 
@@ -190,6 +195,8 @@ namespace dev.evdefen.LevelDown.Perks
                 || grabber.currentlyHeldObjectServer != null
                 || Vector3.Distance(grabber.transform.position, target.transform.position) > 3.5f
                 || GrabbedPlayers.ContainsKey(targetId)
+                || IsHoldingPlayer(targetId)
+                || GrabbedPlayers.ContainsKey(grabberId)
                 || IsHoldingPlayer(grabberId))
             {
                 return;

@@ -24,7 +24,7 @@ public static class HealthRegen
             return;
         }
 
-        if (__instance.health >= 100)
+        if (__instance.health >= 100 || __instance.isPlayerDead)
         {
             return;
         }

@@ -67,7 +67,7 @@ public static class SpatialFortitude
             player.velocityLastFrame = Vector3.zero;
             player.TeleportPlayer(position);
             player.setPositionOfDeadPlayer = false;
-            player.DisablePlayerModel(StartOfRound.Instance.allPlayerObjects[playerId]);
+            player.DisablePlayerModel(StartOfRound.Instance.allPlayerObjects[playerId], true);
             player.Crouch(false);
             player.criticallyInjured = false;
             player.bleedingHeavily = false;

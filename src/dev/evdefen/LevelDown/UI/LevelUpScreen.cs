@@ -38,7 +38,7 @@ namespace dev.evdefen.LevelDown.UI
         private static readonly Color Muted = Hex("#9A6A4E");
         private static readonly Attribute[] AttributeOrder =
             {Attribute.Strength, Attribute.Dexterity, Attribute.Constitution, Attribute.Luck};
-        private static readonly Dictionary<Color, Texture2D> Stripes = new();
+        private static readonly Dictionary<(Color, Color), Texture2D> Stripes = new();
         private static Dictionary<string, string> _capabilityNames;
         private static bool _loggedFonts;
         private static Font _hudFont;
@@ -888,7 +888,7 @@ namespace dev.evdefen.LevelDown.UI
         {
             // The null check catches textures that Unity has already destroyed, which still sit in
             // the dictionary as fake-null entries.
-            if (Stripes.TryGetValue(color, out Texture2D texture) && texture != null) return texture;
+            if (Stripes.TryGetValue((color, gap), out Texture2D texture) && texture != null) return texture;
             texture = new Texture2D(16, 16, TextureFormat.RGBA32, false)
             {
                 wrapMode = TextureWrapMode.Repeat,
@@ -899,7 +899,7 @@ namespace dev.evdefen.LevelDown.UI
                 for (int x = 0; x < 16; x++)
                     texture.SetPixel(x, y, (x + y) % 16 < 8 ? color : gap);
             texture.Apply();
-            Stripes[color] = texture;
+            Stripes[(color, gap)] = texture;
             return texture;
         }
 
