@@ -1634,7 +1634,7 @@ namespace LevelDown.Networking
       /// This marker for the special slot must stay at or above any ItemSlots length, or a real
       /// slot index would be read as the special slot.
       /// </summary>
-      private const int ItemOnlyInventorySlot = 50;
+      internal const int ItemOnlyInventorySlot = 50;
 
       /// <summary>
       /// These are defaults. The server overwrites them from config and the save in Awake, and late

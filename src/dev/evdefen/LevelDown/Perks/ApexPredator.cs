@@ -2,6 +2,7 @@ using System.Linq;
 using GameNetcodeStuff;
 using HarmonyLib;
 using LevelDown.Core;
+using LevelDown.Networking;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -52,7 +53,7 @@ namespace dev.evdefen.LevelDown.Perks
             if (levelDownPlayer.Skills.GetCapabilityLevel(Capability.ApexPredator) <= 0) return;
 
             var kills = levelDownPlayer.RegisterApexPredatorKill();
-            global::LevelDown.Networking.LevelDownNetworking.Instance.SetApexPredatorKillsClientRpc(
+            LevelDownNetworking.Instance.SetApexPredatorKillsClientRpc(
                 levelDownPlayer.GetNetworkId(),
                 kills
             );

@@ -6,6 +6,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
 using LevelDown.Core;
+using LevelDown.Networking;
 using dev.evdefen.LevelDown.Patches;
 using dev.evdefen.LevelDown.Utilities;
 using System;
@@ -100,14 +101,12 @@ namespace dev.evdefen.LevelDown.Perks
                 return;
             }
 
-            bool disableMoveInput = target.disableMoveInput;
-            bool disableInteract = target.disableInteract;
             // Capture the target's own input flags only on the first frame of a carry. Later
             // frames would otherwise store the forced true values, and release would leave the
             // player locked.
             if (!OriginalControls.ContainsKey(targetId))
             {
-                OriginalControls[targetId] = (disableMoveInput, disableInteract);
+                OriginalControls[targetId] = (target.disableMoveInput, target.disableInteract);
             }
 
             target.disableMoveInput = true;
@@ -272,16 +271,16 @@ namespace dev.evdefen.LevelDown.Perks
 
             // Collect the target ids first. ReleasePlayer removes entries from GrabbedPlayers, and
             // that cannot happen while it is being enumerated.
-            List<ulong> holders = new List<ulong>();
+            List<ulong> targetIds = new List<ulong>();
             foreach (KeyValuePair<ulong, ulong> pair in GrabbedPlayers)
             {
                 if (pair.Value == playerId)
                 {
-                    holders.Add(pair.Key);
+                    targetIds.Add(pair.Key);
                 }
             }
 
-            foreach (ulong targetId in holders)
+            foreach (ulong targetId in targetIds)
             {
                 ReleasePlayer(targetId, Vector3.zero);
             }
@@ -321,14 +320,14 @@ namespace dev.evdefen.LevelDown.Perks
             float throwSpeed = (Plugin.BigArmsBaseThrowSpeed.Value + strengthLevel * Plugin.BigArmsStrengthSpeed.Value) * chargeFactor / Mathf.Sqrt(weight);
             Vector3 aim = player.gameplayCamera.transform.forward;
             // Adds 12% of the speed upward for a shallow arc. Player throws use 65%.
-            Vector3 fired = aim.normalized * throwSpeed + Vector3.up * (throwSpeed * 0.12f);
+            Vector3 velocity = aim.normalized * throwSpeed + Vector3.up * (throwSpeed * 0.12f);
             int targetFloorRotation = Mathf.RoundToInt(player.transform.eulerAngles.y);
             bool inElevator = player.isInElevator;
             bool inShipRoom = player.isInHangarShipRoom;
-            Transform elevatorParent = inElevator ? StartOfRound.Instance.elevatorTransform : StartOfRound.Instance.propsContainer;
+            Transform dropParent = inElevator ? StartOfRound.Instance.elevatorTransform : StartOfRound.Instance.propsContainer;
             // The drop position is given in the local space of the elevator or props container,
             // whichever the item is dropped under.
-            Vector3 targetFloorPosition = elevatorParent.InverseTransformPoint(item.GetItemFloorPosition(item.transform.position));
+            Vector3 targetFloorPosition = dropParent.InverseTransformPoint(item.GetItemFloorPosition(item.transform.position));
 
             // Order matters. First the owner client drops the item from its own hands, then the
             // game's throw RPC drops it for everyone, and only then is the flight launched.
@@ -340,7 +339,7 @@ namespace dev.evdefen.LevelDown.Perks
                 item.NetworkObject,
                 playerId,
                 fireOrigin,
-                fired,
+                velocity,
                 item.transform.rotation,
                 UnityEngine.Random.insideUnitSphere * 230f,
                 NetworkManager.ServerTime.Time);
@@ -373,12 +372,12 @@ namespace dev.evdefen.LevelDown.Perks
             player.SetSpecialGrabAnimationBool(false, item);
             player.playerBodyAnimator.SetBool("cancelHolding", true);
             player.playerBodyAnimator.SetTrigger("Throw");
-            // For slot 50 the hidden icon is itemOnlySlotIcon, read by reflection. Any other slot
-            // indexes itemSlotIcons.
-            if (player.currentItemSlot == 50)
+            // For the special slot the hidden icon is itemOnlySlotIcon, read by reflection. Any
+            // other slot indexes itemSlotIcons.
+            if (player.currentItemSlot == LevelDownNetworking.ItemOnlyInventorySlot)
             {
-                Image holdingOnlySlot = AccessTools.Field(typeof(HUDManager), "itemOnlySlotIcon")?.GetValue(HUDManager.Instance) as Image;
-                if (holdingOnlySlot != null) holdingOnlySlot.enabled = false;
+                Image specialSlotIcon = AccessTools.Field(typeof(HUDManager), "itemOnlySlotIcon")?.GetValue(HUDManager.Instance) as Image;
+                if (specialSlotIcon != null) specialSlotIcon.enabled = false;
             }
             else HUDManager.Instance.itemSlotIcons[player.currentItemSlot].enabled = false;
             HUDManager.Instance.holdingTwoHandedItem.enabled = false;
@@ -411,9 +410,9 @@ namespace dev.evdefen.LevelDown.Perks
 
             // The flight component is added on first use and reused for later throws of the same
             // item.
-            BigArmsThrownItem presentation = item.GetComponent<BigArmsThrownItem>()
+            BigArmsThrownItem flight = item.GetComponent<BigArmsThrownItem>()
                 ?? item.gameObject.AddComponent<BigArmsThrownItem>();
-            presentation.Initialize(item, throwerId, position, velocity, rotation, spin, startedAt);
+            flight.Initialize(item, throwerId, position, velocity, rotation, spin, startedAt);
         }
 
         internal void FinishItemThrow(GrabbableObject item, Vector3 position, Quaternion rotation)
@@ -450,9 +449,9 @@ namespace dev.evdefen.LevelDown.Perks
 
             // Added if missing so the landing still applies where the launch RPC did not create
             // the component.
-            BigArmsThrownItem presentation = item.GetComponent<BigArmsThrownItem>()
+            BigArmsThrownItem flight = item.GetComponent<BigArmsThrownItem>()
                 ?? item.gameObject.AddComponent<BigArmsThrownItem>();
-            presentation.Finish(item, position, rotation, floorPosition);
+            flight.Finish(item, position, rotation, floorPosition);
         }
 
         [ServerRpc(RequireOwnership = false)]

@@ -94,12 +94,12 @@ public class BigArmsThrownItem : MonoBehaviour
             var hits = Physics.SphereCastAll(previousPosition, 0.15f, movement.normalized, movement.magnitude, ~0, QueryTriggerInteraction.Collide);
             foreach (var hit in hits)
             {
-                var collectedPlayer = hit.collider.GetComponentInParent<PlayerControllerB>();
-                var hitEnemyForTrigger = hit.collider.GetComponentInParent<EnemyAI>();
+                var hitPlayer = hit.collider.GetComponentInParent<PlayerControllerB>();
+                var hitEnemy = hit.collider.GetComponentInParent<EnemyAI>();
                 // Ignores the item's own colliders, the thrower, player colliders other than the
                 // player's main controller, triggers that don't belong to an enemy, and dead
                 // targets.
-                if (hit.collider.transform.IsChildOf(transform) || (collectedPlayer != null && collectedPlayer == thrower) || (collectedPlayer != null && hit.collider != collectedPlayer.thisController) || (hit.collider.isTrigger && hitEnemyForTrigger == null) || (collectedPlayer != null && collectedPlayer.isPlayerDead) || (hitEnemyForTrigger != null && hitEnemyForTrigger.isEnemyDead))
+                if (hit.collider.transform.IsChildOf(transform) || (hitPlayer != null && hitPlayer == thrower) || (hitPlayer != null && hit.collider != hitPlayer.thisController) || (hit.collider.isTrigger && hitEnemy == null) || (hitPlayer != null && hitPlayer.isPlayerDead) || (hitEnemy != null && hitEnemy.isEnemyDead))
                 {
                     continue;
                 }
@@ -189,10 +189,9 @@ public class BigArmsThrownItem : MonoBehaviour
     /// </summary>
     void OnDestroy()
     {
-        var item = _item;
-        if (_active && item != null)
+        if (_active && _item != null)
         {
-            RestoreFalling(transform.position, transform.rotation, item.GetItemFloorPosition(transform.position));
+            RestoreFalling(transform.position, transform.rotation, _item.GetItemFloorPosition(transform.position));
         }
     }
 }

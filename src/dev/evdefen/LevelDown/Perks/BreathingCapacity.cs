@@ -47,7 +47,7 @@ public static class BreathingCapacity
             Active = true
         };
         // With m = 2, a full stored value of 2 reads to the game as 1.
-        startOfRound.drowningTimer = StartOfRound.Instance.drowningTimer / effectiveMultiplier;
+        startOfRound.drowningTimer = startOfRound.drowningTimer / effectiveMultiplier;
     }
 
     [HarmonyPostfix]
@@ -77,8 +77,7 @@ public static class BreathingCapacity
             // Out of water, the stored value refills by one unit per second, clamped to [0.1m, m].
             // With m = 2 that is [0.2, 2].
             var recoveryFloor = 0.1f * __state.Multiplier;
-            var timerBonus = Time.deltaTime;
-            startOfRound.drowningTimer = Mathf.Clamp(__state.OriginalTimer + timerBonus, recoveryFloor, __state.Multiplier);
+            startOfRound.drowningTimer = Mathf.Clamp(__state.OriginalTimer + Time.deltaTime, recoveryFloor, __state.Multiplier);
         }
     }
 

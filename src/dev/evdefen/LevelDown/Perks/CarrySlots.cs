@@ -89,61 +89,61 @@ public static class CarrySlots
             : null;
         // Discarding other items can reset these fields. They are restored afterwards when the
         // held item survives.
-        var stateBeforeDrop = player.activatingItem;
+        var activatingBeforeDrop = player.activatingItem;
         var inspectingBeforeDrop = player.IsInspectingItem;
         var usableItemQE = player.equippedUsableItemQE;
         var droppedAny = false;
         for (var i = targetSlotCount; i < player.ItemSlots.Length; i++)
         {
-            var oldSlot = player.ItemSlots[i];
-            if (oldSlot == null)
+            var droppedItem = player.ItemSlots[i];
+            if (droppedItem == null)
             {
                 continue;
             }
             droppedAny = true;
             // Dropping the item in hand plays the release animation.
-            var heldItem = oldSlot == player.currentlyHeldObjectServer;
-            if (heldItem)
+            var wasHeld = droppedItem == player.currentlyHeldObjectServer;
+            if (wasHeld)
             {
                 if (player.IsOwner)
                 {
-                    player.SetSpecialGrabAnimationBool(false, oldSlot);
+                    player.SetSpecialGrabAnimationBool(false, droppedItem);
                 }
                 player.playerBodyAnimator.SetBool("cancelHolding", true);
                 player.playerBodyAnimator.SetTrigger("Throw");
             }
-            oldSlot.parentObject = null;
-            oldSlot.heldByPlayerOnServer = false;
+            droppedItem.parentObject = null;
+            droppedItem.heldByPlayerOnServer = false;
             // World pose is kept while the item moves under the ship or props container.
-            oldSlot.transform.SetParent(
+            droppedItem.transform.SetParent(
                 player.isInElevator ? player.playersManager.elevatorTransform : player.playersManager.propsContainer,
                 worldPositionStays: true);
-            player.SetItemInElevator(player.isInHangarShipRoom, player.isInElevator, oldSlot);
-            oldSlot.EnablePhysics(true);
-            oldSlot.EnableItemMeshes(true);
-            oldSlot.transform.localScale = oldSlot.originalScale;
-            oldSlot.isHeld = false;
-            oldSlot.isPocketed = false;
+            player.SetItemInElevator(player.isInHangarShipRoom, player.isInElevator, droppedItem);
+            droppedItem.EnablePhysics(true);
+            droppedItem.EnableItemMeshes(true);
+            droppedItem.transform.localScale = droppedItem.originalScale;
+            droppedItem.isHeld = false;
+            droppedItem.isPocketed = false;
             // The item falls from where it currently is. The random fallTime gives each item
             // dropped together a different start.
-            oldSlot.startFallingPosition = oldSlot.transform.parent.InverseTransformPoint(oldSlot.transform.position);
-            oldSlot.FallToGround(true);
-            oldSlot.fallTime = UnityEngine.Random.Range(-0.3f, 0.05f);
+            droppedItem.startFallingPosition = droppedItem.transform.parent.InverseTransformPoint(droppedItem.transform.position);
+            droppedItem.FallToGround(true);
+            droppedItem.fallTime = UnityEngine.Random.Range(-0.3f, 0.05f);
             player.ItemSlots[i] = null;
             // Only the owner runs the discard callback and hides the slot icon.
             if (player.IsOwner)
             {
-                oldSlot.DiscardItemOnClient();
+                droppedItem.DiscardItemOnClient();
                 if (HUDManager.Instance != null && HUDManager.Instance.itemSlotIcons != null && i < HUDManager.Instance.itemSlotIcons.Length)
                 {
                     HUDManager.Instance.itemSlotIcons[i].enabled = false;
                 }
             }
-            else if (!oldSlot.itemProperties.syncDiscardFunction)
+            else if (!droppedItem.itemProperties.syncDiscardFunction)
             {
-                oldSlot.playerHeldBy = null;
+                droppedItem.playerHeldBy = null;
             }
-            if (heldItem)
+            if (wasHeld)
             {
                 player.currentlyHeldObjectServer = null;
                 player.currentlyHeldObject = null;
@@ -162,7 +162,7 @@ public static class CarrySlots
         // them.
         if (droppedAny && heldBeforeDrop != null)
         {
-            player.activatingItem = stateBeforeDrop;
+            player.activatingItem = activatingBeforeDrop;
             player.IsInspectingItem = inspectingBeforeDrop;
             player.equippedUsableItemQE = usableItemQE;
             RestoreRetainedWalkieControls(player);

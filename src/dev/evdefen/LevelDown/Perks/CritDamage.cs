@@ -59,14 +59,14 @@ public static class CritDamage
 
         if (success && crit)
         {
-            Component component2 = component as Component;
-            Collider collider = component2 != null ? component2.GetComponent<Collider>() : null;
+            Component hitComponent = component as Component;
+            Collider collider = hitComponent != null ? hitComponent.GetComponent<Collider>() : null;
             // Effect position falls back from the collider's bounds centre, to the component's
             // transform, to a point along the swing from the player.
             Vector3 position = collider != null
                 ? collider.bounds.center
-                : component2 != null
-                    ? component2.transform.position
+                : hitComponent != null
+                    ? hitComponent.transform.position
                     : player.transform.position + direction;
             Particles.PlayCritDamage(position);
         }
@@ -85,15 +85,15 @@ public static class CritDamage
     private static int CheckForce(PlayerControllerB player, int force, out bool crit)
     {
         crit = false;
-        var critChance = LevelDownPlayer.GetForPlayer(player);
-        var chanceLevel = critChance.Skills.GetCapabilityLevel(Capability.CritChance);
-        var apexPredatorLevel = critChance.Skills.GetCapabilityLevel(Capability.ApexPredator);
+        var levelDownPlayer = LevelDownPlayer.GetForPlayer(player);
+        var chanceLevel = levelDownPlayer.Skills.GetCapabilityLevel(Capability.CritChance);
+        var apexPredatorLevel = levelDownPlayer.Skills.GetCapabilityLevel(Capability.ApexPredator);
         // Apex Predator adds one crit damage level, so it can crit even with no CritDamage level.
-        var critDamageLevel = critChance.Skills.GetCapabilityLevel(Capability.CritDamage) + (apexPredatorLevel > 0 ? 1 : 0);
+        var critDamageLevel = levelDownPlayer.Skills.GetCapabilityLevel(Capability.CritDamage) + (apexPredatorLevel > 0 ? 1 : 0);
         if (critDamageLevel <= 0) return force;
 
         float chance = 0.1f * chanceLevel +
-                       ApexPredator.GetMeleeCritChanceBonus(critChance);
+                       ApexPredator.GetMeleeCritChanceBonus(levelDownPlayer);
         // A chance of 1 or more always crits. The excess above 1 is added to the multiplier.
         // Example: force 1, CritDamage 1, chance 1.3 gives 1 + RoundRandom(1.3).
         crit = chance >= 1 || Random.value < chance;

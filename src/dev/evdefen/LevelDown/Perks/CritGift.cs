@@ -23,8 +23,7 @@ public static class CritGift
 
         // Falls back to the previous holder because the box may no longer be held when it is
         // opened.
-        PlayerControllerB player = (__instance as GrabbableObject)?.playerHeldBy
-                                   ?? __instance.previousPlayerHeldBy;
+        PlayerControllerB player = __instance.playerHeldBy ?? __instance.previousPlayerHeldBy;
         if (player is null) return;
         int extras = CheckExtras(player);
         for (int i = 0; i < extras; i++)
@@ -47,19 +46,19 @@ public static class CritGift
         return exec != server || !isServer;
     }
 
-    public static void OpenGiftBoxExtra(ref GiftBoxItem __instance)
+    public static void OpenGiftBoxExtra(ref GiftBoxItem giftBox)
     {
-        if (__instance.objectInPresent is null) return;
+        if (giftBox.objectInPresent is null) return;
         // Each extra is a copy of the box's content, with the same value.
-        ItemSpawning.SpawnItem(__instance.objectInPresent, __instance.transform.position + ItemSpawning.GetRandomOffset(), __instance.previousPlayerHeldBy,
-            __instance.objectInPresentValue);
+        ItemSpawning.SpawnItem(giftBox.objectInPresent, giftBox.transform.position + ItemSpawning.GetRandomOffset(), giftBox.previousPlayerHeldBy,
+            giftBox.objectInPresentValue);
     }
 
     public static int CheckExtras(PlayerControllerB player)
     {
-        var critChance = LevelDownPlayer.GetForPlayer(player);
-        var chanceLevel = critChance.Skills.GetCapabilityLevel(Capability.CritChance);
-        var giftLevel = critChance.Skills.GetCapabilityLevel(Capability.CritGift);
+        var levelDownPlayer = LevelDownPlayer.GetForPlayer(player);
+        var chanceLevel = levelDownPlayer.Skills.GetCapabilityLevel(Capability.CritChance);
+        var giftLevel = levelDownPlayer.Skills.GetCapabilityLevel(Capability.CritGift);
         if (giftLevel <= 0) return 0;
 
         // At 10% per CritChance level, a success yields giftLevel extra items at once.

@@ -65,7 +65,7 @@ public static class GamblingLuck
 
         var skills = levelDownPlayer.Skills;
         // Clamp01 caps the floor at 1.0, so Luck above 100 adds nothing.
-        float minimum = Mathf.Clamp01((float)skills.GetAttributeLevel(Attribute.Luck) * LuckPerAttributePoint);
+        float minimum = Mathf.Clamp01(skills.GetAttributeLevel(Attribute.Luck) * LuckPerAttributePoint);
 
         float current = Mathf.Clamp01((float)_luckinessField.GetValue(__instance));
         // If one more decay step still stays above the floor, normal processing continues.

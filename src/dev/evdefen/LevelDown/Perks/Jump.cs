@@ -66,7 +66,7 @@ public static class Jump
         matcher
             .MatchStartForward(
             new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(PlayerControllerB), "isPlayerSliding"))
-        ).Advance(-1).CreateLabel(out var level0);
+        ).Advance(-1).CreateLabel(out var extraJumpTarget);
 
 
 
@@ -84,7 +84,7 @@ public static class Jump
         // When an extra jump remains, the grounded check is skipped.
         matcher.Insert(
             new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(Jump), nameof(HasDoubleJump))),
-            new CodeInstruction(OpCodes.Brtrue, level0)
+            new CodeInstruction(OpCodes.Brtrue, extraJumpTarget)
         );
 
         matcher.AddLabels(labels);
@@ -116,7 +116,7 @@ public static class Jump
             LevelDown.Patches.AbilityAudio.Play(
                 LevelDown.Patches.AbilityCue.DoubleJump,
                 player.transform.position,
-                jt.jumpCounter >= 2 ? 1.18f : 1f
+                jt.jumpCounter >= 2 ? LevelDown.Patches.AbilityAudio.TripleJumpPitch : 1f
             );
         }
     }

@@ -19,18 +19,18 @@ public static class MonsterHunter
                                                             scrap.spawnableItem.maxValue >= valueToSpawn);
         if (eligibleScrap.Count == 0)
         {
-            float minOffset = float.MaxValue;
+            float closestOffset = float.MaxValue;
             SpawnableItemWithRarity closestScrap = null;
             foreach (var scrap in spawnableScrap)
             {
                 // Measures how far the value lies outside an item's range. At most one of the two
                 // terms is non-zero. Returns null only when the list is empty.
-                float minMinOffset = Mathf.Max(scrap.spawnableItem.minValue - valueToSpawn, 0);
-                float minMaxOffset = Mathf.Max(valueToSpawn - scrap.spawnableItem.maxValue, 0);
-                float maxMinOffset = Mathf.Max(minMinOffset, minMaxOffset);
-                if (maxMinOffset < minOffset)
+                float belowMin = Mathf.Max(scrap.spawnableItem.minValue - valueToSpawn, 0);
+                float aboveMax = Mathf.Max(valueToSpawn - scrap.spawnableItem.maxValue, 0);
+                float offset = Mathf.Max(belowMin, aboveMax);
+                if (offset < closestOffset)
                 {
-                    minOffset = maxMinOffset;
+                    closestOffset = offset;
                     closestScrap = scrap;
                 }
             }
@@ -42,7 +42,7 @@ public static class MonsterHunter
         return eligibleScrap[randomIndex];
     }
 
-    public static void AddLoot(EnemyAI __instance, DamageCredit damageCredit)
+    public static void AddLoot(EnemyAI enemy, DamageCredit damageCredit)
     {
         // Only the server spawns loot.
         if (Unity.Netcode.NetworkManager.Singleton == null || !Unity.Netcode.NetworkManager.Singleton.IsServer)
@@ -59,16 +59,16 @@ public static class MonsterHunter
         }
 
         // The highest Luck among qualifying damagers sets the value scale.
-        var bestMonsterHunter = damagers.Max(p => p.Skills.GetAttributeLevel(Attribute.Luck));
+        var bestLuck = damagers.Max(p => p.Skills.GetAttributeLevel(Attribute.Luck));
 
         Plugin.Logger.LogInfo("MonsterHunter: Enemy killed, adding extra loot.");
 
-        float powerLevel = __instance.enemyType.PowerLevel;
-        float level = 1f + (bestMonsterHunter * 0.2f);
-        float luck = Random.Range(0.8f, 1.2f);
+        float powerLevel = enemy.enemyType.PowerLevel;
+        float luckMultiplier = 1f + (bestLuck * 0.2f);
+        float roll = Random.Range(0.8f, 1.2f);
         // Example: PowerLevel 2, Luck 10 (×3) and a roll of 1.0 give 300. The result is truncated
         // toward zero.
-        int valueToSpawn = (int)(50 * powerLevel * level * luck);
+        int valueToSpawn = (int)(50 * powerLevel * luckMultiplier * roll);
 
         var spawnableScrap = RoundManager.Instance.currentLevel.spawnableScrap;
         SpawnableItemWithRarity scrapToSpawn = GetRandomScrap(valueToSpawn, spawnableScrap);
@@ -80,6 +80,6 @@ public static class MonsterHunter
         }
 
         // The value is valueToSpawn even when the closest item's range doesn't cover it.
-        ItemSpawning.SpawnItem(scrapToSpawn.spawnableItem.spawnPrefab, __instance.transform.position + ItemSpawning.GetRandomOffset(), null, valueToSpawn);
+        ItemSpawning.SpawnItem(scrapToSpawn.spawnableItem.spawnPrefab, enemy.transform.position + ItemSpawning.GetRandomOffset(), null, valueToSpawn);
     }
 }

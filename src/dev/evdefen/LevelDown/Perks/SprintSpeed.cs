@@ -17,7 +17,7 @@ public static class SprintSpeed
     {
         // Matching to the end leaves the cursor on the 2.25 constant. A call that pushes a float
         // replaces it, and only the first match changes.
-        var instructions = new CodeMatcher(codes, generator)
+        var matcher = new CodeMatcher(codes, generator)
             .MatchEndForward(
                 new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(PlayerControllerB), "sprintMultiplier")),
                 new CodeMatch(OpCodes.Ldc_R4, 2.25f)
@@ -26,14 +26,14 @@ public static class SprintSpeed
                     nameof(GetSprintSpeed)))
             );
 
-        return instructions.Instructions();
+        return matcher.Instructions();
     }
 
     public static float GetSprintSpeed()
     {
         // This reads the local player's level for whichever player runs Update.
-        var skillLevel = global::LevelDown.Core.LevelDownPlayer.GetLocal().Skills
-            .GetCapabilityLevel(global::LevelDown.Core.Capability.SprintSpeed);
+        var skillLevel = LevelDownPlayer.GetLocal().Skills
+            .GetCapabilityLevel(Capability.SprintSpeed);
         // Adds 40% per level over 2.25, so level 1 gives 3.15 and level 2 gives 4.05, with no
         // upper bound here.
         return 2.25f * (1 + skillLevel * 0.4f);

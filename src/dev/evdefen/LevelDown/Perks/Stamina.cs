@@ -8,7 +8,7 @@ namespace dev.evdefen.LevelDown.Perks;
 public static class Stamina
 {
     [OnCapabilityChange("Stamina")]
-    public static void OnStaminaChange(global::LevelDown.Core.LevelDownPlayer levelDownPlayer, int level, int oldLevel)
+    public static void OnStaminaChange(LevelDownPlayer levelDownPlayer, int level, int oldLevel)
     {
         var playerController = levelDownPlayer.GetComponent<PlayerControllerB>();
         Plugin.Logger.LogInfo($"Stamina level changed to {level} for player {playerController.playerUsername}");
