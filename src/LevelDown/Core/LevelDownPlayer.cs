@@ -192,7 +192,7 @@ namespace LevelDown.Core
 
             foreach (var handler in capabilityHandlers)
             {
-                object result = handler.Method.Invoke(null, new object[] { this, level, prevLevel });
+                handler.Method.Invoke(null, new object[] { this, level, prevLevel });
             }
         }
 
@@ -200,16 +200,15 @@ namespace LevelDown.Core
         {
             // Transformers must be static methods taking (LevelDownPlayer, SkillSet, int, int) and
             // returning a SkillSet. They are chained, each receiving the previous output.
-            var capabilityTransformer = Assembly.GetExecutingAssembly().GetTypes()
+            var capabilityTransformers = Assembly.GetExecutingAssembly().GetTypes()
                 .SelectMany(t => t.GetMethods())
                 .Where(m => m.GetCustomAttributes(typeof(CapabilityTransformer), false).Length > 0)
                 .Select(m => new { Method = m, Attribute = (CapabilityTransformer)m.GetCustomAttributes(typeof(CapabilityTransformer), false)[0] })
                 .Where(m => m.Attribute.Capability == capability);
 
-            foreach (var handler in capabilityTransformer)
+            foreach (var handler in capabilityTransformers)
             {
-                object result = handler.Method.Invoke(null, new object[] { this, skillSet, level, prevLevel });
-                skillSet = (SkillSet)result;
+                skillSet = (SkillSet)handler.Method.Invoke(null, new object[] { this, skillSet, level, prevLevel });
             }
 
             return skillSet;
@@ -479,23 +478,23 @@ namespace LevelDown.Core
         public void Load()
         {
             if (NetworkManager.Singleton?.IsServer != true) return;
-            PlayerControllerB component = GetComponent<PlayerControllerB>();
-            if (component.playerSteamId == 0 || (_hasLoaded && _loadedSteamId == component.playerSteamId))
+            PlayerControllerB controller = GetComponent<PlayerControllerB>();
+            if (controller.playerSteamId == 0 || (_hasLoaded && _loadedSteamId == controller.playerSteamId))
             {
                 return;
             }
 
             Plugin.Logger.LogInfo("Loading player data");
 
-            int level = ES3.Load($"LevelDown_Players_{component.playerSteamId}_Level", GameNetworkManager.Instance.currentSaveFileName, 0);
-            SkillSet savedSkills = ES3.Load($"LevelDown_Players_{component.playerSteamId}_Skills", GameNetworkManager.Instance.currentSaveFileName, new SkillSet()).FixDeserialization();
+            int level = ES3.Load($"LevelDown_Players_{controller.playerSteamId}_Level", GameNetworkManager.Instance.currentSaveFileName, 0);
+            SkillSet savedSkills = ES3.Load($"LevelDown_Players_{controller.playerSteamId}_Skills", GameNetworkManager.Instance.currentSaveFileName, new SkillSet()).FixDeserialization();
             // Prefers the 64-bit key and falls back to the 32-bit key, then to 0.
-            long experience = ES3.Load<long>($"LevelDown_Players_{component.playerSteamId}_Experience64", GameNetworkManager.Instance.currentSaveFileName,
-                ES3.Load($"LevelDown_Players_{component.playerSteamId}_Experience", GameNetworkManager.Instance.currentSaveFileName, 0));
-            bool experienceReady = ES3.Load($"LevelDown_Players_{component.playerSteamId}_ExperienceReady", GameNetworkManager.Instance.currentSaveFileName, false);
-            int respecCount = ES3.Load($"LevelDown_Players_{component.playerSteamId}_RespecCount", GameNetworkManager.Instance.currentSaveFileName, 0);
+            long experience = ES3.Load<long>($"LevelDown_Players_{controller.playerSteamId}_Experience64", GameNetworkManager.Instance.currentSaveFileName,
+                ES3.Load($"LevelDown_Players_{controller.playerSteamId}_Experience", GameNetworkManager.Instance.currentSaveFileName, 0));
+            bool experienceReady = ES3.Load($"LevelDown_Players_{controller.playerSteamId}_ExperienceReady", GameNetworkManager.Instance.currentSaveFileName, false);
+            int respecCount = ES3.Load($"LevelDown_Players_{controller.playerSteamId}_RespecCount", GameNetworkManager.Instance.currentSaveFileName, 0);
             const string investedFieldName = "InvestedExperience";
-            string investedKey = $"LevelDown_Players_{component.playerSteamId}_{investedFieldName}";
+            string investedKey = $"LevelDown_Players_{controller.playerSteamId}_{investedFieldName}";
             long investedExperience;
             if (ES3.KeyExists(investedKey, GameNetworkManager.Instance.currentSaveFileName))
             {
@@ -508,7 +507,7 @@ namespace LevelDown.Core
                 ES3.Save(investedKey, investedExperience, GameNetworkManager.Instance.currentSaveFileName);
             }
             const string rewardFieldName = "ItemRewardHighWaterMark";
-            string rewardKey = $"LevelDown_Players_{component.playerSteamId}_{rewardFieldName}";
+            string rewardKey = $"LevelDown_Players_{controller.playerSteamId}_{rewardFieldName}";
             int itemRewardHighWaterMark;
             if (ES3.KeyExists(rewardKey, GameNetworkManager.Instance.currentSaveFileName))
             {
@@ -521,7 +520,7 @@ namespace LevelDown.Core
                 ES3.Save(rewardKey, itemRewardHighWaterMark, GameNetworkManager.Instance.currentSaveFileName);
             }
             ProvenanceLedger provenance = ProvenanceLedger.Decode(
-                ES3.Load($"LevelDown_Players_{component.playerSteamId}_Provenance", GameNetworkManager.Instance.currentSaveFileName, ""));
+                ES3.Load($"LevelDown_Players_{controller.playerSteamId}_Provenance", GameNetworkManager.Instance.currentSaveFileName, ""));
             // Clears per-round usage and borrowed skills before the saved state is applied.
             ResetRoundAbilities();
             SetRespecState(respecCount, investedExperience, itemRewardHighWaterMark, true);
@@ -530,11 +529,11 @@ namespace LevelDown.Core
             // Marked loaded before ApplyState, so capability handlers see HasLoadedProgression as
             // true. The loaded notification goes out only after the state is applied.
             _hasLoaded = true;
-            _loadedSteamId = component.playerSteamId;
+            _loadedSteamId = controller.playerSteamId;
             // Passing true re-runs every capability handler, even for levels equal to the previous
             // state.
             ApplyState(level, savedSkills, true);
-            Networking.LevelDownNetworking.NotifyPlayerLoaded();
+            LevelDownNetworking.NotifyPlayerLoaded();
         }
     }
 

@@ -67,8 +67,7 @@ public class SkillSet : INetworkSerializable
     public string DescribeAll()
     {
         string result = "";
-        var filtered = GetAllCapabilities();
-        foreach (var capability in filtered)
+        foreach (var capability in GetAllCapabilities())
         {
             result += $"{capability.Key.Describe(capability.Value)}\n";
         }
@@ -81,8 +80,7 @@ public class SkillSet : INetworkSerializable
     public string DescribeDiff(SkillSet other)
     {
         string result = "";
-        var allCaps = GetAllCapabilities();
-        foreach (var capability in allCaps)
+        foreach (var capability in GetAllCapabilities())
         {
             int thisLevel = GetCapabilityLevel(capability.Key);
             int otherLevel = other.GetCapabilityLevel(capability.Key);

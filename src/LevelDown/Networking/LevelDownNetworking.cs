@@ -347,8 +347,7 @@ namespace LevelDown.Networking
                return;
             }
             player.SetExperience(experience, readyToSpend);
-            LevelDownPlayer localPlayer = LevelDownPlayer.GetLocal();
-            if (player == localPlayer)
+            if (player == LevelDownPlayer.GetLocal())
             {
                LevelUpNotification.Refresh();
             }
@@ -374,13 +373,13 @@ namespace LevelDown.Networking
          if (__rpc_exec_stage == __RpcExecStage.Execute && (NetworkManager.IsClient || NetworkManager.IsHost))
          {
             __rpc_exec_stage = __RpcExecStage.None;
-            string color = string.Format(
+            string message = string.Format(
                "<color=grey>Round XP: +{0} kills, +{1} scrap, +{2} survival. Total: {3} XP.</color>",
                killXp,
                scrapXp,
                survivalXp,
                totalExperience);
-            HUDManager.Instance.AddChatMessage(color);
+            HUDManager.Instance.AddChatMessage(message);
          }
       }
 
@@ -458,20 +457,19 @@ namespace LevelDown.Networking
          ProvenanceLedger provenance = player.Provenance.Record(new ProvenanceEntry(
             ProvenanceKind.LevelUp, newLevel, true, attribute.Id));
          Offering reward = offerings[offeringIndex].Offering;
-         SkillSet before = reward.ApplySkillSet(skills);
+         SkillSet chosen = reward.ApplySkillSet(skills);
          provenance = provenance.RecordDiff(
             ProvenanceKind.Choice, newLevel, false,
-            skills.CapabilityLevelsById(), before.CapabilityLevelsById());
+            skills.CapabilityLevelsById(), chosen.CapabilityLevelsById());
          SkillSet unmodified = player.FinalizeLevelUpSkillSet(
-            before,
+            chosen,
             (granter, grantBefore, grantAfter) =>
             {
                provenance = provenance.RecordDiff(
                   ProvenanceKind.Granted, newLevel, false,
                   grantBefore.CapabilityLevelsById(), grantAfter.CapabilityLevelsById(), granter.Id);
             });
-         SkillSet result = unmodified;
-         SkillSet modified = SkillSet.ProcessModifiers(result, player.SavedSkills);
+         SkillSet modified = SkillSet.ProcessModifiers(unmodified, player.SavedSkills);
          provenance = RecordMultipliers(provenance, newLevel, unmodified, modified);
          // XP is spent only after every check and calculation above has passed. It is charged at
          // the cost of the level being gained, before any item is handed to the player.
@@ -811,7 +809,7 @@ namespace LevelDown.Networking
             return;
          }
          // The corpse's skills are read before the body is removed below.
-         LevelDown.Core.SkillSet stolen = player.BorrowedSkills.Add(
+         SkillSet stolen = player.BorrowedSkills.Add(
             LevelDownPlayer.GetForPlayer(corpseController).Skills,
             Capability.CannibalisticTendencies);
          // The position is captured now, because the body's GameObject is destroyed before the
@@ -889,7 +887,7 @@ namespace LevelDown.Networking
             return;
          __rpc_exec_stage = __RpcExecStage.None;
          PlayerControllerB eater = LevelDownPlayer.GetForNetworkId(playerId)?.GetComponent<PlayerControllerB>();
-         System.Reflection.FieldInfo specialSlotField = slot == ItemOnlyInventorySlot
+         FieldInfo specialSlotField = slot == ItemOnlyInventorySlot
             ? AccessTools.Field(typeof(PlayerControllerB), "ItemOnlySlot")
             : null;
          // The slot is checked on each peer before anything is written. A missing player, a bad

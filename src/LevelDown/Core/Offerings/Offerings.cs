@@ -54,7 +54,7 @@ namespace LevelDown.Core.Offerings
 
         private static TieredOffering[] GenerateItemOfferings()
         {
-            var offerings = 3;
+            var offeringCount = 3;
             // Integer division makes cheaper items weigh more. An item worth 25 credits weighs 40,
             // one worth 200 weighs 5, and one worth over 1000 weighs 0 and can never be picked.
             var itemPool = UnityEngine.Object.FindAnyObjectByType<Terminal>().buyableItemsList
@@ -62,7 +62,7 @@ namespace LevelDown.Core.Offerings
                 .ToArray();
 
             var generated = new List<TieredOffering>();
-            for (var index = 0; index < offerings; index++)
+            for (var index = 0; index < offeringCount; index++)
             {
                 // The total is recomputed each round because the previous pick was removed from
                 // the pool.
@@ -86,8 +86,7 @@ namespace LevelDown.Core.Offerings
                     else if (item.Weight < 30) rarity = Rarity.Rare;
                     else if (item.Weight < 50) rarity = Rarity.Uncommon;
                     
-                    var itemOffering = new TieredOffering(item, rarity);
-                    generated.Add(itemOffering);
+                    generated.Add(new TieredOffering(item, rarity));
                     // Removing the chosen item keeps the three offerings distinct.
                     itemPool = itemPool.Where(i => i != item).ToArray();
                     break;
