@@ -45,13 +45,13 @@ public static class ExperienceProgression
     public static void RegisterKillXp(PlayerControllerB killer, EnemyAI enemy)
     {
         if (!IsExperienceServer() || killer == null || enemy == null) return;
-        var leveling = LevelDownPlayer.GetForPlayer(killer);
+        var player = LevelDownPlayer.GetForPlayer(killer);
         // Prefers the prefab's HP so XP reflects starting HP, not what the live enemy has left.
         // Falls back to the live value.
         int maxHp = enemy.enemyType?.enemyPrefab?.GetComponent<EnemyAI>()?.enemyHP ?? enemy.enemyHP;
         // Negative HP counts as 0. The product is capped at int.MaxValue.
         int xp = (int)Math.Min(int.MaxValue, (long)Math.Max(0, maxHp) * LevelDownNetworking.Instance.experienceKillXpPerStartingHp);
-        ulong id = leveling.GetNetworkId();
+        ulong id = player.GetNetworkId();
         // Only tallied here. The XP is granted in CompleteRound.
         RoundKillXp[id] = RoundKillXp.GetValueOrDefault(id) + xp;
     }
@@ -65,8 +65,7 @@ public static class ExperienceProgression
     {
         // Zero or negative amounts cause no save and no RPC.
         if (amount <= 0) return;
-        var netObj = player.GetComponent<NetworkObject>();
-        ulong playerId = netObj.NetworkObjectId;
+        ulong playerId = player.GetComponent<NetworkObject>().NetworkObjectId;
         // checked throws OverflowException instead of wrapping. The ready flag is left unchanged.
         player.SetExperience(checked(player.Experience + amount), player.ExperienceReadyToSpend);
         // Kill XP passes null because RoundKillXp already holds it. Recording it again would
@@ -120,8 +119,8 @@ public static class ExperienceProgression
         _survivalCaptured = true;
         foreach (var player in LevelDownPlayer.GetAll())
         {
-            var body = player.GetComponent<PlayerControllerB>();
-            if (body.isPlayerControlled && !body.isPlayerDead) RoundSurvivors.Add(player.GetNetworkId());
+            var controller = player.GetComponent<PlayerControllerB>();
+            if (controller.isPlayerControlled && !controller.isPlayerDead) RoundSurvivors.Add(player.GetNetworkId());
         }
     }
 
@@ -181,17 +180,17 @@ public static class ExperienceProgression
         }
         foreach (var player in LevelDownPlayer.GetAll())
         {
-            var body = player.GetComponent<PlayerControllerB>();
+            var controller = player.GetComponent<PlayerControllerB>();
             // Skips slots that are neither controlled nor dead. Dead players still get the
             // summary.
-            if (!body.isPlayerControlled && !body.isPlayerDead) continue;
+            if (!controller.isPlayerControlled && !controller.isPlayerDead) continue;
             player.SetExperience(player.Experience, true);
             player.Save();
             ulong playerId = player.GetNetworkId();
             cfg.UpdateExperienceClientRpc(playerId, player.Experience, true);
-            int xp = RoundKillXp.GetValueOrDefault(playerId), scrap = RoundScrapXp.GetValueOrDefault(playerId), survival = RoundSurvivalXp.GetValueOrDefault(playerId);
+            int killXp = RoundKillXp.GetValueOrDefault(playerId), scrap = RoundScrapXp.GetValueOrDefault(playerId), survival = RoundSurvivalXp.GetValueOrDefault(playerId);
             // Sent only to the client that owns this player's NetworkObject.
-            cfg.ShowExperienceSummaryClientRpc(player.Experience, xp, scrap, survival, TargetOwner(player));
+            cfg.ShowExperienceSummaryClientRpc(player.Experience, killXp, scrap, survival, TargetOwner(player));
         }
     }
 

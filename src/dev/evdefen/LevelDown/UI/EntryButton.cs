@@ -100,12 +100,12 @@ namespace dev.evdefen.LevelDown.UI
             // The column is laid out down from the highest existing button, so the top stays in
             // place.
             var topY = column.Max(button => button.GetComponent<RectTransform>().anchoredPosition.y);
-            var ordered_column = new List<Button>(column);
-            ordered_column.Insert(resumeIndex + 1, entry);
-            for (var index = 0; index < ordered_column.Count; index++)
+            var orderedColumn = new List<Button>(column);
+            orderedColumn.Insert(resumeIndex + 1, entry);
+            for (var index = 0; index < orderedColumn.Count; index++)
             {
-                var rect = ordered_column[index].GetComponent<RectTransform>();
-                var x = ordered_column[index] == entry
+                var rect = orderedColumn[index].GetComponent<RectTransform>();
+                var x = orderedColumn[index] == entry
                     ? resumeRect.anchoredPosition.x
                     : rect.anchoredPosition.x;
                 rect.anchoredPosition = new Vector2(x, topY - spacing * index);
@@ -114,20 +114,20 @@ namespace dev.evdefen.LevelDown.UI
             // Side neighbours are captured before the mode becomes Explicit. After that, the
             // lookups would return the stored, possibly empty, links rather than the automatic
             // search.
-            var sideNeighbors = ordered_column
+            var sideNeighbors = orderedColumn
                 .Select(button => (left: button.FindSelectableOnLeft(), right: button.FindSelectableOnRight()))
                 .ToArray();
-            for (var index = 0; index < ordered_column.Count; index++)
+            for (var index = 0; index < orderedColumn.Count; index++)
             {
-                var navigation = ordered_column[index].navigation;
+                var navigation = orderedColumn[index].navigation;
                 navigation.mode = Navigation.Mode.Explicit;
-                navigation.selectOnUp = index > 0 ? ordered_column[index - 1] : null;
-                navigation.selectOnDown = index + 1 < ordered_column.Count
-                    ? ordered_column[index + 1]
+                navigation.selectOnUp = index > 0 ? orderedColumn[index - 1] : null;
+                navigation.selectOnDown = index + 1 < orderedColumn.Count
+                    ? orderedColumn[index + 1]
                     : null;
                 navigation.selectOnLeft = sideNeighbors[index].left;
                 navigation.selectOnRight = sideNeighbors[index].right;
-                ordered_column[index].navigation = navigation;
+                orderedColumn[index].navigation = navigation;
             }
         }
 

@@ -8,7 +8,7 @@ namespace dev.evdefen.LevelDown.UI;
 
 public class LevelUpNotification : MonoBehaviour
 {
-    private static GameObject prefab;
+    private static GameObject _prefab;
     private static LevelUpNotification _active;
     private static bool _wasAvailable;
     private static int _notifiedLevel = -1;
@@ -48,17 +48,17 @@ public class LevelUpNotification : MonoBehaviour
         // Once the prefab has failed to load, later calls return at once instead of retrying and
         // logging again.
         if (_active != null || _missingPrefab) return;
-        if (prefab == null)
+        if (_prefab == null)
         {
-            prefab = Plugin.AssetBundle.LoadAsset<GameObject>("Assets/UI/LevelUpNotification.prefab");
-            if (prefab == null)
+            _prefab = Plugin.AssetBundle.LoadAsset<GameObject>("Assets/UI/LevelUpNotification.prefab");
+            if (_prefab == null)
             {
                 Plugin.Logger.LogError("Level-up notification prefab not found in the LevelDown bundle.");
                 _missingPrefab = true;
                 return;
             }
         }
-        var spawned = Instantiate(prefab);
+        var spawned = Instantiate(_prefab);
         // Add the component if the prefab lacks it, so the coroutine has a host and OnDestroy can
         // reset _active.
         _active = spawned.GetComponent<LevelUpNotification>() ?? spawned.AddComponent<LevelUpNotification>();

@@ -1491,11 +1491,11 @@ namespace dev.evdefen.LevelDown.UI
                 int before = current.GetAttributeLevel(attribute);
                 // Only a positive change is drawn, as a white segment. A previewed drop shows the
                 // current value without any marker.
-                int preview_amount = preview.GetAttributeLevel(attribute) - before;
+                int previewAmount = preview.GetAttributeLevel(attribute) - before;
                 List<(int Value, Color Color, bool Striped)> previewSegments = segments[attribute].ToList();
-                if (preview_amount > 0) previewSegments.Add((preview_amount, Color.white, false));
+                if (previewAmount > 0) previewSegments.Add((previewAmount, Color.white, false));
                 FillBar(_attributeBars[attribute], previewSegments, previewScale);
-                _attributeValues[attribute].text = preview_amount > 0 ? $"{before} <color=#FFFFFF>+{preview_amount}</color>" : before.ToString();
+                _attributeValues[attribute].text = previewAmount > 0 ? $"{before} <color=#FFFFFF>+{previewAmount}</color>" : before.ToString();
                 FillBar(_sourceBars[attribute], segments[attribute], sourceScale);
                 _sourceValues[attribute].text = before.ToString();
             }
@@ -1674,8 +1674,8 @@ namespace dev.evdefen.LevelDown.UI
             SourceGroup("BORROWED FROM " + donor.ToUpperInvariant() + " · UNTIL ROUND END", BorrowedColor, borrowedRows);
 
             List<VisualElement> roundRows = new();
-            SkillSet preview = player.Skills;
-            if (preview.GetCapabilityLevel(Capability.ApexPredator) > 0)
+            SkillSet skills = player.Skills;
+            if (skills.GetCapabilityLevel(Capability.ApexPredator) > 0)
             {
                 int kills = player.ApexPredatorKillsThisRound;
                 // The move bonus starts at 10% and gains 5% per kill, capped at 50%. For example,
@@ -1691,7 +1691,7 @@ namespace dev.evdefen.LevelDown.UI
                 (Capability.AdvancedSoulGrafting, player.SoulGraftingUsedThisRound, "Advanced Soul Grafting")
             })
             {
-                if (preview.GetCapabilityLevel(capability) > 0)
+                if (skills.GetCapabilityLevel(capability) > 0)
                     roundRows.Add(SourceRow(label, used ? "used this round" : "ready this round", PicaColor, used ? Muted : PicaColor));
             }
             SourceGroup("THIS ROUND", PicaColor, roundRows);

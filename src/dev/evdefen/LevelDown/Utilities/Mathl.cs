@@ -14,9 +14,9 @@ namespace dev.evdefen.LevelDown.Utilities
         /// </summary>
         public static int RoundRandom(float value)
         {
-            var base_  = (int)Mathf.Floor(value);
-            var fraction = value - base_;
-            return fraction > Random.value ? base_ + 1 : base_;
+            var floor = (int)Mathf.Floor(value);
+            var fraction = value - floor;
+            return fraction > Random.value ? floor + 1 : floor;
         }
     }
 }
