@@ -31,12 +31,12 @@ namespace LevelDown.Core
                     return allLevelCapabilities;
                 } else
                 {
-                    Capability[] concatedCapabilities = new Capability[allLevelCapabilities.Length + perLevelCapabilities(level).Length];
+                    Capability[] concatenatedCapabilities = new Capability[allLevelCapabilities.Length + perLevelCapabilities(level).Length];
 
-                    allLevelCapabilities.CopyTo(concatedCapabilities, 0);
-                    perLevelCapabilities(level).CopyTo(concatedCapabilities, allLevelCapabilities.Length);
+                    allLevelCapabilities.CopyTo(concatenatedCapabilities, 0);
+                    perLevelCapabilities(level).CopyTo(concatenatedCapabilities, allLevelCapabilities.Length);
 
-                    return concatedCapabilities;
+                    return concatenatedCapabilities;
                 }
             };
         }

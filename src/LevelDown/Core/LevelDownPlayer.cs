@@ -371,12 +371,12 @@ namespace LevelDown.Core
 
         private void NotifyChangedCapabilities(SkillSet previousSkills, SkillSet newSkills, bool reapplyAll = false)
         {
-            var newSkillSet = newSkills.GetAllCapabilities();
-            var prevSkillSet = previousSkills.GetAllCapabilities();
+            var newCapabilities = newSkills.GetAllCapabilities();
+            var prevCapabilities = previousSkills.GetAllCapabilities();
 
             // The union also visits capabilities present in only one set, so removed capabilities
             // are notified too.
-            var changedSkills = prevSkillSet.Keys.Union(newSkillSet.Keys);
+            var changedSkills = prevCapabilities.Keys.Union(newCapabilities.Keys);
 
             foreach (var capability in changedSkills)
             {
