@@ -35,8 +35,7 @@ public static class ES3
     private static void WriteFile(string filePath, JsonObject root)
     {
         string path = PathOf(filePath);
-        string directory = Path.GetDirectoryName(Path.GetFullPath(path));
-        Directory.CreateDirectory(directory);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
         var text = new StringBuilder("{\n");
         int index = 0;
         foreach (KeyValuePair<string, JsonNode> pair in root)

@@ -188,7 +188,7 @@ public class StartOfRound : NetworkBehaviour
     public void OnClientDisconnect(ulong clientId)
     {
         if (!IsServer) return;
-        PlayerControllerB player = null;
+        PlayerControllerB player;
         if (ClientPlayerList.TryGetValue(clientId, out int index) && index < allPlayerScripts.Length) player = allPlayerScripts[index];
         else player = Array.Find(allPlayerScripts, p => p != null && p.isPlayerControlled && p.actualClientId == clientId);
         ClientPlayerList.Remove(clientId);

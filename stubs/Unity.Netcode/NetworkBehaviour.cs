@@ -94,7 +94,7 @@ namespace Unity.Netcode
         {
             NetworkManager manager = NetworkManager;
             if (manager == null || !manager.IsListening) return;
-            IEnumerable<ulong> targets = clientRpcParams.Send.TargetClientIds ?? (IEnumerable<ulong>)new List<ulong>(manager.ConnectedClientsIds);
+            IEnumerable<ulong> targets = clientRpcParams.Send.TargetClientIds ?? new List<ulong>(manager.ConnectedClientsIds);
             foreach (ulong clientId in targets)
             {
                 if (clientId == manager.LocalClientId)

@@ -181,8 +181,7 @@ namespace UnityEngine
             switch (o)
             {
                 case GameObject go:
-                    bool active = go.activeInHierarchy;
-                    DestroyTree(go, active);
+                    DestroyTree(go, go.activeInHierarchy);
                     go.transform._parent?._children.Remove(go.transform);
                     go.transform._parent = null;
                     break;
@@ -250,15 +249,15 @@ namespace UnityEngine
             foreach (var pair in map.ToArray())
                 if (pair.Key is Component from && pair.Value is Component to)
                 {
-                    if (from is Transform ft && to is Transform tt) { tt._lp = ft._lp; tt._lr = ft._lr; tt._ls = ft._ls; }
+                    if (from is Transform ft && to is Transform tt) { tt._localPosition = ft._localPosition; tt._localRotation = ft._localRotation; tt._localScale = ft._localScale; }
                     if (from is Behaviour fb) ((Behaviour)to)._enabled = fb._enabled;
                     to.hideFlags = from.hideFlags;
                     foreach (var f in FieldsOf(from.GetType())) f.SetValue(to, CopyValue(f.GetValue(from), map));
                 }
             root.name = srcGo.name + "(Clone)";
             var rt = root.transform;
-            if (position.HasValue) { rt._lp = position.Value; rt._lr = rotation.Value; }
-            else if (worldPositionStays) { rt._lp = srcGo.transform.position; rt._lr = srcGo.transform.rotation; rt._ls = srcGo.transform.lossyScale; }
+            if (position.HasValue) { rt._localPosition = position.Value; rt._localRotation = rotation.Value; }
+            else if (worldPositionStays) { rt._localPosition = srcGo.transform.position; rt._localRotation = srcGo.transform.rotation; rt._localScale = srcGo.transform.lossyScale; }
             if (parent is not null && Object.Alive(parent))
             {
                 rt._parent = parent; parent._children.Add(rt);

@@ -172,7 +172,7 @@ namespace UnityEngine
         // The plug-in passes only "#RRGGBB" strings.
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
-            color = new Color(0, 0, 0, 1);
+            color = Color.black;
             if (htmlString == null || htmlString.Length != 7 || htmlString[0] != '#') return false;
             if (!uint.TryParse(htmlString.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var rgb)) return false;
             color = new Color(((rgb >> 16) & 255) / 255f, ((rgb >> 8) & 255) / 255f, (rgb & 255) / 255f, 1f);

@@ -81,7 +81,7 @@ namespace UnityEngine
             tr._go = this;
             if (_transform is null) { components.Insert(0, tr); _transform = tr; return; }
             var old = _transform;
-            tr._lp = old._lp; tr._lr = old._lr; tr._ls = old._ls; tr._parent = old._parent;
+            tr._localPosition = old._localPosition; tr._localRotation = old._localRotation; tr._localScale = old._localScale; tr._parent = old._parent;
             if (old._parent is not null) old._parent._children[old._parent._children.IndexOf(old)] = tr;
             foreach (var c in old._children) { c._parent = tr; tr._children.Add(c); }
             components[components.IndexOf(old)] = tr; _transform = tr; old.destroyed = true;
@@ -176,8 +176,8 @@ namespace UnityEngine
 
     public class Transform : Component, IEnumerable
     {
-        internal Vector3 _lp, _ls = Vector3.one;
-        internal Quaternion _lr = Quaternion.identity;
+        internal Vector3 _localPosition, _localScale = Vector3.one;
+        internal Quaternion _localRotation = Quaternion.identity;
         internal Transform _parent;
         internal readonly List<Transform> _children = new();
 
@@ -195,7 +195,7 @@ namespace UnityEngine
             if (worldPositionStays)
             {
                 position = wp; rotation = wr;
-                _ls = parent is null ? ws : Div(ws, parent.lossyScale);
+                _localScale = parent is null ? ws : Div(ws, parent.lossyScale);
             }
             if (parent is not null && parent._go.isPrefab) foreach (var g in _go.Subtree(true)) g.isPrefab = true;
             Engine.ActivityChanged(_go, was);
@@ -203,34 +203,34 @@ namespace UnityEngine
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
         static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
 
-        public Vector3 localPosition { get => _lp; set => _lp = value; }
-        public Quaternion localRotation { set => _lr = value.Normalized(); }
-        public Vector3 localScale { get => _ls; set => _ls = value; }
+        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        public Quaternion localRotation { set => _localRotation = value.Normalized(); }
+        public Vector3 localScale { get => _localScale; set => _localScale = value; }
         public Vector3 position
         {
-            get => _parent is null ? _lp : _parent.TransformPoint(_lp);
-            set => _lp = _parent is null ? value : _parent.InverseTransformPoint(value);
+            get => _parent is null ? _localPosition : _parent.TransformPoint(_localPosition);
+            set => _localPosition = _parent is null ? value : _parent.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {
-            get => _parent is null ? _lr : (_parent.rotation * _lr).Normalized();
-            set => _lr = (_parent is null ? value : Quaternion.Inverse(_parent.rotation) * value).Normalized();
+            get => _parent is null ? _localRotation : (_parent.rotation * _localRotation).Normalized();
+            set => _localRotation = (_parent is null ? value : Quaternion.Inverse(_parent.rotation) * value).Normalized();
         }
-        public Vector3 lossyScale => _parent is null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
+        public Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public Vector3 TransformPoint(Vector3 position)
         {
-            var p = _lp + _lr * Vector3.Scale(_ls, position);
+            var p = _localPosition + _localRotation * Vector3.Scale(_localScale, position);
             return _parent is null ? p : _parent.TransformPoint(p);
         }
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             if (_parent is not null) position = _parent.InverseTransformPoint(position);
-            return Div(Quaternion.Inverse(_lr) * (position - _lp), _ls);
+            return Div(Quaternion.Inverse(_localRotation) * (position - _localPosition), _localScale);
         }
 
         public Transform root { get { var t = this; while (t._parent is not null) t = t._parent; return t; } }
@@ -252,7 +252,7 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Vector2 sizeDelta;
-        public Vector2 anchoredPosition { get => new Vector2(_lp.x, _lp.y); set => _lp = new Vector3(value.x, value.y, _lp.z); }
+        public Vector2 anchoredPosition { get => new Vector2(_localPosition.x, _localPosition.y); set => _localPosition = new Vector3(value.x, value.y, _localPosition.z); }
         public Rect rect => new Rect(-sizeDelta.x / 2, -sizeDelta.y / 2, sizeDelta.x, sizeDelta.y);
     }
 

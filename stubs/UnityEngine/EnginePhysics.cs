@@ -45,7 +45,6 @@ namespace UnityEngine
         // Moves freely sideways; downward motion stops on the top of the first solid collider below the feet.
         public CollisionFlags Move(Vector3 motion)
         {
-            var t = transform;
             var flags = CollisionFlags.None;
             const float lift = 0.1f, skin = 0.01f;
             var feet = bounds.center - new Vector3(0, bounds.extents.y, 0);
@@ -55,7 +54,7 @@ namespace UnityEngine
                 if (-motion.y >= allowed - skin) { motion.y = -allowed; flags |= CollisionFlags.Below; }
             }
             _grounded = (flags & CollisionFlags.Below) != 0;
-            t.position += motion;
+            transform.position += motion;
             return flags;
         }
     }

@@ -143,13 +143,13 @@ namespace UnityEngine.InputSystem
     {
         private static IEnumerable<ButtonControl> All => Keyboard.current.Controls.Concat(Gamepad.current.Controls);
 
-        private static string Normal(string path) => new string(path.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+        private static string Normalize(string path) => new string(path.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 
         // A control by its path ("<Keyboard>/v", "<Gamepad>/dpad/up") or gamepad name ("buttonEast", "dpad/up").
         internal static ButtonControl Control(string path)
         {
-            string wanted = Normal(path);
-            return All.FirstOrDefault(c => Normal(c.path) == wanted || Normal(c.path) == "gamepad" + wanted);
+            string wanted = Normalize(path);
+            return All.FirstOrDefault(c => Normalize(c.path) == wanted || Normalize(c.path) == "gamepad" + wanted);
         }
 
         // host side: key goes down now (bound actions: started, performed); wasPressedThisFrame in the next frame.

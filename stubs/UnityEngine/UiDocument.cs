@@ -92,11 +92,11 @@ namespace UnityEngine.UIElements
         }
 
         // host side: each shown document with its shown labels and buttons.
-        public static void Dump(TextWriter w)
+        public static void Dump(TextWriter writer)
         {
             foreach (UIDocument document in Documents)
             {
-                w.WriteLine($"[ui] {document.gameObject.name}");
+                writer.WriteLine($"[ui] {document.gameObject.name}");
                 VisualElement focused = document.Panel.focusController.focusedElement;
                 Walk(document.rootVisualElement, e =>
                 {
@@ -105,7 +105,7 @@ namespace UnityEngine.UIElements
                     {
                         string text = t.enableRichText ? RichTextTag.Replace(t.text, "") : t.text;
                         string label = string.IsNullOrEmpty(e.name) ? e.GetType().Name : e.GetType().Name + " " + e.name;
-                        w.WriteLine($"  [{label}] {text.Replace("\n", "\n    ")}"
+                        writer.WriteLine($"  [{label}] {text.Replace("\n", "\n    ")}"
                             + (e.enabledInHierarchy ? "" : " [disabled]") + (e == focused ? " [focused]" : ""));
                     }
                     return true;
