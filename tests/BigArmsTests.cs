@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LevelDown.Tests;
 
-/// <summary>Job 26: Big Arms. Where the Bot grabs, its ServerRpcs are called as they arrive from client 1.</summary>
+/// <summary>Big Arms. Where the Bot grabs, its ServerRpcs are called as they arrive from client 1.</summary>
 public class BigArmsTests
 {
     private static Game BothWithBigArms()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LevelDown.Tests;
 
-/// <summary>Jobs 15, 16, 17, 23, 24 and 36: the crit perks, Monster Hunter, Apex Predator and the ability effects.</summary>
+/// <summary>The crit perks, Monster Hunter, Apex Predator and the ability effects.</summary>
 public class CombatPerkTests
 {
     private static readonly string[] SwingShovelAndKnife =

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LevelDown.Tests;
 
-/// <summary>Jobs 30 and 35: granting perks, attribute multipliers and Gambling Luck.</summary>
+/// <summary>Granting perks, attribute multipliers and Gambling Luck.</summary>
 public class GrantTests
 {
     private static readonly string[] Free = { "[Progression]", "LevelingMode = Free" };
@@ -22,7 +22,7 @@ public class GrantTests
     }
 
     private static Dictionary<string, int> Capabilities(Game game) =>
-        LevelDownPlayer.GetForPlayer(game.Session.Players[0]).Skills.CapabilityLevelsById();
+        LevelDownPlayer.GetForPlayer(game.Session.Local).Skills.CapabilityLevelsById();
 
     private static Dictionary<string, int> Attributes(LevelDownPlayer player) => player.Skills.AttributeLevelsById();
 
@@ -54,7 +54,7 @@ public class GrantTests
     {
         using var game = new Game(Free, Save.Player(Game.HostId, 2, Save.Skills(new[] { ("STR", 1), ("LUC", 1) },
             new[] { ("CarryStrength", 1), ("LootValue", 1), ("CritChance", 1), ("CritGift", 1) })));
-        LevelDownPlayer host = LevelDownPlayer.GetForPlayer(game.Session.Players[0]);
+        LevelDownPlayer host = LevelDownPlayer.GetForPlayer(game.Session.Local);
         game.Run("menu", "click LevelDownEntryButton");
         LevelUp(game, "LUC", "Wild Surge");
         // Both attributes with points are candidates; the seed picks Strength, doubling its 1.

@@ -21,7 +21,7 @@ public sealed class Game : IDisposable
     public readonly string Root;
     public readonly Session Session;
     private readonly StringWriter _output = new();
-    private readonly TextWriter _console = Console.Out;
+    private readonly TextWriter _originalOut = Console.Out;
 
     /// <param name="config">lines of the plug-in's .cfg file, e.g. "[Progression]", "LevelingMode = Free"</param>
     /// <param name="save">ES3 entries of LCSaveFile1: key to "__type"/"value" JSON, see Save</param>
@@ -72,7 +72,7 @@ public sealed class Game : IDisposable
     {
         if (!Session.Quit)
             Session.Execute("quit");
-        Console.SetOut(_console);
+        Console.SetOut(_originalOut);
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace LevelDown.Tests;
 
-/// <summary>Jobs 4 to 8: the level-up notice, the pause-menu button, level up, the sources view and respec.</summary>
+/// <summary>The level-up notice, the pause-menu button, level up, the sources view and respec.</summary>
 public class LevelsScreenTests
 {
     private static readonly string[] FreeMode = { "[Progression]", "LevelingMode = Free" };
@@ -150,15 +150,15 @@ public class LevelsScreenTests
     {
         using var game = new Game(config: FreeMode);
         var networking = LevelDownNetworking.Instance;
-        ulong host = game.Session.Local.NetworkObjectId, bot = game.Session.FindPlayer("Bot").NetworkObjectId;
+        ulong hostObjectId = game.Session.Local.NetworkObjectId, botObjectId = game.Session.FindPlayer("Bot").NetworkObjectId;
         LevelDownPlayer botPlayer = LevelDownPlayer.GetForPlayer(game.Session.FindPlayer("Bot"));
-        networking.LevelUpServerRpc(host, 1, "STR", 0, 0);
-        networking.LevelUpServerRpc(host, 0, "STR", 0, 1);
-        networking.LevelUpServerRpc(host, 0, "STR", 3, 0);
-        networking.LevelUpServerRpc(bot, 0, "STR", 0, 0);
-        NetworkManager.Singleton.SendAsClient(1, () => networking.LevelUpServerRpc(host, 0, "STR", 0, 0));
+        networking.LevelUpServerRpc(hostObjectId, 1, "STR", 0, 0);
+        networking.LevelUpServerRpc(hostObjectId, 0, "STR", 0, 1);
+        networking.LevelUpServerRpc(hostObjectId, 0, "STR", 3, 0);
+        networking.LevelUpServerRpc(botObjectId, 0, "STR", 0, 0);
+        NetworkManager.Singleton.SendAsClient(1, () => networking.LevelUpServerRpc(hostObjectId, 0, "STR", 0, 0));
         Assert.Equal((0, 0), (Host(game).Level, botPlayer.Level));
-        NetworkManager.Singleton.SendAsClient(1, () => networking.LevelUpServerRpc(bot, 0, "DEX", 0, 0));
+        NetworkManager.Singleton.SendAsClient(1, () => networking.LevelUpServerRpc(botObjectId, 0, "DEX", 0, 0));
         Assert.Equal(1, botPlayer.Level);
     }
 
@@ -167,13 +167,13 @@ public class LevelsScreenTests
     {
         using var game = new Game(save: HostAtLevel2(400));
         game.Run("menu", "click LevelDownEntryButton", "click Respec");
-        ulong host = game.Session.Local.NetworkObjectId;
-        LevelDownNetworking.Instance.UpdateExperienceClientRpc(host, 60, true);
+        ulong hostObjectId = game.Session.Local.NetworkObjectId;
+        LevelDownNetworking.Instance.UpdateExperienceClientRpc(hostObjectId, 60, true);
         string screen = game.Run("wait 0.1", "screen");
         Assert.Contains("Quote expired; cancel and review again.", screen);
         Assert.Contains("[Button ConfirmRespec] PAY AND RESET [disabled]", screen);
         // A request carrying the old quote (10 XP banked) is refused by the server.
-        LevelDownNetworking.Instance.RespecServerRpc(host, 0, 250, 2, 10, 134);
+        LevelDownNetworking.Instance.RespecServerRpc(hostObjectId, 0, 250, 2, 10, 134);
         Assert.Contains("Respec quote expired. Review the current price and XP before confirming again.", game.Output);
         Assert.Equal((400, 2), (game.Session.Terminal.groupCredits, Host(game).Level));
     }

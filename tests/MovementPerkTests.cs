@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LevelDown.Tests;
 
-/// <summary>Jobs 27, 28 and 29: Double / Triple Jump, Superior Landing Technique and Superhero Landing.</summary>
+/// <summary>Double / Triple Jump, Superior Landing Technique and Superhero Landing.</summary>
 public class MovementPerkTests
 {
     [Fact]

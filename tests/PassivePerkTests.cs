@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LevelDown.Tests;
 
-/// <summary>Jobs 13, 14, 18 to 22 and 25: the passive perks, each granted by a hand-written save.</summary>
+/// <summary>The passive perks, each granted by a hand-written save.</summary>
 public class PassivePerkTests
 {
     [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace LevelDown.Tests;
 
-/// <summary>Jobs 1, 2 and 10: loading, the network handler, and saved progression.</summary>
+/// <summary>Loading, the network handler, and saved progression.</summary>
 public class StartTests
 {
     [Fact]
@@ -86,7 +86,7 @@ public class StartTests
         Assert.Contains("Applying CarrySlots level 1 (was 0)", game.Output);
         Assert.Contains("slots 5 [", game.Run("status Host"));
         Assert.Contains("slots 4 [", game.Run("status Bot"));
-        LevelDownPlayer host = LevelDownPlayer.GetForPlayer(game.Session.Players[0]);
+        LevelDownPlayer host = LevelDownPlayer.GetForPlayer(game.Session.Local);
         Assert.Equal((3, 40L, 213L, 3), (host.Level, host.Experience, host.InvestedExperience, host.ItemRewardHighWaterMark));
         string written = File.ReadAllText(game.SavePath);
         Assert.Contains($"\"LevelDown_Players_{Game.HostId}_InvestedExperience\": {{\"__type\":\"System.Int64\",\"value\":213}}", written);
@@ -102,9 +102,9 @@ public class StartTests
         Assert.Equal((3, 7), (handler.levelSoftCap, handler.levelHardCap));
         Assert.Contains("Round XP: +30 kills, +14 scrap, +50 survival. Total: 94 XP.",
             game.Capture(() => handler.ShowExperienceSummaryClientRpc(94, 30, 14, 50)));
-        ulong hostId = game.Session.Players[0].NetworkObjectId;
-        handler.UpdateExperienceClientRpc(hostId, 5_000_000_000L, true);
-        handler.LevelUpServerRpc(hostId, 0, "STR", 0, 0);
-        Assert.Equal(1, LevelDownPlayer.GetForPlayer(game.Session.Players[0]).Level);
+        ulong hostObjectId = game.Session.Local.NetworkObjectId;
+        handler.UpdateExperienceClientRpc(hostObjectId, 5_000_000_000L, true);
+        handler.LevelUpServerRpc(hostObjectId, 0, "STR", 0, 0);
+        Assert.Equal(1, LevelDownPlayer.GetForPlayer(game.Session.Local).Level);
     }
 }

@@ -5,10 +5,10 @@ using Xunit;
 
 namespace LevelDown.Tests;
 
-/// <summary>Jobs 31 to 34: Spatial Fortitude, Advanced Soul Grafting, Pica Power, Cannibalistic Tendencies.</summary>
+/// <summary>Spatial Fortitude, Advanced Soul Grafting, Pica Power, Cannibalistic Tendencies.</summary>
 public class TeleportDevourTests
 {
-    static readonly string[] Sources = { "menu", "click LevelDownEntryButton", "key y", "screen", "click Exit", "close-menu" };
+    static readonly string[] ShowSources = { "menu", "click LevelDownEntryButton", "key y", "screen", "click Exit", "close-menu" };
 
     [Fact]
     public void SpatialFortitudeKeepsHeldItemsAndRestoresHealthOnTeleport()
@@ -62,7 +62,7 @@ public class TeleportDevourTests
             .Sum(host.SavedSkills.GetAttributeLevel);
         Assert.InRange(points, 2, 3);
         Assert.Equal(points, host.Provenance.Entries.Count(entry => entry.Kind == ProvenanceKind.Pica));
-        Assert.Contains("1 Pica Power permanent", game.Run(Sources));
+        Assert.Contains("1 Pica Power permanent", game.Run(ShowSources));
         Assert.Contains($"\"LevelDown_Players_{Game.HostId}_Provenance\": {{\"__type\":\"System.String\",\"value\":\"1;4,1,A,",
             File.ReadAllText(game.SavePath));
     }
@@ -92,7 +92,7 @@ public class TeleportDevourTests
         Assert.Contains("[chat] <color=grey>Corpse devoured! Their capabilities last until the round ends.</color>", game.Run("look Bot", "key v"));
         Assert.True(body == null && bot.deadBody == null);
         Assert.Equal((2, 1), (host.Skills.GetAttributeLevel(Attribute.Strength), host.Skills.GetCapabilityLevel(Capability.DoubleJump)));
-        string sources = game.Run(Sources);
+        string sources = game.Run(ShowSources);
         Assert.Contains("+2 Bot until round end", sources);
         Assert.Contains("BORROWED FROM BOT · UNTIL ROUND END", sources);
 

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LevelDown.Tests;
 
-/// <summary>Jobs 3, 9, 11 and 12: round XP, leveling modes, session reset and the join snapshot.</summary>
+/// <summary>Round XP, leveling modes, session reset and the join snapshot.</summary>
 public class XpTests
 {
     private static readonly string[] BringBottles = { "spawn-item Bottles 145", "grab Bottles", "ship", "drop" };
@@ -66,12 +66,12 @@ public class XpTests
     {
         using (var game = new Game(config: new[] { "[Progression]", "LevelingMode = OncePerRound" }))
         {
-            ulong host = game.Session.Local.NetworkObjectId;
-            LevelDownNetworking.Instance.LevelUpServerRpc(host, 0, "STR", 0, 0);
+            ulong hostObjectId = game.Session.Local.NetworkObjectId;
+            LevelDownNetworking.Instance.LevelUpServerRpc(hostObjectId, 0, "STR", 0, 0);
             Assert.Equal(0, Player(game, 0).Level);
             Assert.Contains("Level cap set to 1", game.Run("land", "end-round"));
-            LevelDownNetworking.Instance.LevelUpServerRpc(host, 0, "STR", 0, 0);
-            LevelDownNetworking.Instance.LevelUpServerRpc(host, 1, "STR", 0, 0);
+            LevelDownNetworking.Instance.LevelUpServerRpc(hostObjectId, 0, "STR", 0, 0);
+            LevelDownNetworking.Instance.LevelUpServerRpc(hostObjectId, 1, "STR", 0, 0);
             Assert.Equal((1, 0L), (Player(game, 0).Level, Player(game, 0).Experience));
             game.Run("land", "end-round");
             Assert.Equal(2, LevelDownNetworking.Instance.levelSoftCap);
