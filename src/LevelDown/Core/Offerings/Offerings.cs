@@ -100,16 +100,16 @@ namespace LevelDown.Core.Offerings
         {
             // Upgrades come first, then up to four more picks. A Select can yield null, and those
             // nulls are dropped below.
-            var source = AbilityOfferingPool.GenerateOfferingPool(skillOfferings, skillSet);
+            var pool = AbilityOfferingPool.GenerateOfferingPool(skillOfferings, skillSet);
 
-            var upgrades = source.GetAvailableForSlot(OfferingSlot.Upgrade);
+            var upgrades = pool.GetAvailableForSlot(OfferingSlot.Upgrade);
             // These calls draw from the seeded UnityEngine.Random stream in order. Reordering them
             // changes what a given seed produces.
             var extendedUpgrades = upgrades.Concat([
-                source.Select(OfferingSlot.Normal, OfferingPriority.High),
-                source.Select(OfferingSlot.Normal, OfferingPriority.High),
-                source.Select(OfferingSlot.Normal, OfferingPriority.Low),
-                source.Select(OfferingSlot.Special, OfferingPriority.Low)
+                pool.Select(OfferingSlot.Normal, OfferingPriority.High),
+                pool.Select(OfferingSlot.Normal, OfferingPriority.High),
+                pool.Select(OfferingSlot.Normal, OfferingPriority.Low),
+                pool.Select(OfferingSlot.Special, OfferingPriority.Low)
             ]);
 
             return extendedUpgrades.Where(o => o != null).ToArray();
