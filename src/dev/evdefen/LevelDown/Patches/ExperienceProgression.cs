@@ -65,7 +65,7 @@ public static class ExperienceProgression
     {
         // Zero or negative amounts cause no save and no RPC.
         if (amount <= 0) return;
-        ulong playerId = player.GetComponent<NetworkObject>().NetworkObjectId;
+        ulong playerId = player.GetNetworkId();
         // checked throws OverflowException instead of wrapping. The ready flag is left unchanged.
         player.SetExperience(checked(player.Experience + amount), player.ExperienceReadyToSpend);
         // Kill XP passes null because RoundKillXp already holds it. Recording it again would
@@ -157,7 +157,7 @@ public static class ExperienceProgression
         {
             ulong playerId = player.GetNetworkId();
             AddExperience(player, RoundKillXp.GetValueOrDefault(playerId), null);
-            if (RoundSurvivors.Contains(player.GetNetworkId())) AddExperience(player, cfg.experienceSurvivalXp, RoundSurvivalXp);
+            if (RoundSurvivors.Contains(playerId)) AddExperience(player, cfg.experienceSurvivalXp, RoundSurvivalXp);
         }
         if (!_survivalCaptured) Plugin.Logger.LogWarning("Round ended without a pre-revival survival snapshot; no survival XP awarded.");
         var groundedItems = UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
